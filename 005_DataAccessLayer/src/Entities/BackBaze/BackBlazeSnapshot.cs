@@ -1,0 +1,9 @@
+namespace DataAccessLayer.Entities.BackBaze
+{
+    /// <summary>
+    /// Marker type for BackBlaze snapshots.
+    /// </summary>
+    public class BackBlazeSnapshot : Snapshot
+    {
+    }
+}

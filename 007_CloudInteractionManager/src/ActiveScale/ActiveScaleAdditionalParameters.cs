@@ -1,0 +1,13 @@
+using CloudInteractionManager.S3Compatible.Base;
+using CloudInteractionManager.S3CompatibleBase.S3;
+
+namespace CloudInteractionManager.ActiveScale
+{
+    /// <summary>
+    /// Extends S3UploadAdditionalParameters and adds
+    /// nothing to it for now.
+    /// </summary>
+    public class ActiveScaleAdditionalParameters : S3UploadAdditionalParameters
+    {
+    }
+}

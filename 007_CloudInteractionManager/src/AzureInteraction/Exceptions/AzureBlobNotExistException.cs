@@ -1,0 +1,14 @@
+using System;
+
+namespace CloudInteractionManager.AzureInteraction.Exceptions
+{
+    /// <summary>
+    /// Thrown when the requested blob is absent from an existing container.
+    /// </summary>
+    public class AzureBlobNotExistException : Exception
+    {
+        public AzureBlobNotExistException(string errorMessage) : base(errorMessage)
+        {
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace CloudInteractionManager.AzureInteraction.Exceptions
+{
+    /// <summary>
+    /// Thrown when the container does not exist.
+    /// </summary>
+    public class AzureContainerNotFound : Exception
+    {
+        public AzureContainerNotFound(string errorMessage) : base(errorMessage) {  }
+    }
+}

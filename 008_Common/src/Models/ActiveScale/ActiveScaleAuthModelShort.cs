@@ -1,0 +1,9 @@
+namespace Common.Models.ActiveScale
+{
+    /// <summary>
+    /// Short ActiveScale credentials.
+    /// </summary>
+    public class ActiveScaleAuthModelShort : S3Compatible.S3AuthModelShortBase
+    {
+    }
+}

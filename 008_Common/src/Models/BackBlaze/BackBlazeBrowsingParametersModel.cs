@@ -1,0 +1,9 @@
+namespace Common.Models.BackBlaze
+{
+    /// <summary>
+    /// BackBlaze browsing parameters, unchanged from the base.
+    /// </summary>
+    public class BackBlazeBrowsingParametersModel : BrowsingParametersModel
+    {
+    }
+}

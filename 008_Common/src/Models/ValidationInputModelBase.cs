@@ -1,0 +1,9 @@
+namespace Common.Models
+{
+    /// <summary>
+    /// Marker base for provider validation inputs; it has no members of its own.
+    /// </summary>
+    public class ValidationInputModelBase
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace ReplicatorCommon
+{
+    /// <summary>
+    /// Empty base; each replicator returns its own subtype from CreateValidationParams.
+    /// </summary>
+    public class ValidationParamsBase
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using ReplicatorCommon;
+
+namespace SimpleFileTransferReplicatorLogic
+{
+    public class SimpleFileTransferReplicationItemUploadResponse : BaseReplicationItemUploadResponse
+    {
+        public SimpleFileTransferReplicationItemUploadResponse() : base()
+        {
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace SimpleFileTransferReplicatorLogic
+{
+    public enum SimpleFileTransferUploadRequestCheckResult
+    {
+        Ok,
+        Error
+    }
+}

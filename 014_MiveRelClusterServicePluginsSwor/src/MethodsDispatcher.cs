@@ -1,0 +1,10 @@
+namespace MiveRel.ClusterService.Plugins.Swordfish
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class MethodsDispatcher
+    {
+
+    }
+}
