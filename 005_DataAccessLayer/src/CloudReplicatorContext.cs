@@ -1,3 +1,4 @@
+using System.Linq;
 using System.IO;
 using DataAccessLayer.Entities;
 using DataAccessLayer.Entities.ActiveScale;
@@ -112,7 +113,14 @@ namespace DataAccessLayer
         {
             // Each replication item path may occur only once; inserting a second item with the
             // same Path fails when changes are saved.
-            modelBuilder.Entity<ReplicationItem>().HasIndex(ri => ri.Path).IsUnique();  
+            modelBuilder.Entity<ReplicationItem>().HasIndex(ri => ri.Path).IsUnique();
+            // All jobs share the Job table (one hierarchy with a discriminator), as the migrations
+            // build it; a [Table] on a derived job would split it into tables of its own.
+            modelBuilder.Entity<Job>().UseTphMappingStrategy();
+            foreach (var jobType in modelBuilder.Model.GetEntityTypes().Where(t => typeof(Job).IsAssignableFrom(t.ClrType)))
+            {
+                jobType.SetTableName("Job");
+            }  
         }
 
 

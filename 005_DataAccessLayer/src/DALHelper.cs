@@ -272,7 +272,7 @@ namespace DataAccessLayer
         {
             using (CloudReplicatorContext context = new CloudReplicatorContext())
             {
-                return context.Database.ExecuteSqlCommand(command);
+                return context.Database.ExecuteSqlRaw(command);
             }
         }
     }

@@ -32,9 +32,9 @@ namespace DatabaseUpdater
             this.logger = logger;
 
             var parentDir = FileHelper.GetDirectoryParentPath(FileHelper.GetCurrentDirectory());
-            // DataAccessLayer is taken as a sibling of the working directory's parent, so adding
+            // The DataAccessLayer sources (005_DataAccessLayer/src) are taken from the working directory's parent, so adding
             // or removing a migration writes files into that project folder.
-            dalDirectory = FileHelper.Combine(parentDir, "DataAccessLayer");
+            dalDirectory = FileHelper.Combine(parentDir, "005_DataAccessLayer", "src");
         }
 
         public IEnumerable<string> GetAppliedMigrations()
@@ -95,13 +95,16 @@ namespace DatabaseUpdater
                 assembly: projectAssembly,
                 startupAssembly: startupAssembly,
                 projectDir: executeDir,
-                rootNamespace: "DataAccessLayer");
+                rootNamespace: "DataAccessLayer",
+                language: null,
+                nullable: false,
+                args: args);
 
             // Lists the migrations in the project assembly before the update is run.
-            ops.GetMigrations(null);
+            ops.GetMigrations(null, null, true);
             // The target is a single migration name; migrations up to it are applied, so the
             // caller must pass targets in ascending order.
-            ops.UpdateDatabase(targetVersion, typeof(CloudReplicatorContext).Name);
+            ops.UpdateDatabase(targetVersion, null, typeof(CloudReplicatorContext).Name);
             Console.WriteLine($"Database updated to target version '{targetVersion}' successfully");
         }
 
@@ -118,9 +121,12 @@ namespace DatabaseUpdater
                 assembly: projectAssembly,
                 startupAssembly: startupAssembly,
                 projectDir: dalDirectory,
-                rootNamespace: "DataAccessLayer");
+                rootNamespace: "DataAccessLayer",
+                language: null,
+                nullable: false,
+                args: args);
 
-            ops.AddMigration(migrationName, null, null);
+            ops.AddMigration(migrationName, null, null, null);
             Console.WriteLine($"Migration '{migrationName}' added successfully");
         }
 
@@ -139,7 +145,10 @@ namespace DatabaseUpdater
                 assembly: projectAssembly,
                 startupAssembly: startupAssembly,
                 projectDir: dalDirectory,
-                rootNamespace: "DataAccessLayer");
+                rootNamespace: "DataAccessLayer",
+                language: null,
+                nullable: false,
+                args: args);
             try
             {
                 // Takes the text between the first and second underscores of the last migration

@@ -1,6 +1,8 @@
 using System;
 using DataAccessLayer.Entities;
-using DataAccessLayer.Entities.Json;
+using DataAccessLayer.Entities.AWS;
+using DataAccessLayer.Entities.Azure;
+using DataAccessLayer.Entities.BackBlaze;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;

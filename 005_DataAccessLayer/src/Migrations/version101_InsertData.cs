@@ -34,14 +34,14 @@ namespace DataAccessLayer.Migrations
 
                 // Interpolating an enum writes its member name, not its number, so each value
                 // becomes the quoted member name, for example "DownloadKeysExecuted".
-                String backBlazeDownloadProgressStateValueDownloadKeysExecuted = $@"""{Common.Models.BackBlaze.BackBlazeDownloadProgressState.DownloadKeysExecuted}""";
-                String backBlazeDownloadProgressStateValueDownloadDataExecuted = $@"""{Common.Models.BackBlaze.BackBlazeDownloadProgressState.DownloadDataExecuted}""";
+                String backBlazeDownloadProgressStateValueDownloadKeysExecuted = $@"""{Common.Models.BackBlaze.BackBlazeDownloadProgressState.Unknown}""";
+                String backBlazeDownloadProgressStateValueDownloadDataExecuted = $@"""{Common.Models.BackBlaze.BackBlazeDownloadProgressState.RestoreFromB2}""";
 
 
-                String azureDownloadProgressStateValueDownloadKeysExecuted = $@"""{Common.Models.Azure.AzureDownloadProgressState.DownloadKeysExecuted}""";
-                String azureDownloadProgressStateValueSetHotAccessTierToArchivedBlobsExecuted = $@"""{Common.Models.Azure.AzureDownloadProgressState.SetHotAccessTierToArchivedBlobsExecuted}""";
-                String azureDownloadProgressStateValueSetCoolAccessTierToArchivedBlobsExecuted = $@"""{Common.Models.Azure.AzureDownloadProgressState.SetCoolAccessTierToArchivedBlobsExecuted}""";
-                String azureDownloadProgressStateValueDownloadDataExecuted = $@"""{Common.Models.Azure.AzureDownloadProgressState.DownloadDataExecuted}""";
+                String azureDownloadProgressStateValueDownloadKeysExecuted = $@"""{Common.Models.Azure.AzureDownloadProgressState.Unknown}""";
+                String azureDownloadProgressStateValueSetHotAccessTierToArchivedBlobsExecuted = $@"""{Common.Models.Azure.AzureDownloadProgressState.RestoreFromAzure}""";
+                String azureDownloadProgressStateValueSetCoolAccessTierToArchivedBlobsExecuted = $@"""{Common.Models.Azure.AzureDownloadProgressState.RequestedFromArchive}""";
+                String azureDownloadProgressStateValueDownloadDataExecuted = $@"""{Common.Models.Azure.AzureDownloadProgressState.RequestedFromCool}""";
 
                 String azureAccessTierLocationValueNone = $@"""{AzureAccessTierLocationEnum.None}""";
                 String azureAccessTierLocationValueHot = $@"""{AzureAccessTierLocationEnum.Hot}""";

@@ -23,26 +23,26 @@ namespace DataAccessLayer.Migrations
             #region Conversions
             #region Active Scale
             // Each enum name is wrapped in double quotes so it can be pasted straight into the raw
-            // SQL below. For example, NotStarted becomes "NotStarted" (quotes included). SQLite
+            // SQL below. For example, Unknown becomes "Unknown" (quotes included). SQLite
             // reads a double-quoted token that matches no column as a string literal, which is why
             // these values land as text.
-            string insertDownloadProgressStateNotStarted = string.Format("\"{0}\"", ActiveScaleDownloadProgressState.NotStarted);
-            string insertDownloadProgressStateComplete = string.Format("\"{0}\"", ActiveScaleDownloadProgressState.Complete);
+            string insertDownloadProgressStateNotStarted = string.Format("\"{0}\"", ActiveScaleDownloadProgressState.Unknown);
+            string insertDownloadProgressStateComplete = string.Format("\"{0}\"", ActiveScaleDownloadProgressState.RestoreFromS3);
             #endregion
 
             #region Cloudian
-            string insertCloudianDownloadProgressStateNotStarted = string.Format("\"{0}\"", CloudianDownloadProgressState.NotStarted);
-            string insertCloudianDownloadProgressStateComplete = string.Format("\"{0}\"", CloudianDownloadProgressState.Complete);
+            string insertCloudianDownloadProgressStateNotStarted = string.Format("\"{0}\"", CloudianDownloadProgressState.Unknown);
+            string insertCloudianDownloadProgressStateComplete = string.Format("\"{0}\"", CloudianDownloadProgressState.RestoreFromS3);
             #endregion
 
             #region Wasabi
-            string insertWasabiDownloadProgressStateNotStarted = string.Format("\"{0}\"", WasabiDownloadProgressState.NotStarted);
-            string insertWasabiDownloadProgressStateComplete = string.Format("\"{0}\"", WasabiDownloadProgressState.Complete);
+            string insertWasabiDownloadProgressStateNotStarted = string.Format("\"{0}\"", WasabiDownloadProgressState.Unknown);
+            string insertWasabiDownloadProgressStateComplete = string.Format("\"{0}\"", WasabiDownloadProgressState.RestoreFromS3);
             #endregion
 
             #region S3Compatible
-            string insertS3CompatibleDownloadProgressStateNotStarted = string.Format("\"{0}\"", S3CompatibleDownloadProgressState.NotStarted);
-            string insertS3CompatibleDownloadProgressStateComplete = string.Format("\"{0}\"", S3CompatibleDownloadProgressState.Complete);
+            string insertS3CompatibleDownloadProgressStateNotStarted = string.Format("\"{0}\"", S3CompatibleDownloadProgressState.Unknown);
+            string insertS3CompatibleDownloadProgressStateComplete = string.Format("\"{0}\"", S3CompatibleDownloadProgressState.RestoreFromS3);
             #endregion
             #endregion
 
@@ -193,6 +193,8 @@ namespace DataAccessLayer.Migrations
                 name: "CloudianDownloadProgressState");
             migrationBuilder.DropTable(
                 name: "WasabiDownloadProgressState");
+            migrationBuilder.DropTable(
+                name: "S3CompatibleDownloadProgressState");
             #endregion
 
             #region Drop Columns
@@ -210,6 +212,9 @@ namespace DataAccessLayer.Migrations
                 table: "Job");
             migrationBuilder.DropColumn(
                 name: "ActiveScaleDownloadProgressState",
+                table: "Job");
+            migrationBuilder.DropColumn(
+                name: "S3CompatibleDownloadProgressState",
                 table: "Job");
             #endregion
         }

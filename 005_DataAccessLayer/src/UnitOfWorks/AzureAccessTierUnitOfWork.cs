@@ -55,8 +55,8 @@ namespace DataAccessLayer.UnitOfWorks
                             // schedule.
                             if (!azureSnapShotSettings.AzureLastRequestFromArchiveTime.HasValue)
                             {
-                                // Exclude ACCESS_TIER_NOT_SET in all cases
-                                if ((azureSnapShotSettings.AzureAccessTierLocation != AzureAccessTierLocationEnum.ACCESS_TIER_NOT_SET
+                                // Exclude None (tier not set) in all cases
+                                if ((azureSnapShotSettings.AzureAccessTierLocation != AzureAccessTierLocationEnum.None
                                     // Exclude cases for Archive
                                     && azureSnapShotSettings.AzureAccessTierLocation != AzureAccessTierLocationEnum.Archive))
                                 {

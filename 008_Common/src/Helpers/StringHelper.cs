@@ -46,7 +46,7 @@ namespace Common.Helpers
         /// Throws if any element is null; use IEnumerableToStringForLog for sequences that may hold
         /// nulls.
         /// </summary>
-        public static string IEnumerableToString<T>(IEnumerable<T> objs, string separator = ", ")
+        public static string IEnumerableToString<T>(this IEnumerable<T> objs, string separator = ", ")
         {
             return string.Join(separator, objs.Select((o) => o.ToString()).ToArray());
         }
@@ -54,14 +54,14 @@ namespace Common.Helpers
         /// <summary>
         /// Enumerates the sequence twice, once for Any and once for Join.
         /// </summary>
-        public static string IEnumerableToStringWithEmpty<T>(IEnumerable<T> objs, string emptyResult, string separator = ", ")
+        public static string IEnumerableToStringWithEmpty<T>(this IEnumerable<T> objs, string emptyResult, string separator = ", ")
         {
             if(!objs.Any())
                 return emptyResult;
             return string.Join(separator, objs.Select((o) => o.ToString()).ToArray());
         }
 
-        public static string IEnumerableToStringForLog<T>(IEnumerable<T> objs, string separator = ", ", string nullValue = "null")
+        public static string IEnumerableToStringForLog<T>(this IEnumerable<T> objs, string separator = ", ", string nullValue = "null")
         {
             return string.Join(separator, objs.Select((o) => o == null ? nullValue : o.ToString()).ToArray());
         }

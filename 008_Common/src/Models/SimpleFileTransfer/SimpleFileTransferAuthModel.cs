@@ -8,5 +8,7 @@ namespace Common.Models.SimpleFileTransfer
         public string DiskMarkGuid { get; set; }
         public string DiskMarkTxt { get; set; }
         public string FilePath { get; set; }
+        public string Login { get; set; }
+        public string Password { get; set; }
     }
 }
