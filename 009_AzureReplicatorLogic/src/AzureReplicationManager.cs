@@ -742,7 +742,7 @@ namespace AzureReplicatorLogic
                             // so a tier change never runs under an active download. A snapshot
                             // with no download jobs passes, because All on an empty sequence is
                             // true.
-                            if(downloadJobUnitOfWork.GetDownloadJobsBySnapshotId(s.Id).All(sn=>sn.Status!=JobStatusEnum.InProgress))
+                            if(downloadJobUnitOfWork.GetDownloadJobsBySnapshotId(s.Id).All(sn=>sn.Status!=JobStatusEnum.Running))
                             {
                                 var azureAuthModel = new AzureAuthModel()
                                 {//для каждого снапшота называем имена аккаунта, ключ, имя контейнера

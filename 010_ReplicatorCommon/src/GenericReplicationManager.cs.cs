@@ -17,7 +17,6 @@ using DataAccessLayer.Entities;
 using Common.Exceptions;
 using Common;
 using DataAccessLayer.Exceptions;
-using ReplicatorCommon.Structs;
 
 namespace ReplicatorCommon
 {
@@ -219,6 +218,57 @@ namespace ReplicatorCommon
                 throw;
             }            
             return job;
+        }
+
+        /// <summary>
+        /// Stores a download job for the items of a stored snapshot and queues it. The snapshot's
+        /// items are registered as validating while the checks run, so a second request for the
+        /// same paths is refused until this one is queued.
+        /// </summary>
+        public DownloadJob AddDownloadRequest(AuthModelBase credentialsBase, int snapshotId)
+        {
+            TDownloadJob downloadJob = default(TDownloadJob);
+            Snapshot snapshot = null;
+            try
+            {
+                if (!(credentialsBase is TCredentials))
+                {
+                    throw new Exception("Invalid credentials type. Expecting " + typeof(TCredentials).Name);
+                }
+
+                snapshot = this.replicationUnitOfWork.GetSnapshots<TSnapshot>(new List<int> { snapshotId }).FirstOrDefault();
+                if (snapshot == null)
+                {
+                    throw new SnapshotNotFoundException(snapshotId, string.Format("Snapshot of type {0} with id: {1} was not found", typeof(TSnapshot).Name, snapshotId));
+                }
+
+                this.logger.LogInfo(this.GetType().Name + "::Accepting request for downloading snapshot " + snapshotId);
+                this.AddCurrentlyValidatingDownloadRepItems(snapshot);
+                this.ValidateSnapshotBeforeStartingDownloadJob(credentialsBase, snapshot);
+
+                downloadJob = (TDownloadJob)this.downloadJobUnitOfWork.AddDownloadJobToDb<TSnapshot, TDownloadJob>(snapshotId);
+                downloadJob.CancellationTokenSource = new CancellationTokenSource();
+
+                lock (downloadQueueLocker)
+                {
+                    this.downloadJobs.Enqueue(downloadJob);
+                }
+            }
+            catch (DALException e)
+            {
+                LogError(e, "Failed to add download request.");
+                throw new AddDownloadJobException("Failed to add download job. Message: " + e.Message);
+            }
+            catch (Exception e)
+            {
+                LogError(e, "Failed to add download request.");
+                throw;
+            }
+            finally
+            {
+                this.RemoveAlreadyValidatedDownloadRepItems(snapshot?.ReplicationItems);
+            }
+            return downloadJob;
         }
 
         /// <summary>
@@ -503,9 +553,9 @@ namespace ReplicatorCommon
                 {
                     throw new DeleteSnapshotException(string.Format("Expecting type {0} for snapshot {1}", typeof(TSnapshot).Name, id), id);
                 }
-                if (snapshot.SnapshotStatus != SnapshotStatusEnum.Synchronized)
+                if (snapshot.SnapshotStatus != SnapshotStatusEnum.Committed)
                 {
-                    throw new DeleteSnapshotException(string.Format("Snapshot {0} should be in {1} state", id, SnapshotStatusEnum.Synchronized), id);
+                    throw new DeleteSnapshotException(string.Format("Snapshot {0} should be in {1} state", id, SnapshotStatusEnum.Committed), id);
                 }
                 List<string> itemNames = snapshot.ReplicationItems.Select(i => FileHelper.GetFileName(i.Path)).ToList();
                 AuthModelBase credentials = this.ConvertSettings(snapshot.SnapshotSettings);
@@ -564,7 +614,7 @@ namespace ReplicatorCommon
         {
             this.logger.LogInfo(string.Format("DeleteSnapshotWithJobCheck. Snapshot id: {0}", snapshotId));
             var jobs = this.GetAllJobsBySnapshot(snapshotId);
-            var activeJobs = jobs.Where(s => s.Status == DataAccessLayer.Entities.JobStatusEnum.Running || s.Status == DataAccessLayer.Entities.JobStatusEnum.Queued);
+            var activeJobs = jobs.Where(s => s.Status == DataAccessLayer.Entities.JobStatusEnum.Running || s.Status == DataAccessLayer.Entities.JobStatusEnum.Created);
             if (activeJobs.Any())
             {
                 var ids = activeJobs.Select(j => j.Id).IEnumerableToString();
@@ -713,7 +763,7 @@ namespace ReplicatorCommon
 
                 // Deletion is refused while any other job on the same snapshot is Queued or
                 // Running. The job being deleted is excluded from this check.
-                List<Job> jobs = this.GetAllJobsBySnapshot(jobWithSnapshot.SnapshotId).Where(j => j.Id != uploadId && (j.Status == JobStatusEnum.Queued || j.Status == JobStatusEnum.Running)).ToList();
+                List<Job> jobs = this.GetAllJobsBySnapshot(jobWithSnapshot.SnapshotId).Where(j => j.Id != uploadId && (j.Status == JobStatusEnum.Created || j.Status == JobStatusEnum.Running)).ToList();
                 if(jobs.Any())
                 {
                     throw new DeleteUploadJobException(string.Format("Can not delete upload job {0}, because the following jobs {1} are running", uploadId, jobs.Select(j => j.Id).IEnumerableToString()), uploadId, jobs.Select(j => j.Id).ToList());
@@ -1268,7 +1318,7 @@ namespace ReplicatorCommon
                     if (!requestList.Any())
                     {
                         this.HandleUploadJobCompleted(uploadJob);
-                        this.FinishUploadJob(uploadJob, SnapshotStatusEnum.Synchronized);
+                        this.FinishUploadJob(uploadJob, SnapshotStatusEnum.Committed);
                         continue;
                     }
                     this.uploader.EnqueueReplicationItems(requestList);
@@ -1386,7 +1436,7 @@ namespace ReplicatorCommon
                         {
                             lock (databaseLocker)
                             {
-                                this.FinishUploadJob(uploadJob, SnapshotStatusEnum.Synchronized);
+                                this.FinishUploadJob(uploadJob, SnapshotStatusEnum.Committed);
                             }
                         }
                     }
@@ -1414,7 +1464,7 @@ namespace ReplicatorCommon
                     {
                         // uploadJob is null if WaitForUploadJob itself threw. In that case this
                         // call throws out of the catch block and ends the loop.
-                        this.FinishUploadJob(uploadJob, SnapshotStatusEnum.Synchronized);
+                        this.FinishUploadJob(uploadJob, SnapshotStatusEnum.Committed);
                     }
                     continue;
                 }
@@ -1546,7 +1596,7 @@ namespace ReplicatorCommon
             List<JobStatusEnum> states = new List<JobStatusEnum>
             {
                 JobStatusEnum.Running,
-                JobStatusEnum.Queued
+                JobStatusEnum.Created
             };
             List<TDownloadJob> downloadJobs = this.downloadJobUnitOfWork.GetDownloadJobsByStatus<TDownloadJob,TSnapshot>(states);
             if (downloadJobs.Any())
@@ -1603,7 +1653,7 @@ namespace ReplicatorCommon
             List<JobStatusEnum> states = new List<JobStatusEnum>
             {
                 JobStatusEnum.Running,
-                JobStatusEnum.Queued
+                JobStatusEnum.Created
             };
             List<UploadJob> uploadJobs = this.uploadJobUnitOfWork.GetUploadJobsByStatus<TUploadJob>(states);
             if (uploadJobs.Any())
@@ -1744,7 +1794,7 @@ namespace ReplicatorCommon
         /// </summary>
         private void AddCurrentlyValidatingDownloadRepItems(Snapshot snapshot)
         {
-            List<TDownloadJob> currentlyRunningDownloadJobs = this.downloadJobUnitOfWork.GetDownloadJobsByStatus<TDownloadJob,TSnapshot>(new List<JobStatusEnum> { JobStatusEnum.Running, JobStatusEnum.Queued });
+            List<TDownloadJob> currentlyRunningDownloadJobs = this.downloadJobUnitOfWork.GetDownloadJobsByStatus<TDownloadJob,TSnapshot>(new List<JobStatusEnum> { JobStatusEnum.Running, JobStatusEnum.Created });
             IEnumerable<string> currentRepls = currentlyRunningDownloadJobs.SelectMany(dj => dj.DownloadJobItems).Select(di => di.ReplicationItem.Path.ToLower());
             var snapshotRepls = snapshot.ReplicationItems.Select(ri => ri.Path.ToLower()).ToList();
             

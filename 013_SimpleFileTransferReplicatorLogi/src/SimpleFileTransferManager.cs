@@ -153,7 +153,7 @@ namespace SimpleFileTransferReplicatorLogic
                         currentlyExecutedJobs[positionJob.GetType()] = positionJob;
                     }
 
-                    positionJob.Status = JobStatusEnum.InProgress;
+                    positionJob.Status = JobStatusEnum.Running;
                     downloadJobUnitOfWork.ModifyDownloadJob(positionJob);
                     // This is the total of all item sizes, used later as the denominator for job
                     // progress.
@@ -177,7 +177,7 @@ namespace SimpleFileTransferReplicatorLogic
                         logger.LogError(
                             $"{nameof(ProcessDownloadQueue)}. Error occured. Failing job: {positionJob.Id}. Error: {e.Message}");
                         positionJob.ErrorMessage = e.Message;
-                        positionJob.Status = JobStatusEnum.Error;
+                        positionJob.Status = JobStatusEnum.Failed;
                         downloadJobUnitOfWork.ModifyDownloadJob(positionJob);
 
                         throw;
@@ -360,7 +360,7 @@ namespace SimpleFileTransferReplicatorLogic
 
                     logger.LogError(
                         $"Failing job {positionJob.Id}");
-                    positionJob.Status = JobStatusEnum.Error;
+                    positionJob.Status = JobStatusEnum.Failed;
                     downloadJobUnitOfWork.ModifyDownloadJob(positionJob);
                     lock (currentlyExecutingJobsLock)
                     {
@@ -447,14 +447,14 @@ namespace SimpleFileTransferReplicatorLogic
             catch (Exception e)
             {
                 job.ErrorMessage = e.Message;
-                job.Status = JobStatusEnum.Error;
+                job.Status = JobStatusEnum.Failed;
                 logger.LogError("Error while validating uploaded items. Message: " + e.Message);
                 throw;
             }
 
             if (!res)
             {
-                job.Status = JobStatusEnum.Error;
+                job.Status = JobStatusEnum.Failed;
                 throw new NotAllItemsUploaded(err);
             }
 
@@ -605,14 +605,14 @@ namespace SimpleFileTransferReplicatorLogic
         {
             logger.LogInfo($"Error occured Upload job {job.Id}");
             job.ErrorMessage = errorMessage;
-            job.Status = JobStatusEnum.Error;
+            job.Status = JobStatusEnum.Failed;
         }
 
         protected override void HandleDownloadJobFailed(DownloadJob job, string errorMessage)
         {
             logger.LogInfo($"Error occured. Download job {job.Id}");
             job.ErrorMessage = errorMessage;
-            job.Status = JobStatusEnum.Error;
+            job.Status = JobStatusEnum.Failed;
         }
 
         protected override ReplicationItemDownloadRequest CreateDownloadRequest(Job job, DownloadJobItem i,

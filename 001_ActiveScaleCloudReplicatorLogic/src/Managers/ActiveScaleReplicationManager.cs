@@ -44,7 +44,7 @@ namespace ActiveScaleCloudReplicatorLogic.Managers
             var adj = (ActiveScaleDownloadJob)job;
 
             logger.LogInfo("All downloads for job {0} completed", adj.Id);
-            adj.Status = JobStatusEnum.Done;
+            adj.Status = JobStatusEnum.Completed;
             // A finished job is left in the Active progress state, not a separate completed state;
             // Status carries Done.
             adj.ActiveScaleDownloadProgressState = ActiveScaleDownloadProgressState.Active;
@@ -63,7 +63,7 @@ namespace ActiveScaleCloudReplicatorLogic.Managers
 
             // A job that cannot run is closed as Done at 100% and marked Failed, so it is not
             // picked up again.
-            adj.Status = JobStatusEnum.Done;
+            adj.Status = JobStatusEnum.Completed;
             adj.Progress = 100;
             adj.ActiveScaleDownloadProgressState = ActiveScaleDownloadProgressState.Failed;
 

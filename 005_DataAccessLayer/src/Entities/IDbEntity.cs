@@ -33,17 +33,21 @@ namespace DataAccessLayer.Entities
     {
         Created = 1,
         Committed = 2,
+        InProcessOfDeleting = 3,
     }
 
     public enum SnapshotLocationEnum
     {
         Local = 1,
         Cloud = 2,
+        Both = 3,
+        Removing = 4,
     }
 
     public enum ReplicationItemLocationEnum
     {
         Local = 1,
         Cloud = 2,
+        Both = 3,
     }
 }

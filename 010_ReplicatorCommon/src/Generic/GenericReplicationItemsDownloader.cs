@@ -199,7 +199,7 @@ namespace ReplicatorCommon.Generic
             var replicationItem = new ReplicationItem
             {
                 Id = 0,
-                Location = ReplicationItemLocationEnum.CLOUD,
+                Location = ReplicationItemLocationEnum.Cloud,
                 Size = cloudReplicationItem.Size
             };
             // Matches the file-name part of each path to the cloud key, ignoring case. First

@@ -1,4 +1,3 @@
-using Common.Extentions;
 using Common.Helpers;
 using Common.Interfaces;
 using Common.Models;

@@ -127,19 +127,19 @@ namespace S3GenericCloudReplicatorLogic.Managers
                 var innerMostException = ex.GetInnerMostExceptionOrSelf();
                 logger.LogError("HandleUploadJobCompleted. Error while validating uploaded items. Message: " + ex.Message);
                 job.ErrorMessage = innerMostException.Message;
-                job.Status = JobStatusEnum.Error;
+                job.Status = JobStatusEnum.Failed;
                 throw;
             }
             if (!allItemsUploaded)
             {
-                job.Status = JobStatusEnum.Error;
+                job.Status = JobStatusEnum.Failed;
                 throw new NotAllItemsUploaded(stringPath);
             }
             // Progress, location and status are set only on this path; every failure above leaves
             // them unchanged apart from Error.
             job.Progress = 100;
             job.UploadSnapshot.SnapshotLocation = SnapshotLocationEnum.Both;
-            job.Status = JobStatusEnum.Success;
+            job.Status = JobStatusEnum.Completed;
         }
 
         protected override void HandleUploadJobCancelled(UploadJob job)
@@ -152,7 +152,7 @@ namespace S3GenericCloudReplicatorLogic.Managers
         {
             logger.LogInfo(string.Format("Error occured Upload job {0}", job.Id));
             job.ErrorMessage = errMessage;
-            job.Status = JobStatusEnum.Error;
+            job.Status = JobStatusEnum.Failed;
         }
 
         protected override void HandleDownloadJobCancelled(DownloadJob job)
@@ -165,7 +165,7 @@ namespace S3GenericCloudReplicatorLogic.Managers
         {
             logger.LogInfo(string.Format("Error occured. Download job {0}", job.Id));
             job.ErrorMessage = errorMessage;
-            job.Status = JobStatusEnum.Error;
+            job.Status = JobStatusEnum.Failed;
         }
 
         /// <summary>
@@ -206,9 +206,9 @@ namespace S3GenericCloudReplicatorLogic.Managers
             var newUpdatedSettings = replicationUnitOfWork.AddAuthSnapshotSettings<TS3AuthSnapshotSettings>(newSettings);
             int newSnapshotSettingsId = newUpdatedSettings.Id;
 
-            // The status check comes after the new settings row is added, so a read-status
+            // The status check comes after the new settings row is added, so a deleting
             // snapshot still leaves that row stored while the snapshot itself is not updated.
-            if (snapshot.SnapshotStatus == SnapshotStatusEnum.Read)
+            if (snapshot.SnapshotStatus == SnapshotStatusEnum.InProcessOfDeleting)
                 throw new DALException(string.Format("Snapshot is not ready for modifications. Snapshot status: '{0}'", snapshot.SnapshotStatus));
             // Only the settings id is repointed; the snapshot then refers to the new row holding
             // the updated keys.

@@ -83,6 +83,7 @@ namespace MiveRel.ClusterService.Plugins.Swordfish.Controllers
         }
 
         /// <summary>Get route prefix from attribute.</summary>
+        [NonAction]
         public string RoutePrefix()
         {
             // The inherit flag is true, so a RoutePrefix declared on a base class is also found.
@@ -98,6 +99,7 @@ namespace MiveRel.ClusterService.Plugins.Swordfish.Controllers
         }
 
         /// <summary>Get method route from attribute.</summary>
+        [NonAction]
         public string MethodRoute(string methodName)
         {
             // This looks the method up by its exact name. GetMethod throws when the name is
@@ -212,6 +214,7 @@ namespace MiveRel.ClusterService.Plugins.Swordfish.Controllers
             return response;
         }
 
+        [NonAction]
         public T FindModelObject(string id)
         {
             // This returns null both when the id is unknown and, through the as-cast, when the
@@ -225,6 +228,7 @@ namespace MiveRel.ClusterService.Plugins.Swordfish.Controllers
             return SwordfishPlugin.Instance.ClusterObjects[id] as T;
         }
 
+        [NonAction]
         public HttpResponseMessage FindModelObjectAndProcess(string id, Func<T, Base> processing)
         {
             T obj = FindModelObject(id);
