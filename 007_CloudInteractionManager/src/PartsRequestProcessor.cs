@@ -236,7 +236,7 @@ namespace CloudInteractionManager
             return newTimeSpan;
         }
 
-        protected async Task OnProgressAsync(TProgress progress, CancellationToken cancellationToken)
+        protected async Task OnProgressAsync(TProgress progress, CancellationToken cancellationToken = default)
         {
             try
             {

@@ -506,7 +506,7 @@ namespace AzureReplicatorLogic
                         StringHelper.IEnumerableToString(idsOfItemsInArchive, ", ");
                     throw new CredentialsValidationException(
                     new AzureCredentialsModelValidationResult(
-                            CloudReplicatorValidationAndErrorCodes.EntitiesAreInArchive,
+                            CloudReplicatorValidationAndErrorCodes.AzureOperationNotPermittedOnAnArchivedBlob,
                             message), message);
                 }
             }

@@ -141,15 +141,15 @@ namespace AzureReplicatorLogic
 
                 // Each failure code is mapped to an exception. Any code not listed below,
                 // including success, falls through and is treated as valid.
-                if (validationResult.AzureCredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.InvalidAccountNameOrKey)
+                if (validationResult.AzureCredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.InvalidCredentials)
                 {
                     throw new CredentialsValidationException(validationResult, validationResult.ErrorMessage);
                 }
-                else if (validationResult.AzureCredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.EmptyContainerNameError)
+                else if (validationResult.AzureCredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.ValidationFailed)
                 {
                     throw new CredentialsValidationException(validationResult, validationResult.ErrorMessage);
                 }
-                else if (validationResult.AzureCredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.InvalidContainerName)
+                else if (validationResult.AzureCredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist)
                 {
                     throw new CredentialsValidationException(validationResult, validationResult.ErrorMessage);
                 }
@@ -163,13 +163,13 @@ namespace AzureReplicatorLogic
                     // controller catches that type separately and gives it its own error code.
                     throw new NoInternetConnectionException($"No internet connection");
                 }
-                else if (validationResult.AzureCredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.NoInternetConnectionOrInvalidStorageAccount)
+                else if (validationResult.AzureCredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.AzureNoInternetConnectionOrInvalidStorageAccount)
                 {
                     // Here a fixed message replaces the helper's ErrorMessage, so any detail from
                     // the helper is not passed on to the caller.
                     throw new CredentialsValidationException(validationResult, $"No internet connection or invalid storage account");
                 }
-                else if (validationResult.AzureCredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.NoInternetConnectionOrInvalidBucketOrInvalidAccessKeyId)
+                else if (validationResult.AzureCredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.NoInternetConnection)
                 {
                     throw new CredentialsValidationException(validationResult, validationResult.ErrorMessage);
                 }

@@ -58,27 +58,27 @@ namespace ActiveScaleCloudReplicatorLogic.Managers
 
             // Result codes map one-to-one to exceptions; the first matching code throws, and
             // anything unmatched counts as valid.
-            if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.NO_INTERNET_CONNECTION)
+            if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.NoInternetConnection)
             {
                 throw new NoInternetConnectionException("No internet connection");
             }
-            else if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.INVALID_CREDENTIALS)
+            else if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.InvalidCredentials)
             {
                 throw new CredentialsValidationException(validationResult, "Validation failed");
             }
-            else if(validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.InvalidAccessKeyID)
+            else if(validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.InvalidCredentials)
             {
                 throw new CredentialsValidationException(validationResult, "Invalid access or security key");
             }
-            else if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.INVALID_REGION)
+            else if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.S3InvalidRegion)
             {
                 throw new CredentialsValidationException(validationResult, "Region " + region + " does not exist");
             }
-            else if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.BUCKET_DOES_NOT_EXIST)
+            else if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist)
             {
                 throw new CredentialsValidationException(validationResult, "Bucket does not exist. Bucket name: '" + bucket + "'");
             }
-            else if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.INVALID_REGION_BUT_RECOMMEND)
+            else if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.S3InvalidRegion)
             {
                 // The message includes a recommended region only when the service returned a
                 // non-empty one.
@@ -91,7 +91,7 @@ namespace ActiveScaleCloudReplicatorLogic.Managers
                     throw new CredentialsValidationException(validationResult, "Invalid region: " + region + ". Recommended region: " + validationResult.RecommendedRegion);
                 }
             }
-            else if (!allowBucketRules && validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.BUCKET_ALREADY_CONTAINS_RULES)
+            else if (!allowBucketRules && validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.BucketContainsRules)
             {
                 throw new CredentialsValidationException(validationResult, "Bucket '" + bucket + "' already contain rules.");
             }

@@ -125,7 +125,7 @@ namespace AWSCloudReplicatorLogic.Controllers
                 // Success is reported with the CredentialsOk code, the same one a successful
                 // credential check gives.
                 var result = ModelConverter.Convert(
-                        new ProcessOperationModelResult(CloudReplicatorValidationAndErrorCodes.CredentialsOk));
+                        new ProcessOperationModelResult(CloudReplicatorValidationAndErrorCodes.Ok));
                 return Ok(result);
             }
             catch (AggregateException ae)
@@ -193,7 +193,7 @@ namespace AWSCloudReplicatorLogic.Controllers
             {
                 var retString = $"Error getting all s3 regions. Message: {ex.Message}";
                 Logger.LogError( retString );
-                var error = ModelConverter.Convert(ex, GenericCloudReplicatorValidationAndErrorCodes.GetAllRegionsError.ToInt());
+                var error = ModelConverter.Convert(ex, GenericCloudReplicatorValidationAndErrorCodes.S3GetAllRegions.ToInt());
                 return BadRequest(error);
             }
         }

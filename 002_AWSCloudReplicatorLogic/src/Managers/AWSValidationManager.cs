@@ -67,28 +67,28 @@ namespace AWSCloudReplicatorLogic.Managers
 
             this.Logger.LogInfo($"{nameof(AWSValidationManager)}::Start validation of cloud parameters. Result: {result.S3CredentialsModelValidationEnum}");
 
-            if (result.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.NO_INTERNET_CONNECTION)
+            if (result.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.NoInternetConnection)
             {
                 throw new NoInternetConnectionException("No internet connection");
             }
-            else if (result.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.ERROR_VALIDATING_CREDENTIALS)
+            else if (result.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.ValidationFailed)
             {
                 throw new CredentialsValidationException(result, "Validation failed");
             }
-            else if (result.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.INVALID_ACCESS_KEY_OR_SECRET_KEY)
+            else if (result.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.InvalidCredentials)
             {
                 throw new CredentialsValidationException(result, "Invalid access or security key");
             }
-            else if (result.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.INVALID_REGION)
+            else if (result.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.S3InvalidRegion)
             {
                 throw new CredentialsValidationException(result, "Region " + region + " does not exist");
             }
-            else if (result.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.BUCKET_DOES_NOT_EXIST)
+            else if (result.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist)
             {
                 throw new CredentialsValidationException(result, "Bucket does not exist. Bucket " +
                                                                 $"name: '{bucket}'");
             }
-            else if (result.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.BUCKET_IS_IN_ANOTHER_REGION)
+            else if (result.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.S3InvalidRegion)
             {
                 // The message includes the recommended region only when the service returned one.
                 if(string.IsNullOrEmpty(result.RecommendedRegion))
@@ -96,7 +96,7 @@ namespace AWSCloudReplicatorLogic.Managers
                 else
                     throw new CredentialsValidationException(result, $"Invalid region: {region}. Recommended region: {result.RecommendedRegion}");
             }
-            else if (allowBucketRules == false && result.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.BUCKET_RULES_ALREADY_SET)
+            else if (allowBucketRules == false && result.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.BucketContainsRules)
             {
                 throw new CredentialsValidationException(result, "Bucket '" + bucket + "' already contain rules.");
             }

@@ -127,7 +127,7 @@ namespace BackBlazeReplicatorLogic.Controllers
 
 				// The outer exception, not the innermost one, is converted here, so its message
 				// reaches the client.
-				error = ModelConverter.Convert(e, (int)CloudReplicatorValidationAndErrorCodes.GeneralError);
+				error = ModelConverter.Convert(e, (int)CloudReplicatorValidationAndErrorCodes.RetentionConfigurationError);
 				return BadRequest(error);
 			}
 		}

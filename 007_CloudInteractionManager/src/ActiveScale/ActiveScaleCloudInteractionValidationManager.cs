@@ -117,7 +117,7 @@ namespace CloudInteractionManager.ActiveScale
         // created from the service URL.
         if( string.IsNullOrEmpty( serviceURL ) )
         {
-          return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.ServiceUrlEmptyError,
+          return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.ServiceURLNotSpecified,
             string.Empty, string.Empty );
         }
 
@@ -139,7 +139,7 @@ namespace CloudInteractionManager.ActiveScale
         S3Bucket targetBucket = buckets.Buckets.SingleOrDefault( b => b.BucketName == bucket );
         if( targetBucket == null )
         {
-          return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.BucketDoesNotExistError,
+          return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist,
             string.Empty, string.Empty );
         }
 
@@ -159,7 +159,7 @@ namespace CloudInteractionManager.ActiveScale
             // below still runs.
             if (ErrorsHelper.DetectConnectionLostException(e))
             {
-              return new ActiveScaleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ConnectionLostError,
+              return new ActiveScaleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.NoInternetConnection,
                  string.Empty, string.Empty);
             }
           }
@@ -171,7 +171,7 @@ namespace CloudInteractionManager.ActiveScale
           var isLocationFound = GetBucketLocation( s3Client, authModel.Bucket, out bucketLocation );
           if( !isLocationFound )
           {
-            return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.RegionOrBucketInvalidError,
+            return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist,
             string.Empty, string.Empty );
           }
 
@@ -204,18 +204,18 @@ namespace CloudInteractionManager.ActiveScale
           // its settings.
           if( isValid )
           {
-            return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.RegionOrBucketInvalidError,
+            return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist,
               recommendRegionSystemname,
               recommendedRegionDisplayName );
           }
 
-          return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.RegionOrBucketInvalidError,
+          return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist,
            string.Empty, string.Empty );
         }
         bool isLocationFound1 = GetBucketLocation( s3Client, authModel.Bucket, out bucketLocation );
         if( !isLocationFound1 )
         {
-          return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.RegionOrBucketInvalidError,
+          return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist,
            string.Empty, string.Empty );
         }
 
@@ -223,29 +223,29 @@ namespace CloudInteractionManager.ActiveScale
         var cycles = await s3Client.GetLifecycleConfigurationAsync(bucket);
         if (cycles.Configuration.Rules.Any())
         {
-          return new ActiveScaleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.BucketHasLifecyclePolicy,
+          return new ActiveScaleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.BucketContainsRules,
             string.Empty, string.Empty);
         }
 
-        return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.Success,
+        return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.Ok,
           string.Empty, string.Empty );
       }
       catch( AmazonS3Exception e ) when ( e.ErrorCode == "InvalidAccessKeyId" || e.ErrorCode == "SignatureDoesNotMatch" || e.ErrorCode == "Forbidden" )
       {
         LogValidationException(e);
-        return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.EmpytOrInvalidParamsError,
+        return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.InvalidCredentials,
           string.Empty, string.Empty );
       }
       catch( AmazonS3Exception e ) when ( e.ErrorCode == "BadGateway" )
       {
         LogValidationException(e);
-        return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.ConnectionLostError,
+        return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.NoInternetConnection,
           string.Empty, string.Empty );
       }
       catch( HttpRequestException e )
       {
         LogValidationException(e);
-        return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.ConnectionLostError,
+        return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.NoInternetConnection,
           string.Empty, string.Empty );
       }
       catch( Exception e )
@@ -253,10 +253,10 @@ namespace CloudInteractionManager.ActiveScale
         LogValidationException(e);
         if (ErrorsHelper.DetectConnectionLostException(e))
         {
-          return new ActiveScaleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ConnectionLostError,
+          return new ActiveScaleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.NoInternetConnection,
             string.Empty, string.Empty);
         }
-        return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.UnknownError,
+        return new ActiveScaleCredentialsModelValidationResult( CloudReplicatorValidationAndErrorCodes.ValidationFailed,
           string.Empty, string.Empty );
       }
       finally

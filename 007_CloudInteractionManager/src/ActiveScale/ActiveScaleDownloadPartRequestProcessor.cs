@@ -15,7 +15,6 @@ using Common.Helpers;
 using Common.Interfaces;
 using Common.Models.ActiveScale;
 using Common.Models.S3Compatible;
-using Common.ReplicatorExceptions;
 using Microsoft.Extensions.Configuration;
 using System.Collections.Generic;
 using System.IO;
@@ -94,11 +93,11 @@ namespace CloudInteractionManager.ActiveScale
 
 				log.LogWarning(nameof(ActiveScaleDownloadPartRequestProcessor) + $"::TaskCanceledException. Checking credentials - {credentialsValidationResult.S3CredentialsModelValidationEnum}");
 				if (credentialsValidationResult.S3CredentialsModelValidationEnum
-					== CloudReplicatorValidationAndErrorCodes.Success
+					== CloudReplicatorValidationAndErrorCodes.Ok
 					|| credentialsValidationResult.S3CredentialsModelValidationEnum
-					== CloudReplicatorValidationAndErrorCodes.BucketHasLifecyclePolicy
+					== CloudReplicatorValidationAndErrorCodes.BucketContainsRules
 					|| credentialsValidationResult.S3CredentialsModelValidationEnum
-					== CloudReplicatorValidationAndErrorCodes.ConnectionLostError)
+					== CloudReplicatorValidationAndErrorCodes.NoInternetConnection)
 				{
 					currentTimeout = IncreaseTimeSpan(currentTimeout);
 					return ExceptionHandlerAction.Retry;

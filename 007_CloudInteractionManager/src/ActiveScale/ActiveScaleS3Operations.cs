@@ -154,7 +154,7 @@ namespace CloudInteractionManager.ActiveScale
         /// </summary>
         protected override object GetStorageType(S3Object item)
         {
-            return ActiveScaleItemLocation.SSD;
+            return ActiveScaleItemLocation.S3;
         }
 
         /// <summary>

@@ -21,7 +21,7 @@ namespace CloudInteractionManager.ActiveScale
         public ActiveScaleTransferUtilityDownloader(ILog log, IConfiguration configuration, IAmazonS3 s3Client, string bucketName, string filePath, long expectedFileSize, string jobMetaInfo, int maxRetryCount, int throttlingRetryTimeoutSec)
              : base(log, configuration, s3Client, bucketName, filePath, expectedFileSize, jobMetaInfo, maxRetryCount, throttlingRetryTimeoutSec)
         {
-            downloadProgressState = ActiveScaleDownloadProgressState.Downloading;
+            downloadProgressState = ActiveScaleDownloadProgressState.RestoreFromS3;
         }
         #endregion
 

@@ -44,9 +44,9 @@ namespace CloudInteractionManager.ActiveScale
                 // caller.
                 var validationResult = await validationManager.ValidateCredentialsAsync(credentials.AccessKey, credentials.SecretKey, credentials.LoginRegion, credentials.Bucket, credentials.ServiceUrl, null);
                 log.LogWarning($"{nameof(ActiveScaleUploadPartRequestProcessor)}::TaskCanceledException. Checking credentials - {validationResult.S3CredentialsModelValidationEnum}");
-                if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.None ||
-                    validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.OBSAccessDenyS3BucketAccess ||
-                    validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.OBSServiceUrlInvalidFormat)
+                if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.Ok ||
+                    validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.InvalidCredentials ||
+                    validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.NoInternerConnectionOrIncorrectServiceURL)
                 {
                     currentTimeout = IncreaseTimeSpan(currentTimeout);
                     result = ExceptionHandlerAction.Retry;

@@ -422,7 +422,7 @@ namespace CloudInteractionManager.AzureInteraction
                             var blobName = FileHelper.GetFileName(itemToRestore.FilePath);
                             var itemStatus = await CheckAccessTierAndMoveToDefault(itemToRestore.AzureAuthModel, blobName, standartBlobTierModel, itemToRestore.CancellationToken);
 
-                            if (itemStatus == AzureDownloadProgressState.ARCHIVE_REFRESH_COMPLETE)
+                            if (itemStatus == AzureDownloadProgressState.RestoreFromAzure)
                             {
                                 logger.LogInfo($"item {itemToRestore.FilePath} restore status: {itemStatus}");
                             }
@@ -431,10 +431,9 @@ namespace CloudInteractionManager.AzureInteraction
                                 logger.LogWarning($"item {itemToRestore.FilePath} restore status: {itemStatus}");
                             }
 
-                            // The result is true only if every item reports
-                            // ARCHIVE_REFRESH_COMPLETE. One item still rehydrating makes the whole
-                            // result false.
-                            result &= itemStatus == AzureDownloadProgressState.ARCHIVE_REFRESH_COMPLETE;
+                            // The result is true only if every item reports RestoreFromAzure. One
+                            // item still rehydrating makes the whole result false.
+                            result &= itemStatus == AzureDownloadProgressState.RestoreFromAzure;
 
                             operationCompletedSuccessfully = true;
                         }
@@ -472,7 +471,7 @@ namespace CloudInteractionManager.AzureInteraction
             // Hot is requested for it.
             if (currentBlobAccessTier == StandardBlobTier.Cool && defaultAccessTier != StandardBlobTier.Hot)
             {
-                return AzureDownloadProgressState.ARCHIVE_REFRESH_COMPLETE;
+                return AzureDownloadProgressState.RestoreFromAzure;
             }
 
             return await CheckAccessTierAndMoveToDefaultInternal(this.logger, cloudBlob, currentBlobAccessTier, defaultAccessTier);
@@ -491,9 +490,9 @@ namespace CloudInteractionManager.AzureInteraction
                 {
                     logger.LogWarning($"... moving from {currentBlobAccessTier} access tier still in progress. Check status later");
 
-                    // Archive maps to IN_PROGRESS and Cool maps to STARTED, both while pending and
-                    // right after a new request.
-                    return currentBlobAccessTier == StandardBlobTier.Archive ? AzureDownloadProgressState.ARCHIVE_REFRESH_IN_PROGRESS : AzureDownloadProgressState.ARCHIVE_REFRESH_STARTED;
+                    // Archive maps to RequestedFromArchive and Cool maps to RequestedFromCool, both
+                    // while pending and right after a new request.
+                    return currentBlobAccessTier == StandardBlobTier.Archive ? AzureDownloadProgressState.RequestedFromArchive : AzureDownloadProgressState.RequestedFromCool;
                 }
 
                 logger.LogWarning($"... requesting from {currentBlobAccessTier} access tier...");
@@ -502,10 +501,10 @@ namespace CloudInteractionManager.AzureInteraction
 
                 logger.LogWarning($"... requested for moving from {currentBlobAccessTier} to {defaultAccessTier}...OK. Check status later");
 
-                return currentBlobAccessTier == StandardBlobTier.Archive ? AzureDownloadProgressState.ARCHIVE_REFRESH_IN_PROGRESS : AzureDownloadProgressState.ARCHIVE_REFRESH_STARTED;
+                return currentBlobAccessTier == StandardBlobTier.Archive ? AzureDownloadProgressState.RequestedFromArchive : AzureDownloadProgressState.RequestedFromCool;
             }
 
-            return AzureDownloadProgressState.ARCHIVE_REFRESH_COMPLETE;
+            return AzureDownloadProgressState.RestoreFromAzure;
         }
 
         private async Task<long> CalculateDownloadingSize(AzureAuthModel credentials, long downloadPartSize, string pathToDownload, List<int> alreadyDownloadedParts, CancellationToken token = default(CancellationToken))

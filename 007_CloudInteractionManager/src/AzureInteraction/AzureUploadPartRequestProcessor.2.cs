@@ -428,8 +428,8 @@ namespace CloudInteractionManager.AzureInteraction
 
                 // A missing path in the container still counts as valid credentials here. Either
                 // result leads to a retry with a longer timeout.
-                if (validationResult.AzureCredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.None ||
-                    validationResult.AzureCredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.PathNotExistsInContainer)
+                if (validationResult.AzureCredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.Ok ||
+                    validationResult.AzureCredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist)
                 {
                     currentTimeout = this.IncreaseTimeSpan(currentTimeout);
                     return ExceptionHandlerAction.Retry;

@@ -118,7 +118,7 @@ namespace CloudInteractionManager.AzureInteraction
                 log.LogInfo($"{nameof(ExecuteRequestAsync)} :: PutBlock method started. Job id: {jobMetaInfo}. File path: {request.FilePath}. Part number: {request.PartNumber}");
                 // The MD5 of the part is sent with the block so the service can check the received
                 // content against it.
-                await blockBlob.StageBlockAsync(blockId, fileStreamWithHash.Data, Convert.FromBase64String(fileStreamWithHash.MD5Hash), cancellationToken: cancellationToken);
+                await blockBlob.StageBlockAsync(blockId, fileStreamWithHash.Data, Convert.FromBase64String(fileStreamWithHash.MD5Hash), null, null, cancellationToken);
                 log.LogInfo($"{nameof(ExecuteRequestAsync)} :: PutBlock method finished. Job id: {jobMetaInfo}. File path: {request.FilePath}. Part number: {request.PartNumber}");
                 return new AzureUploadPartResponse
                 {
@@ -414,11 +414,11 @@ namespace CloudInteractionManager.AzureInteraction
                     azureCredentials.AccountName, 
                     azureCredentials.AccountKey, 
                     azureCredentials.ContainerName, 
-                    azureCredentials.LoginRegion, false,false);
+                    azureCredentials.LoginRegion);
                 log.LogWarning($"{nameof(AzureUploadPartRequestProcessor)}::TaskCanceledException. Job id: {jobMetaInfo}. File path: {this.filePath} Checking credentials - {azureValidationresult.AzureCredentialsModelValidationEnum}");
                 // A failed login-region lookup alone does not count as invalid credentials. The
                 // request is still retried with a longer timeout.
-                if (azureValidationresult.AzureCredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.None || azureValidationresult.AzureCredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.AzureLoginRegionCoudNotBeRetrieved)
+                if (azureValidationresult.AzureCredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.Ok || azureValidationresult.AzureCredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.AzureInvalidRegion)
                 {
                     currentTimeout = IncreaseTimeSpan(currentTimeout);
                     return ExceptionHandlerAction.Retry;
@@ -470,7 +470,7 @@ namespace CloudInteractionManager.AzureInteraction
                     this.progress.IsCancelled = true;
                     this.progress.JobMetaInfo = jobMetaInfo;
 
-                    await OnProgressAsync(this.progress);
+                    await OnProgressAsync(this.progress, CancellationToken.None);
                     return ExceptionHandlerAction.None;
                 }
                 else

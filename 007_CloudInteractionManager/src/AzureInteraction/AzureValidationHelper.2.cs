@@ -37,7 +37,7 @@ namespace CloudInteractionManager.AzureInteraction
             try
             {
                 AzureCredentialsModelValidationResult checkForEmptynesResult = CheckCredentialsForEmptines(accountName, accountKey, containerName, region);
-                if (checkForEmptynesResult.AzureCredentialsModelValidationEnum != CloudReplicatorValidationAndErrorCodes.ValidationSuccess)
+                if (checkForEmptynesResult.AzureCredentialsModelValidationEnum != CloudReplicatorValidationAndErrorCodes.Ok)
                 {
                     LogAzureCredentialsError(log, checkForEmptynesResult);
                     return checkForEmptynesResult;
@@ -57,7 +57,7 @@ namespace CloudInteractionManager.AzureInteraction
                 // of a generic upload failure.
                 if (!await container.ExistsAsync())
                 {
-                    AzureCredentialsModelValidationResult result = new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ContainerNotFount, "Container " + containerName + " does not exist");
+                    AzureCredentialsModelValidationResult result = new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist, "Container " + containerName + " does not exist");
                     LogAzureCredentialsError(log, result);
                     return result;
                 }
@@ -68,7 +68,7 @@ namespace CloudInteractionManager.AzureInteraction
 
                 if (!await TryFileUpload(blobRef))
                 {
-                    AzureCredentialsModelValidationResult result = new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.GeneralError, "Uploading to container " + containerName + " failed");
+                    AzureCredentialsModelValidationResult result = new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ValidationFailed, "Uploading to container " + containerName + " failed");
                     LogAzureCredentialsError(log, result);
                     return result;
                 }
@@ -77,12 +77,12 @@ namespace CloudInteractionManager.AzureInteraction
                 // the three tier changes fails.
                 if (!await CheckIfTieringEnabled(blobRef))
                 {
-                    AzureCredentialsModelValidationResult result = new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.AccessTierNotSupportedStorageAccount, "Access tiers are not supported for storage account " + accountName);
+                    AzureCredentialsModelValidationResult result = new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.AzureAccessTiersAreNotSuppored, "Access tiers are not supported for storage account " + accountName);
                     LogAzureCredentialsError(log, result);
                     return result;
                 }
 
-                return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ValidationSuccess, string.Empty);
+                return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.Ok, string.Empty);
             }
             catch (FormatException)
             {
@@ -345,10 +345,10 @@ namespace CloudInteractionManager.AzureInteraction
 
             if (string.IsNullOrEmpty(containerName))
             {
-                return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ContainerNotFount, "Container name is empty");
+                return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist, "Container name is empty");
             }
 
-            return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ValidationSuccess, "Success");
+            return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.Ok, "Success");
         }
 
         private static AzureCredentialsModelValidationResult AzureCredentialsErrorHandler(Exception e)
@@ -361,10 +361,10 @@ namespace CloudInteractionManager.AzureInteraction
 
             if (ErrorsHelper.DetectConnectionLostException(e))
             {
-                return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ValidationFailedNoInternetConnection, "No internet connection or invalid storage account");
+                return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.NoInternetConnection, "No internet connection or invalid storage account");
             }
 
-            return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.GeneralValidationError, "Validation failed: " + e.Message);
+            return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ValidationFailed, "Validation failed: " + e.Message);
         }
 
         private static void LogAzureCredentialsError(ILog logger, AzureCredentialsModelValidationResult result)

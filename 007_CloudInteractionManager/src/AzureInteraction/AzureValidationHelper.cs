@@ -39,7 +39,7 @@ namespace CloudInteractionManager.AzureInteraction
                 var containerRef = blobClient.GetBlobContainerClient(containerName);
                 if (!(await containerRef.ExistsAsync()))
                 {
-                    result = new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.REPLICATOR_AZURE_CONTAINERS_ABSENT, $"Container {containerName} does not exist", null);
+                    result = new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist, $"Container {containerName} does not exist", null);
                 }
                 else
                 {
@@ -52,7 +52,7 @@ namespace CloudInteractionManager.AzureInteraction
 
                         if (!await TryFileUpload(blobRef))
                         {
-                            result = new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.REPLICATOR_VALIDATION_ERR_GENERAL, $"Uploading to container {containerName} failed", null);
+                            result = new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ValidationFailed, $"Uploading to container {containerName} failed", null);
                         }
                         else
                         {
@@ -67,7 +67,7 @@ namespace CloudInteractionManager.AzureInteraction
                                 // leaves the blob in Archive.
                                 if (!await CheckIfTieringEnabled(blobRef))
                                 {
-                                    result = new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.REPLICATOR_ERROR_AZURE_TIERING_NOT_SUPPORTED, $"Access tiers are not supported for storage account {accountName}", null);
+                                    result = new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.AzureAccessTiersAreNotSuppored, $"Access tiers are not supported for storage account {accountName}", null);
                                 }
                             }
                         }
@@ -77,13 +77,13 @@ namespace CloudInteractionManager.AzureInteraction
                     // requested.
                     if (result == null)
                     {
-                        result = new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.RESERVED_VALIDATE_OK, string.Empty, azureStandartBlobTierModel);
+                        result = new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.Ok, string.Empty, azureStandartBlobTierModel);
                     }
                 }
             }
             catch (FormatException)
             {
-                result = new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.REPLICATOR_ERR_INVALID_SIGNATURE, "Invalid credentials format", null);
+                result = new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.InvalidCredentials, "Invalid credentials format", null);
             }
             catch (Exception e)
             {
@@ -91,7 +91,7 @@ namespace CloudInteractionManager.AzureInteraction
             }
 
             // Only failures are logged.
-            if (result.AzureCredentialsModelValidationEnum != CloudReplicatorValidationAndErrorCodes.RESERVED_VALIDATE_OK)
+            if (result.AzureCredentialsModelValidationEnum != CloudReplicatorValidationAndErrorCodes.Ok)
             {
                 LogAzureCredentialsError(log, result);
             }
@@ -360,18 +360,18 @@ namespace CloudInteractionManager.AzureInteraction
         {
             if (string.IsNullOrEmpty(accountName))
             {
-                return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.REPLICATOR_ERR_INVALID_SIGNATURE, "Account name must not be empty", null);
+                return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.InvalidCredentials, "Account name must not be empty", null);
             }
             if (string.IsNullOrEmpty(accountKey))
             {
-                return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.REPLICATOR_ERR_INVALID_SIGNATURE, "Account key must not be empty", null);
+                return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.InvalidCredentials, "Account key must not be empty", null);
             }
             if (string.IsNullOrEmpty(containerName))
             {
-                return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.REPLICATOR_AZURE_CONTAINERS_ABSENT, "Container name is empty", null);
+                return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist, "Container name is empty", null);
             }
 
-            return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.RESERVED_VALIDATE_OK, "Success", null);
+            return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.Ok, "Success", null);
         }
 
         /// <summary>
@@ -382,15 +382,15 @@ namespace CloudInteractionManager.AzureInteraction
         {
             if (e is RequestFailedException requestFailedException && requestFailedException.Status == 403)
             {
-                return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.REPLICATOR_ERR_INVALID_SIGNATURE, e.Message, null);
+                return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.InvalidCredentials, e.Message, null);
             }
             else if (ErrorsHelper.DetectConnectionLostException(e))
             {
-                return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.REPLICATOR_ERROR_HOST_NOT_FOUND, "No internet connection or invalid storage account", null);
+                return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.NoInternerConnectionOrIncorrectServiceURL, "No internet connection or invalid storage account", null);
             }
             else
             {
-                return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.REPLICATOR_VALIDATION_FAILED_GENERAL, $"Validation failed: {e.Message}", null);
+                return new AzureCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ValidationFailed, $"Validation failed: {e.Message}", null);
             }
         }
 

@@ -16,7 +16,6 @@ using System.IO;
 using System.Diagnostics;
 using CloudInteractionManager.Exceptions;
 using CloudInteractionManager.Managers;
-using Common.Helpers.ParsingHelpers;
 using ReplicatorCommon.Exceptions;
 
 namespace CloudInteractionManager.BackBlaze

@@ -54,7 +54,7 @@ namespace CloudInteractionManager.BackBlaze
                 if (isWriteOnlyCapabilities)
                 {
                     return new BackBlazeCredentialsModelValidationResult(
-                        CloudReplicatorValidationAndErrorCodes.BackBlazeCredentialsModelHasReadCapabilities,
+                        CloudReplicatorValidationAndErrorCodes.BackBlazeWriteOnlyAllowedCapabilities,
                         ReadCapabilitiesAreNotAllowedException);
                 }
 
@@ -67,13 +67,13 @@ namespace CloudInteractionManager.BackBlaze
                 if (bucket.LifecycleRules.Any())
                 {
                     var rulesAreNotEmptyResult = new BackBlazeCredentialsModelValidationResult(
-                        CloudReplicatorValidationAndErrorCodes.BackBlazeBucketHasRulesForFilesOrKeysInIt,
+                        CloudReplicatorValidationAndErrorCodes.BucketContainsRules,
                         "Bucket " + bucket.BucketName + " contains rules");
 
                     return rulesAreNotEmptyResult;
                 }
 
-                return new BackBlazeCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.Success, string.Empty);
+                return new BackBlazeCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.Ok, string.Empty);
             }
             catch (HttpRequestException connectionEx)
             {
@@ -86,7 +86,7 @@ namespace CloudInteractionManager.BackBlaze
                 if (innerMost.HResult == 6)
                 {
                     var errorResult = new BackBlazeCredentialsModelValidationResult(
-                        CloudReplicatorValidationAndErrorCodes.BackBlazeCredentialsModelConnectionFailed,
+                        CloudReplicatorValidationAndErrorCodes.NoInternetConnection,
                         innerMost.Message);
 
                     LogBackBlazeModelValidationResult(log, errorResult);
@@ -94,7 +94,7 @@ namespace CloudInteractionManager.BackBlaze
                 }
 
                 var serverConnectionErrorResult = new BackBlazeCredentialsModelValidationResult(
-                    CloudReplicatorValidationAndErrorCodes.S3ConnectionError,
+                    CloudReplicatorValidationAndErrorCodes.NoInternetConnection,
                     innerMost.Message);
 
                 LogBackBlazeModelValidationResult(log, serverConnectionErrorResult);
@@ -103,7 +103,7 @@ namespace CloudInteractionManager.BackBlaze
             catch (BackBlazeBucketNotFoundException ex)
             {
                 var errorResult = new BackBlazeCredentialsModelValidationResult(
-                    CloudReplicatorValidationAndErrorCodes.BackBlazeBucketNotFound,
+                    CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist,
                     ex.Message);
 
                 LogBackBlazeModelValidationResult(log, errorResult);
@@ -112,7 +112,7 @@ namespace CloudInteractionManager.BackBlaze
             catch (BackBlazeUnauthorizedException ex)
             {
                 var errorResult = new BackBlazeCredentialsModelValidationResult(
-                    CloudReplicatorValidationAndErrorCodes.BackBlazeCredentialsModelInValid,
+                    CloudReplicatorValidationAndErrorCodes.InvalidCredentials,
                     ex.Message);
 
                 LogBackBlazeModelValidationResult(log, errorResult);
@@ -121,7 +121,7 @@ namespace CloudInteractionManager.BackBlaze
             catch (BackBlazeBadAuthTokenException ex)
             {
                 var errorResult = new BackBlazeCredentialsModelValidationResult(
-                    CloudReplicatorValidationAndErrorCodes.BackBlazeCredentialsModelInValid,
+                    CloudReplicatorValidationAndErrorCodes.InvalidCredentials,
                     ex.Message);
 
                 LogBackBlazeModelValidationResult(log, errorResult);
@@ -130,7 +130,7 @@ namespace CloudInteractionManager.BackBlaze
             catch (BackBlazeServerConnectionErrorException ex)
             {
                 var errorResult = new BackBlazeCredentialsModelValidationResult(
-                    CloudReplicatorValidationAndErrorCodes.BackBlazeCredentialsModelConnectionFailed,
+                    CloudReplicatorValidationAndErrorCodes.NoInternetConnection,
                     ex.Message);
 
                 LogBackBlazeModelValidationResult(log, errorResult);
@@ -139,7 +139,7 @@ namespace CloudInteractionManager.BackBlaze
             catch (BackBlazeBadGatewayException ex)
             {
                 var errorResult = new BackBlazeCredentialsModelValidationResult(
-                    CloudReplicatorValidationAndErrorCodes.BackBlazeCredentialsModelConnectionFailed,
+                    CloudReplicatorValidationAndErrorCodes.NoInternetConnection,
                     ex.Message);
 
                 LogBackBlazeModelValidationResult(log, errorResult);
@@ -158,7 +158,7 @@ namespace CloudInteractionManager.BackBlaze
                     ". Inner most: " + ErrorsHelper.GetInnerMostExceptionOrSelf(ex).GetType().Name + ". Message: " + ErrorsHelper.GetInnerMostExceptionOrSelf(ex).Message);
 
                 return new BackBlazeCredentialsModelValidationResult(
-                    CloudReplicatorValidationAndErrorCodes.S3ConnectionError,
+                    CloudReplicatorValidationAndErrorCodes.NoInternetConnection,
                     ex.Message);
             }
         }
@@ -179,7 +179,7 @@ namespace CloudInteractionManager.BackBlaze
                 {
                     throw new CredentialsValidationException(
                         new BackBlazeCredentialsModelValidationResult(
-                            CloudReplicatorValidationAndErrorCodes.BackBlazeCredentialsModelHasReadCapabilities,
+                            CloudReplicatorValidationAndErrorCodes.BackBlazeWriteOnlyAllowedCapabilities,
                             ReadCapabilitiesAreNotAllowedException),
                             ReadCapabilitiesAreNotAllowedException);
                 }
@@ -211,7 +211,7 @@ namespace CloudInteractionManager.BackBlaze
             {
                 throw new CredentialsValidationException(
                     new BackBlazeCredentialsModelValidationResult(
-                        CloudReplicatorValidationAndErrorCodes.BackBlazeCredentialsModelHasReadCapabilities,
+                        CloudReplicatorValidationAndErrorCodes.BackBlazeWriteOnlyAllowedCapabilities,
                         ReadCapabilitiesAreNotAllowedException),
                     ReadCapabilitiesAreNotAllowedException);
             }
@@ -238,26 +238,26 @@ namespace CloudInteractionManager.BackBlaze
             if (String.IsNullOrEmpty(accountName))
             {
                 return new BackBlazeCredentialsModelValidationResult(
-                    CloudReplicatorValidationAndErrorCodes.BackBlazeCredentialsModelInValid,
+                    CloudReplicatorValidationAndErrorCodes.InvalidCredentials,
                     "Account name must not be empty");
             }
 
             if (String.IsNullOrEmpty(accountKey))
             {
                 return new BackBlazeCredentialsModelValidationResult(
-                    CloudReplicatorValidationAndErrorCodes.BackBlazeCredentialsModelInValid,
+                    CloudReplicatorValidationAndErrorCodes.InvalidCredentials,
                     "Account key must not be empty");
             }
 
             if (String.IsNullOrEmpty(containerName))
             {
                 return new BackBlazeCredentialsModelValidationResult(
-                    CloudReplicatorValidationAndErrorCodes.BackBlazeBucketNotFound,
+                    CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist,
                     "Bucket name is empty");
             }
 
             return new BackBlazeCredentialsModelValidationResult(
-                CloudReplicatorValidationAndErrorCodes.Success,
+                CloudReplicatorValidationAndErrorCodes.Ok,
                 "Success");
         }
 

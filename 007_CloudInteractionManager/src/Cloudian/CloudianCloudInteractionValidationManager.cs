@@ -13,7 +13,6 @@ using Common;
 using Common.Helpers;
 using Common.Interfaces;
 using Common.Models;
-using Common.Models.Aws;
 using Common.Models.Cloudian;
 using Common.Models.S3Compatible;
 using Microsoft.Extensions.Configuration;
@@ -119,7 +118,7 @@ namespace CloudInteractionManager.Cloudian
 
                 if (string.IsNullOrEmpty(serviceURL))
                 {
-                    return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.CLOUDIAN_CREDENTIALS_VALIDATION_REQUIRED_FIELD_SERVICE_URL_IS_NOT_SUPPLIED,
+                    return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ServiceURLNotSpecified,
                                                                string.Empty, string.Empty);
                 }
 
@@ -144,7 +143,7 @@ namespace CloudInteractionManager.Cloudian
 
                 if (!bucketAccessible)
                 {
-                    return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.CLOUDIAN_CREDENTIALS_VALIDATION_WRONG_BUCKET_NAME,
+                    return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist,
                                                                string.Empty, string.Empty);
                 }
 
@@ -163,7 +162,7 @@ namespace CloudInteractionManager.Cloudian
                     {
                         if (ErrorsHelper.DetectConnectionLostException(e))
                         {
-                            return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.CONNECTION_LOST,
+                            return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.NoInternetConnection,
                                                             string.Empty, string.Empty);
                         }
                     }
@@ -175,7 +174,7 @@ namespace CloudInteractionManager.Cloudian
 
                     if (!GetBucketLocation(s3Client, authModel.Bucket, out bucketLocation))
                     {
-                        return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.CLOUDIAN_CREDENTIALS_VALIDATION_FAILED,
+                        return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ValidationFailed,
                                                                    string.Empty, string.Empty);
                     }
 
@@ -208,20 +207,20 @@ namespace CloudInteractionManager.Cloudian
                     // carries that region so the caller can suggest it to the user.
                     if (multipartUploadAfterRegionCheckGranted)
                     {
-                        return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.CLOUDIAN_CREDENTIALS_VALIDATION_FAILED,
+                        return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ValidationFailed,
                                                                                recommendRegionSystemname, recommendedRegionDisplayName);
 
                     }
                     else
                     {
-                        return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.CLOUDIAN_CREDENTIALS_VALIDATION_FAILED,
+                        return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ValidationFailed,
                                                            string.Empty, string.Empty);
                     }
                 }
 
                 if (!GetBucketLocation(s3Client, authModel.Bucket, out bucketLocation))
                 {
-                    return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.CLOUDIAN_CREDENTIALS_VALIDATION_FAILED,
+                    return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ValidationFailed,
                                                                string.Empty, string.Empty);
                 }
 
@@ -231,13 +230,13 @@ namespace CloudInteractionManager.Cloudian
 
                 if (lifeCyclePolicyResponse.Configuration.Rules.Any())
                 {
-                    return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.CLOUDIAN_CREDENTIALS_VALIDATION_HAS_LIFE_CYCLE_POLICY,
+                    return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.BucketContainsRules,
                                                            string.Empty, string.Empty);
                 }
 
                 // Full success: bucket listed, multipart allowed in the given region, location
                 // readable, no lifecycle rules.
-                return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.NONE,
+                return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.Ok,
                                                            string.Empty, string.Empty);
             }
             catch (AmazonS3Exception e) when ((e.ErrorCode == "InvalidAccessKeyId") ||
@@ -246,21 +245,21 @@ namespace CloudInteractionManager.Cloudian
             {
                 LogValidationException(e);
 
-                return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.CLOUDIAN_CREDENTIALS_VALIDATION_INVALID_CREDENTIALS,
+                return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.InvalidCredentials,
                                                            string.Empty, string.Empty);
             }
             catch (AmazonS3Exception e) when (e.ErrorCode == "BadGateway")
             {
                 LogValidationException(e);
 
-                return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.CLOUDIAN_CREDENTIALS_VALIDATION_BAD_GATEWAY,
+                return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.NoInternerConnectionOrIncorrectServiceURL,
                                                                     string.Empty, string.Empty);
             }
             catch (HttpRequestException e)
             {
                 LogValidationException(e);
 
-                return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.CLOUDIAN_CREDENTIALS_VALIDATION_BAD_GATEWAY,
+                return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.NoInternerConnectionOrIncorrectServiceURL,
                                                            string.Empty, string.Empty);
             }
             catch (Exception e)
@@ -270,11 +269,11 @@ namespace CloudInteractionManager.Cloudian
                 // A lost connection reports as bad gateway, not as an internal error.
                 if (ErrorsHelper.DetectConnectionLostException(e))
                 {
-                    return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.CLOUDIAN_CREDENTIALS_VALIDATION_BAD_GATEWAY,
+                    return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.NoInternerConnectionOrIncorrectServiceURL,
                                                            string.Empty, string.Empty);
                 }
 
-                return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.CLOUDIAN_CREDENTIALS_VALIDATION_INTERNAL_ERROR,
+                return new CloudianCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ValidationFailed,
                                                            string.Empty, string.Empty);
             }
             finally

@@ -47,7 +47,7 @@ namespace CloudInteractionManager.Cloudian
         {
             // A processor resumed from already downloaded parts starts in the query-response state
             // instead of the default.
-            downloadProgressState = CloudianDownloadProgressState.QueryGetObjectRresponse;
+            downloadProgressState = CloudianDownloadProgressState.RestoreFromS3;
         }
 
         #endregion
@@ -67,9 +67,9 @@ namespace CloudInteractionManager.Cloudian
                                                                                 cloudianAuthModel.Bucket, cloudianAuthModel.ServiceUrl);
 
                 log.LogWarning($"{nameof(CloudianDownloadPartRequestProcessor)}::TaskCanceledException. Checking credentials - {credentialsValidationResultModel.S3CredentialsModelValidationEnum}");
-                if (credentialsValidationResultModel.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.NONE ||
-                   credentialsValidationResultModel.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.CLOUDIAN_CREDENTIALS_VALIDATION_HAS_LIFE_CYCLE_POLICY ||
-                   credentialsValidationResultModel.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.CONNECTION_LOST)
+                if (credentialsValidationResultModel.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.Ok ||
+                   credentialsValidationResultModel.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.BucketContainsRules ||
+                   credentialsValidationResultModel.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.NoInternetConnection)
                 {
                     currentTimeout = IncreaseTimeSpan(currentTimeout);
                     return ExceptionHandlerAction.Retry;

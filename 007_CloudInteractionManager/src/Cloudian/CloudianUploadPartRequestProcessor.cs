@@ -56,9 +56,9 @@ namespace CloudInteractionManager.Cloudian
 
                 // NoError, Forbidden and ServerError all lead to a retry with a longer timeout;
                 // any other result rethrows.
-                if (s3CredentialsModelValidationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.NoError ||
-                    s3CredentialsModelValidationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.Forbidden ||
-                    s3CredentialsModelValidationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.ServerError)
+                if (s3CredentialsModelValidationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.Ok ||
+                    s3CredentialsModelValidationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.InvalidCredentials ||
+                    s3CredentialsModelValidationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.ValidationFailed)
                 {
                     currentTimeout = IncreaseTimeSpan(currentTimeout);
 

@@ -11,7 +11,7 @@ namespace CloudInteractionManager.S3Compatible
     /// Builds an error text for logging and display, adding S3-specific details when the exception
     /// is from S3.
     /// </summary>
-    public class AmazonS3ExceptionHandler : IExceptionHandler
+    public class AmazonS3ExceptionHandler : Interfaces.IExceptionHandler
     {
         private ILog log;
 

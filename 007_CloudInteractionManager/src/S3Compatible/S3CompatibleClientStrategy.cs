@@ -4,7 +4,6 @@ using Amazon.S3.Transfer;
 using CloudInteractionManager.S3Compatible.Base;
 using CloudInteractionManager.Interfaces;
 using CloudInteractionManager.S3CompatibleBase.S3;
-using CloudInteractionManager.S3CompatibleBase.S3.Interfaces;
 using Common.Interfaces;
 using Common.Models.S3Compatible;
 using Microsoft.Extensions.Configuration;

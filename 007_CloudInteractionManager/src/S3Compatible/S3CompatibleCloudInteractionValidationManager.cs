@@ -120,7 +120,7 @@ namespace CloudInteractionManager.S3Compatible
 
                 if(string.IsNullOrEmpty(serviceURL))
                 {
-                    return new S3CompatibleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ServiceUrlIsNotSpecified);
+                    return new S3CompatibleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ServiceURLNotSpecified);
                 }
 
                 // An empty or null signature version defaults to "4"; only values in
@@ -129,7 +129,7 @@ namespace CloudInteractionManager.S3Compatible
                 if (!S3CompatibleConstants.S3CompatableSignatureVersions.Contains(signVersion))
                 {
                     logger.LogError("Incorrect signature version. Available versions: " + Common.Helpers.StringHelper.IEnumerableToString(S3CompatibleConstants.S3CompatableSignatureVersions));
-                    return new S3CompatibleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.SignatureVersionIsIncorrect);
+                    return new S3CompatibleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.IncorrectSignatureVersion);
                 }
 
                 S3CompatibleAuthModel authModel = new S3CompatibleAuthModel
@@ -158,7 +158,7 @@ namespace CloudInteractionManager.S3Compatible
                 // catch as UnknownException.
                 if (listBucketsResponse.Buckets.SingleOrDefault(b => b.BucketName == bucket) == null)
                 {
-                    return new S3CompatibleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.BucketCannotBeFound);
+                    return new S3CompatibleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist);
                 }
 
                 // A failed upload probe usually means a wrong region, so the code below looks up
@@ -177,7 +177,7 @@ namespace CloudInteractionManager.S3Compatible
                     {
                         if (ex.DetectConnectionLostException())
                         {
-                            return new S3CompatibleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ConnectionCouldNotBeEstablished);
+                            return new S3CompatibleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.NoInternetConnection);
                         }
                     }
 
@@ -192,7 +192,7 @@ namespace CloudInteractionManager.S3Compatible
                     if (!getBucketResult)
                     {
                         return new S3CompatibleCredentialsModelValidationResult(
-                            CloudReplicatorValidationAndErrorCodes.WrongRegionOrInvalidCredentials);
+                            CloudReplicatorValidationAndErrorCodes.InvalidCredentials);
                     }
 
                     var recommendedRegion = RegionEndpointManager.RegionEndpoints.FirstOrDefault(er => er.SystemName == bucketLocation);
@@ -241,7 +241,7 @@ namespace CloudInteractionManager.S3Compatible
 
                             if (s3Exception.ErrorCode == "PoorAccountStanding")
                             {
-                                return new S3CompatibleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.PoorAccountStanding);
+                                return new S3CompatibleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.WasabiPoorAccountStanding);
                             }
                         }
                         catch (Exception ex)
@@ -252,16 +252,16 @@ namespace CloudInteractionManager.S3Compatible
                             // the exception to a result code.
                             throw ex;
                         }
-                        logger.LogInfo($"In any case.. {CloudReplicatorValidationAndErrorCodes.WrongRegionOrInvalidCredentials}");
+                        logger.LogInfo($"In any case.. {CloudReplicatorValidationAndErrorCodes.InvalidCredentials}");
                         return new S3CompatibleCredentialsModelValidationResult(
-                            CloudReplicatorValidationAndErrorCodes.WrongRegionOrInvalidCredentials,
+                            CloudReplicatorValidationAndErrorCodes.InvalidCredentials,
                             recommendRegionSystemname,
                             recommendedRegionDisplayName);
                     }
 
                     // The suggested region also failed, so no region is offered.
                     return new S3CompatibleCredentialsModelValidationResult(
-                        CloudReplicatorValidationAndErrorCodes.WrongRegionOrInvalidCredentials);
+                        CloudReplicatorValidationAndErrorCodes.InvalidCredentials);
                 }
 
                 // Even when the upload works, the bucket location must be readable for the account
@@ -271,11 +271,11 @@ namespace CloudInteractionManager.S3Compatible
                 {
                     logger.LogError($"{nameof(GetBucketLocation)} method failed.");
                     return new S3CompatibleCredentialsModelValidationResult(
-                        CloudReplicatorValidationAndErrorCodes.WrongRegionOrInvalidCredentials);
+                        CloudReplicatorValidationAndErrorCodes.InvalidCredentials);
                 }
 
                 return new S3CompatibleCredentialsModelValidationResult(
-                    CloudReplicatorValidationAndErrorCodes.None);
+                    CloudReplicatorValidationAndErrorCodes.Ok);
             }
             catch (AmazonS3Exception ex) when (ex.ErrorCode == "InvalidAccessKeyId" || ex.ErrorCode == "SignatureDoesNotMatch")
             {
@@ -285,12 +285,12 @@ namespace CloudInteractionManager.S3Compatible
             catch (AmazonS3Exception ex) when (ex.ErrorCode == "BadGateway")
             {
                 LogValidationException(ex);
-                return new S3CompatibleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ConnectionCouldNotBeEstablished);
+                return new S3CompatibleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.NoInternetConnection);
             }
             catch (HttpRequestException httpRequestEx)
             {
                 LogValidationException(httpRequestEx);
-                return new S3CompatibleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ConnectionCouldNotBeEstablished);
+                return new S3CompatibleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.NoInternetConnection);
             }
             catch (CredentialsValidationException ex)
             {
@@ -302,9 +302,9 @@ namespace CloudInteractionManager.S3Compatible
                 LogValidationException(ex);
                 if (ex.DetectConnectionLostException())
                 {
-                    return new S3CompatibleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ConnectionCouldNotBeEstablished);
+                    return new S3CompatibleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.NoInternetConnection);
                 }
-                return new S3CompatibleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.UnknownException);
+                return new S3CompatibleCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ValidationFailed);
             }
             finally
             {

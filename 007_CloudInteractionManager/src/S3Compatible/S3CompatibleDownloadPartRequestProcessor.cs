@@ -74,7 +74,7 @@ namespace CloudInteractionManager.S3Compatible
                                        downloadedParts,
                                        jobMetaInfo)
         {
-            downloadProgressState = Common.Models.S3Compatible.S3CompatibleDownloadProgressState.Downloading;
+            downloadProgressState = Common.Models.S3Compatible.S3CompatibleDownloadProgressState.RestoreFromS3;
         }
 
         /// <summary>
@@ -96,10 +96,10 @@ namespace CloudInteractionManager.S3Compatible
                 log.LogWarning($"{nameof(S3CompatibleDownloadPartRequestProcessor)}" +
                             $"::TaskCanceledException. Checking credentials - {validationResult.S3CredentialsModelValidationEnum}");
 
-                if (validationResult.S3CredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.None
-                    || validationResult.S3CredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.WrongRegion
-                    || validationResult.S3CredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.AccessDenied
-                    || validationResult.S3CredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.ConnectionCouldNotBeEstablished)
+                if (validationResult.S3CredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.Ok
+                    || validationResult.S3CredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.S3InvalidRegion
+                    || validationResult.S3CredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.InvalidCredentials
+                    || validationResult.S3CredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.NoInternetConnection)
                 {
                     currentTimeout = IncreaseTimeSpan(currentTimeout);
                     return ExceptionHandlerAction.Retry;

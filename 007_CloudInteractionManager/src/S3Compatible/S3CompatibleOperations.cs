@@ -13,7 +13,6 @@ using Common.Helpers;
 using Common.Interfaces;
 using Common.Models;
 using Common.Models.S3Compatible;
-using Common.Models.S3Compatible.Enums;
 using CloudInteractionManager.Exceptions;
 using CloudInteractionManager.S3Compatible.Base;
 using CloudInteractionManager.S3Compatible.Exceptions;
@@ -191,7 +190,7 @@ namespace CloudInteractionManager.S3Compatible
         {
             // Every listed object is reported as standard storage, because this storage has no
             // archive tier here.
-            return S3CompatibleItemLocation.STANDARD;
+            return S3CompatibleItemLocation.S3;
         }
 
         /// <inheritdoc />

@@ -21,7 +21,7 @@ namespace CloudInteractionManager.S3Compatible
         {
             // Progress begins as in progress as soon as the downloader is built, before any
             // transfer starts.
-            downloadProgressState = S3CompatibleDownloadProgressState.InProgress;
+            downloadProgressState = S3CompatibleDownloadProgressState.RestoreFromS3;
         }
 
         protected override void HandleTransferUtilityDownloadException(Exception e)

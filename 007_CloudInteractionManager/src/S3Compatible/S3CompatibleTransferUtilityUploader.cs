@@ -8,7 +8,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Common;
-using Common.Models.S3Compatible.Enums;
 using CloudInteractionManager.S3Compatible.Exceptions;
 
 namespace CloudInteractionManager.S3Compatible

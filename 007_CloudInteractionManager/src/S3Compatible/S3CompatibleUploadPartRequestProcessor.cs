@@ -4,7 +4,6 @@ using Amazon.S3.Model;
 using Common;
 using Common.Interfaces;
 using Common.Models.S3Compatible;
-using Common.Models.S3Compatible.Enums;
 using Microsoft.Extensions.Configuration;
 using System;
 using System.Threading;
@@ -60,13 +59,13 @@ namespace CloudInteractionManager.S3Compatible
                 log.LogWarning(
                     $"{nameof(S3CompatibleUploadPartRequestProcessor)}::TaskCanceledException. Checking credentials - {validationResult.S3CredentialsModelValidationEnum}");
 
-                if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.None ||
+                if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.Ok ||
                     validationResult.S3CredentialsModelValidationEnum ==
-                    CloudReplicatorValidationAndErrorCodes.InvalidSingautreVersion ||
+                    CloudReplicatorValidationAndErrorCodes.IncorrectSignatureVersion ||
                     validationResult.S3CredentialsModelValidationEnum ==
-                    CloudReplicatorValidationAndErrorCodes.ProxyConnetionFiled
+                    CloudReplicatorValidationAndErrorCodes.NoInternetConnection
                     || validationResult.S3CredentialsModelValidationEnum ==
-                    CloudReplicatorValidationAndErrorCodes.SSLConnectionFailed)
+                    CloudReplicatorValidationAndErrorCodes.NoInternetConnection)
                 {
                     // Each retry widens the timeout so that the next attempt of the part has more
                     // time.

@@ -4,7 +4,6 @@ using CloudInteractionManager.Managers;
 using Common;
 using Common.Helpers;
 using Common.Interfaces;
-using Common.Models.S3;
 using Common.Models.SimpleFileTransfer;
 using Microsoft.Extensions.Configuration;
 using System;
@@ -144,7 +143,7 @@ namespace CloudInteractionManager.SimpleFileTransfer
                 {
                     try
                     {
-						await SimpleFileTransferValidationHelper.ValidateCredentialsAndThrow(authModel, true);
+						await SimpleFileTransferValidationHelper.ValidateCredentialsAndThrow((SimpleFileTransferAuthModel)authModel, true);
                         if (!downloadedParts.Any())
                         {
                             // The stub is created only when nothing is downloaded yet, so a
@@ -220,7 +219,7 @@ namespace CloudInteractionManager.SimpleFileTransfer
                     var credentialsResult = await SimpleFileTransferValidationHelper.CheckSimpleFileTransferCredentials(authModel as SimpleFileTransferAuthModel, FileHelper.GetFileName(filePath));
                     log.LogWarning($"{nameof(SimpleFileTransferDownloadPartRequestProcessor)}::{nameof(TaskCanceledException)}. Checking credentials - {credentialsResult.SimpleFileTransferValidationResultEnum}");
 
-                    if (credentialsResult.SimpleFileTransferValidationResultEnum == Common.CloudReplicatorValidationAndErrorCodes.OK)
+                    if (credentialsResult.SimpleFileTransferValidationResultEnum == Common.CloudReplicatorValidationAndErrorCodes.Ok)
                     {
                         currentTimeout = IncreaseTimeSpan(currentTimeout);
                         return ExceptionHandlerAction.Retry;

@@ -363,7 +363,7 @@ namespace CloudInteractionManager.SimpleFileTransfer
                 SimpleFileTransferValidationResult validationResult = await SimpleFileTransferValidationHelper.CheckSimpleFileTransferCredentials(authModel as SimpleFileTransferAuthModel, FileHelper.GetFileName(filePath));
 
                 log.LogWarning($"{nameof(SimpleFileTransferUploadpartRequestProcessor)}::TaskCanceledException. Checking credentials - {validationResult.SimpleFileTransferValidationResultEnum}");
-                if (validationResult.SimpleFileTransferValidationResultEnum == CloudReplicatorValidationAndErrorCodes.Success)
+                if (validationResult.SimpleFileTransferValidationResultEnum == CloudReplicatorValidationAndErrorCodes.Ok)
                 {
                     currentTimeout = IncreaseTimeSpan(currentTimeout);
                     return ExceptionHandlerAction.Retry;

@@ -24,12 +24,12 @@ namespace CloudInteractionManager.SimpleFileTransfer
             return Task.Factory.StartNew(() =>
             {
                 return string.IsNullOrEmpty(sftAuthModel.FilePath) ?
-                    new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.InvalidTransferSftCredentials) :
+                    new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.InvalidCredentials) :
                     FileHelper.DirectoryExists(sftAuthModel.FilePath) ?
                         FileHelper.FileExists(FileHelper.Combine(sftAuthModel.FilePath, fileName)) ?
-                            new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.Success) :
-                            new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.ReplicationSftFileNotExists) :
-                        new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.SftDirectoryNotExists);
+                            new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.Ok) :
+                            new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.SimpleFileTransferDiskMarkDoesNotExist) :
+                        new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.SimpleFileTransferPathIsNotDiskRoot);
             });
         }
 
@@ -49,17 +49,17 @@ namespace CloudInteractionManager.SimpleFileTransfer
                     {
                         // A missing mark file is reported with the same code as a missing transfer
                         // file.
-                        return Task.FromResult<CredentialsModelValidationResult>(new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.ReplicationSftFileNotExists, null));
+                        return Task.FromResult<CredentialsModelValidationResult>(new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.SimpleFileTransferDiskMarkDoesNotExist, null));
                     }
                     else
                     {
                         SimpleFileTransferDiskMark diskMark = DiskMarkOperationsHelper.ReadDiskMark(sftDiskMarkPath);
-                        return Task.FromResult<CredentialsModelValidationResult>(new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.Success, diskMark.DiskMarkGuid, true));
+                        return Task.FromResult<CredentialsModelValidationResult>(new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.Ok, diskMark.DiskMarkGuid, true));
                     }
                 }
                 else
                 {
-                    return Task.FromResult<CredentialsModelValidationResult>(new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.SftDirectoryNotExists));
+                    return Task.FromResult<CredentialsModelValidationResult>(new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.SimpleFileTransferPathIsNotDiskRoot));
                 }
             }
             catch (Exception e)
@@ -197,15 +197,15 @@ namespace CloudInteractionManager.SimpleFileTransfer
         {
             if (e is SimpleFileTransferIsNotDiskRootPathException)
             {
-                return new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.ReplicationSftWrongPath);
+                return new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.SimpleFileTransferPathIsNotDiskRoot);
             }
             else if (e is UnauthorizedAccessException)
             {
-                return new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.InvalidTransferSftCredentials);
+                return new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.InvalidCredentials);
             }
             else
             {
-                return new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.SftException);
+                return new SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes.SimpleFileTransferOperationFailed);
             }
         }
     }

@@ -5,7 +5,6 @@ using CloudInteractionManager.Interfaces;
 using CloudInteractionManager.Managers;
 using CloudInteractionManager.S3Compatible;
 using CloudInteractionManager.S3Compatible.Base;
-using CloudInteractionManager.S3Compatible.DTO;
 using CloudInteractionManager.S3Compatible.Exceptions;
 using CloudInteractionManager.S3Compatible.Interfaces;
 using CloudInteractionManager.Wasabi.Exceptions;
@@ -134,14 +133,14 @@ namespace CloudInteractionManager.Wasabi
 
 				if (string.IsNullOrEmpty(serviceURL))
 				{
-					return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.WasabiURLNotSupplied);
+					return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.ServiceURLNotSpecified);
 				}
 
 				// Checked before any client is built, so an unknown URL never causes a network
 				// call.
 				if (!wasabiValidURLsList.Contains(serviceURL))
 				{
-					return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.WasabiInvalidURLSupplied);
+					return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.NoInternerConnectionOrIncorrectServiceURL);
 				}
 
 				var authModel = new WasabiAuthModel
@@ -163,7 +162,7 @@ namespace CloudInteractionManager.Wasabi
 
 				if (searchedBucket == null)
 				{
-					return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.BucketNotFound);
+					return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist);
 				}
 
 				// A failed test upload can mean a wrong region, no connection or no permission;
@@ -182,7 +181,7 @@ namespace CloudInteractionManager.Wasabi
 					{
 						if (ErrorsHelper.DetectConnectionLostException(ex))
 						{
-							return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.NoConnection);
+							return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.NoInternetConnection);
 						}
 					}
 
@@ -194,7 +193,7 @@ namespace CloudInteractionManager.Wasabi
 
 					if (!GetBucketLocation(s3Client, authModel.Bucket, out bucketLocation))
 					{
-						return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.CredentialsValidationError);
+						return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.ValidationFailed);
 					}
 
 					var recommendEndpoint = RegionEndpointManager.RegionEndpoints.FirstOrDefault(er => er.SystemName == bucketLocation);
@@ -245,7 +244,7 @@ namespace CloudInteractionManager.Wasabi
 						{
 							if (acs3ex.ErrorCode == "PoorAccountStanding")
 							{
-								return new WasabiCredentialsModelValidationResult((Common.CloudReplicatorValidationAndErrorCodes.WasabiPoorAccountStatus));
+								return new WasabiCredentialsModelValidationResult((Common.CloudReplicatorValidationAndErrorCodes.WasabiPoorAccountStanding));
 							}
 						}
 						catch (Exception ex)
@@ -255,18 +254,18 @@ namespace CloudInteractionManager.Wasabi
 
 						// Still a validation error, but it carries the region the caller should
 						// switch to.
-						return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.CredentialsValidationError,
+						return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.ValidationFailed,
 							recommendRegionSystemname, recommendedRegionDisplayName);
 					}
 					else
 					{
-						return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.CredentialsValidationError);
+						return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.ValidationFailed);
 					}
 				}
 
 				if (!GetBucketLocation(s3Client, authModel.Bucket, out bucketLocation))
 				{
-					return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.CredentialsValidationError);
+					return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.ValidationFailed);
 				}
 
 				// Any lifecycle rule rejects the bucket, since rules could move or remove
@@ -275,7 +274,7 @@ namespace CloudInteractionManager.Wasabi
 
 				if (response.Configuration.Rules.Any())
 				{
-					return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.CloudBucketContainsArchivingRules);
+					return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.BucketContainsRules);
 				}
 
 				return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.Ok);
@@ -285,19 +284,19 @@ namespace CloudInteractionManager.Wasabi
 			{
 				LogValidationException(s3Ex);
 
-				return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.CredentialsInvalidError);
+				return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.InvalidCredentials);
 			}
 			catch (AmazonS3Exception s3Ex) when (s3Ex.ErrorCode == "BadGateway")
 			{
 				LogValidationException(s3Ex);
 
-				return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.NoConnection);
+				return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.NoInternetConnection);
 			}
 			catch (HttpRequestException httpEx)
 			{
 				LogValidationException(httpEx);
 
-				return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.NoConnection);
+				return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.NoInternetConnection);
 			}
 			catch (CredentialsValidationException credsValEx)
 			{
@@ -311,10 +310,10 @@ namespace CloudInteractionManager.Wasabi
 
 				if (ErrorsHelper.DetectConnectionLostException(ex))
 				{
-					return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.NoConnection);
+					return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.NoInternetConnection);
 				}
 
-				return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.Unknown);
+				return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.ValidationFailed);
 			}
 			finally
 			{

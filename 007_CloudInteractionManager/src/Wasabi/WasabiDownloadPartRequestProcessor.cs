@@ -35,7 +35,7 @@ namespace CloudInteractionManager.Wasabi
 			base(configuration, clientCreator, authModel, log, filePath, minPartSizeAllowed, maxSimultaneousNetConnections, throttlingRetryTimeoutSec, downloadedParts, jobMetaInfo)
 		{
 			// Only the resume constructor sets this state; the other one keeps the base default.
-			downloadProgressState = WasabiDownloadProgressState.NotStarted;
+			downloadProgressState = WasabiDownloadProgressState.Unknown;
 		}
 
 		protected override string GetDownloadPertRequestProcessorName()
@@ -66,8 +66,8 @@ namespace CloudInteractionManager.Wasabi
 				// Archiving rules block setup but not reading, so that result still counts as
 				// usable here.
 				if (result.S3CredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.Ok ||
-					result.S3CredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.CloudBucketContainsArchivingRules ||
-					result.S3CredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.NoConnection
+					result.S3CredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.BucketContainsRules ||
+					result.S3CredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.NoInternetConnection
 				)
 				{
 					this.currentTimeout = IncreaseTimeSpan(this.currentTimeout);

@@ -308,7 +308,7 @@ namespace CloudInteractionManager.Wasabi
 
         protected override object GetStorageType(S3Object item)
         {
-            return WasabiItemLocation.Wasabi;
+            return WasabiItemLocation.S3;
         }
     }
 }

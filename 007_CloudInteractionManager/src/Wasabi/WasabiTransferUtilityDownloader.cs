@@ -22,7 +22,7 @@ namespace CloudInteractionManager.Wasabi
                     int maxRetryCount, int throttlingRetryTimeoutSec)
             : base(log, configuration, s3Client, bucketName, filePath, expectedFileSize, jobMetaInfo, maxRetryCount, throttlingRetryTimeoutSec)
         {
-            downloadProgressState = WasabiDownloadProgressState.InProcess;
+            downloadProgressState = WasabiDownloadProgressState.RestoreFromS3;
         }
 
         /// <summary>

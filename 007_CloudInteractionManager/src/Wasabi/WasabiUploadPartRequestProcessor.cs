@@ -61,9 +61,9 @@ namespace CloudInteractionManager.Wasabi
                             null);
 
                 log.LogWarning($"{nameof(WasabiUploadPartRequestProcessor)}::TaskCanceledException. Checking credentials - {credentialsValidationResult.S3CredentialsModelValidationEnum}");
-                if (credentialsValidationResult.S3CredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.NoErrorsSucceessfullyValidated ||
-                    credentialsValidationResult.S3CredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.InternetConnectionProblem ||
-                    credentialsValidationResult.S3CredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.UploadFileTimeOut)
+                if (credentialsValidationResult.S3CredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.Ok ||
+                    credentialsValidationResult.S3CredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.NoInternetConnection ||
+                    credentialsValidationResult.S3CredentialsModelValidationEnum == Common.CloudReplicatorValidationAndErrorCodes.UploadError)
                 {
                     currentTimeout = IncreaseTimeSpan(currentTimeout);
                     return ExceptionHandlerAction.Retry;

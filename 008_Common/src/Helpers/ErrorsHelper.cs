@@ -4,7 +4,7 @@ namespace Common.Helpers
 {
     public static class ErrorsHelper
     {
-        public static int GetNativeErrorCode(Exception e)
+        public static int GetNativeErrorCode(this Exception e)
         {
             int errorCode = 0;
             Exception exceptionFromWhichToGetErrorCode = null;
@@ -45,7 +45,7 @@ namespace Common.Helpers
         /// <summary>
         /// https://stackoverflow.com/questions/4007132/what-do-sockectexception-error-codes-mean
         /// </summary>
-        public static bool DetectConnectionLostException(Exception e)
+        public static bool DetectConnectionLostException(this Exception e)
         {
             /*
              *  https://github.com/aspnet/AspNetCore/issues/1205

@@ -146,7 +146,7 @@ namespace AzureReplicatorLogic.Controllers
                 Logger.LogError(ex.Message);
                 // Every failure that is not one of the two exception types above, including
                 // argument and cast errors, is reported with this single code.
-                int validationCode = (int)CloudReplicatorValidationAndErrorCodes.UnhandledException;
+                int validationCode = (int)CloudReplicatorValidationAndErrorCodes.ValidationFailed;
                 RequestErrorModel errorResult = converters?.Convert(ex, validationCode);
                 return BadRequest(errorResult);
             }

@@ -56,27 +56,27 @@ namespace S3CompatibleCloudReplicatorLogic.Managers
       // Codes not listed here fall through and count as valid.
       switch (result.S3CredentialsModelValidationEnum)
       {
-        case Common.CloudReplicatorValidationAndErrorCodes.ExceptionWhenQueryingRegionEndpoints:
+        case Common.CloudReplicatorValidationAndErrorCodes.S3GetAllEndpointRegions:
           throw new CredentialsValidationException(result, $"No internet connection or incorrect Service URL");
-        case Common.CloudReplicatorValidationAndErrorCodes.ConnectionValidationFailed:
+        case Common.CloudReplicatorValidationAndErrorCodes.NoInternetConnection:
           throw new CredentialsValidationException(result, $"Validation failed");
-        case Common.CloudReplicatorValidationAndErrorCodes.InvalidAccessOrSecretKey:
+        case Common.CloudReplicatorValidationAndErrorCodes.InvalidCredentials:
           throw new CredentialsValidationException(result, $"Invalid access or security key");
-        case Common.CloudReplicatorValidationAndErrorCodes.InvalidRegion:
+        case Common.CloudReplicatorValidationAndErrorCodes.S3InvalidRegion:
           throw new CredentialsValidationException(result, $"Region {region} does not exist");
         case Common.CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist:
           throw new CredentialsValidationException(result, $"Bucket does not exist. Bucket name: '{bucket}'");
-        case Common.CloudReplicatorValidationAndErrorCodes.RegionEndpointIsNotValidForCredentials:
+        case Common.CloudReplicatorValidationAndErrorCodes.S3InvalidRegion:
           if (string.IsNullOrEmpty(result.RecommendedRegion))
             throw new CredentialsValidationException(result, $"Invalid region: {region}. No recommended region.");
           else
             throw new CredentialsValidationException(result, $"Invalid region: {region}. Recommended region: {result.RecommendedRegion}");
         // Existing bucket rules only fail validation when the caller disallows them.
-        case Common.CloudReplicatorValidationAndErrorCodes.BucketAlreadyContainRules:
+        case Common.CloudReplicatorValidationAndErrorCodes.BucketContainsRules:
           if (!allowBucketRules)
             throw new CredentialsValidationException(result, $"Bucket '{bucket}' already contain rules.");
           break; //means that everything is ok
-        case Common.CloudReplicatorValidationAndErrorCodes.IncorrectSignatureVerion:
+        case Common.CloudReplicatorValidationAndErrorCodes.IncorrectSignatureVersion:
           // The message lists the accepted signature versions, joined with ", ".
           throw new CredentialsValidationException(result, $"Incorrect signature version '{signatureVersion}'. Available versions: {S3CompatibleConstants.S3CompatableSignatureVersions.IEnumerableToString(", ")}");
       }

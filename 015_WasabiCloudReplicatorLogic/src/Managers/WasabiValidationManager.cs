@@ -126,28 +126,28 @@ namespace WasabiCloudReplicatorLogic.Managers
                 throw new NoInternetConnectionException("No internet connection");
             }
 
-            if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.WasabiFailedCredentialsValidation)
+            if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.ValidationFailed)
             {
                 throw new CredentialsValidationException(validationResult, "Validation failed");
             }
 
             if (validationResult.S3CredentialsModelValidationEnum ==
-                CloudReplicatorValidationAndErrorCodes.WasabiInvalidAccessOrSecurityKey)
+                CloudReplicatorValidationAndErrorCodes.InvalidCredentials)
             {
                 throw new CredentialsValidationException(validationResult, "Invalid access or security key");
             }
 
-            if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.WasabiCloudReplicatorRegionDoNotExists)
+            if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.S3RegionDoesNotExist)
             {
                 throw new CredentialsValidationException(validationResult, $"Region {region} does not exist");
             }
 
-            if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.WasabiBucketDoesNotExist)
+            if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist)
             {
                 throw new CredentialsValidationException(validationResult, $"Bucket does not exist. Bucket name: '{bucket}'");
             }
 
-            if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.WasabiInvalidRegionForBucket)
+            if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.S3InvalidRegion)
             {
                 // A wrong bucket region may come with a suggested region; the message names it
                 // when one is present.
@@ -160,7 +160,7 @@ namespace WasabiCloudReplicatorLogic.Managers
             }
 
             // Existing bucket rules are an error only when the caller forbids them.
-            if (!allowBucketRules && validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.BucketAlreadyHaveRules)
+            if (!allowBucketRules && validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.BucketContainsRules)
             {
                 throw new CredentialsValidationException(validationResult, $"Bucket '{bucket}' already contain rules.");
             }

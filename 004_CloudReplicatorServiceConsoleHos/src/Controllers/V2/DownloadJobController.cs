@@ -69,7 +69,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
 
                 // Gives this error a specific code of its own. Because it is returned, not thrown,
                 // the catch does not turn it into the generic GetDownloadsError.
-                var intervalError = converters.Convert(new Exception("startInterval and stopInterval must be specified"), (int) CloudReplicatorValidationAndErrorCodes.InvalidStartAndEndIntervalsInJobsRequest);
+                var intervalError = converters.Convert(new Exception("startInterval and stopInterval must be specified"), (int) CloudReplicatorValidationAndErrorCodes.IncorrectInterval);
                 return BadRequest(intervalError);
             }
             catch (Exception ex)
@@ -169,7 +169,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
             }
             catch (SnapshotNotFoundException snfe)
             {
-                var error = converters?.Convert(snfe, (int) CloudReplicatorValidationAndErrorCodes.SnapshotNotFound);
+                var error = converters?.Convert(snfe, (int) CloudReplicatorValidationAndErrorCodes.SnapshopNotFound);
                 return BadRequest(error);
             }
             catch (NoInternetConnectionException ex)
@@ -198,12 +198,12 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
                     error = converters?.Convert(credentialsValidationException, credentialsValidationException.ValidationResult.Code);
                     return BadRequest(error);
                 }
-                error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.UnknownError);
+                error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.ValidationFailed);
                 return BadRequest(error);
             }
             catch (Exception ex)
             {
-                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.AddDownloadError);
+                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.DownloadError);
                 return BadRequest(error);
             }
         }
@@ -276,12 +276,12 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
                     error = converters?.Convert(credentialsValidationException, credentialsValidationException.ValidationResult.Code);
                     return BadRequest(error);
                 }
-                error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.UnknownError);
+                error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.ValidationFailed);
                 return BadRequest(error);
             }
             catch (Exception ex)
             {
-                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.AddDownloadError);
+                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.DownloadError);
                 return BadRequest(error);
             }
         }
@@ -334,7 +334,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
             }
             catch (FileNotFoundException ex)
             {
-                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.FileNotFound);
+                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.RecoverySnapshotError);
                 return BadRequest(error);
             }
             catch (CredentialsValidationException ex)
@@ -356,12 +356,12 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
                     error = converters?.Convert(credentialsValidationException, credentialsValidationException.ValidationResult.Code);
                     return BadRequest(error);
                 }
-                error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.UnknownError);
+                error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.ValidationFailed);
                 return BadRequest(error);
             }
             catch (Exception ex)
             {
-                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.UnknownError);
+                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.ValidationFailed);
                 return BadRequest(error);
             }
         }
@@ -385,7 +385,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
             }
             catch (WrongJobTypeException ex)
             {
-                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.DeleteDownloadError);
+                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.DeleteDownloadJobError);
                 return NotFound(error);
             }
             catch (NoInternetConnectionException ex)
@@ -407,17 +407,17 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
                     error = converters?.Convert(credentialsValidationException, credentialsValidationException.ValidationResult.Code);
                     return BadRequest(error);
                 }
-                error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.UnknownError);
+                error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.ValidationFailed);
                 return BadRequest(error);
             }
             catch (Exception ex)
             {
-                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.DeleteDownloadError);
+                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.DeleteDownloadJobError);
                 return BadRequest(error);
             }
             // Success is reported as a result model carrying the Success code, not as an empty
             // 200.
-            return Ok(converters?.Convert(new ProcessOperationModelResult(CloudReplicatorValidationAndErrorCodes.Success)));
+            return Ok(converters?.Convert(new ProcessOperationModelResult(CloudReplicatorValidationAndErrorCodes.Ok)));
         }
     }
 }

@@ -52,12 +52,12 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
                     return Ok(snapshots);
                 }
 
-                var intervalError = converters.Convert(new Exception("startInterval and stopInterval must be specified"), (int) CloudReplicatorValidationAndErrorCodes.GetSnapshotsError);
+                var intervalError = converters.Convert(new Exception("startInterval and stopInterval must be specified"), (int) CloudReplicatorValidationAndErrorCodes.GettingSnapshotsError);
                 return BadRequest(intervalError);
             }
             catch (Exception ex)
             {
-                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.GetSnapshotsError);
+                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.GettingSnapshotsError);
 
                 return BadRequest(error);
             }
@@ -86,12 +86,12 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
             }
             catch (SnapshotNotFoundException snfe)
             {
-                var error = converters?.Convert(snfe, (int) CloudReplicatorValidationAndErrorCodes.SnapshotNotFound);
+                var error = converters?.Convert(snfe, (int) CloudReplicatorValidationAndErrorCodes.SnapshopNotFound);
                 return BadRequest(error);
             }
             catch (Exception ex)
             {
-                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.GetSnapshotsError);
+                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.GettingSnapshotsError);
                 return BadRequest(error);
             }
         }
@@ -117,7 +117,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
             }
             catch (Exception ex)
             {
-                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.GetSnapshotsError);
+                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.GettingSnapshotsError);
                 return BadRequest(error);
             }
         }
@@ -139,7 +139,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
             }
             catch (Exception ex)
             {
-                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.GetSnapshotsError);
+                var error = converters?.Convert(ex, (int) CloudReplicatorValidationAndErrorCodes.GettingSnapshotsError);
                 return BadRequest(error);
             }
         }
@@ -160,7 +160,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
                 int parsedSnapshotId;
                 if (!int.TryParse(RouteData.Values["id"].ToString(), out parsedSnapshotId)) 
                 {
-                    var formatError = converters.Convert(new Exception("Incorrect snapshot id format"), (int) CloudReplicatorValidationAndErrorCodes.IncorrectSnapshotIdFormat);
+                    var formatError = converters.Convert(new Exception("Incorrect snapshot id format"), (int) CloudReplicatorValidationAndErrorCodes.IncorrectSnapshotId);
                     return BadRequest(formatError);
                 }
 
@@ -213,7 +213,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
 
             // Reached only when the delete did not throw. Success is reported through the
             // converter with the Success code.
-            return Ok(converters?.Convert(new ProcessOperationModelResult(CloudReplicatorValidationAndErrorCodes.Success)));
+            return Ok(converters?.Convert(new ProcessOperationModelResult(CloudReplicatorValidationAndErrorCodes.Ok)));
         }
     }
 }

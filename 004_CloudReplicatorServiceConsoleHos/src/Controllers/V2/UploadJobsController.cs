@@ -74,7 +74,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
 				}
 				else
 				{
-					var error = converters.Convert(new Exception("startInterval and stopInterval must be specified"), (int)CloudReplicatorValidationAndErrorCodes.STOP_AND_START_INTERVALS_NOT_SPECIFIED);
+					var error = converters.Convert(new Exception("startInterval and stopInterval must be specified"), (int)CloudReplicatorValidationAndErrorCodes.IncorrectInterval);
 					return BadRequest(error);
 				}
 			}
@@ -82,7 +82,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
 			{
 				// Every failure here, including an unknown replicator name, returns 400 with the
 				// same code.
-				var error = converters?.Convert(e, (int)CloudReplicatorValidationAndErrorCodes.UNKNOWNT_JOB_TYPE);
+				var error = converters?.Convert(e, (int)CloudReplicatorValidationAndErrorCodes.GettingUploadsError);
 				return BadRequest(error);
 			}
 		}
@@ -110,7 +110,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
 			}
 			catch (Exception e)
 			{
-				var error = converters?.Convert(e, (int)CloudReplicatorValidationAndErrorCodes.UNKNOWNT_JOB_TYPE);
+				var error = converters?.Convert(e, (int)CloudReplicatorValidationAndErrorCodes.GettingUploadsError);
 				return BadRequest(error);
 			}
 
@@ -158,7 +158,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
 			}
 			catch (NoInternetConnectionException nice)
 			{
-				var error = converters?.Convert(nice, (int)CloudReplicatorValidationAndErrorCodes.NO_INTERNET_CONNECTION);
+				var error = converters?.Convert(nice, (int)CloudReplicatorValidationAndErrorCodes.NoInternetConnection);
 				return BadRequest(error);
 			}
 			catch (CredentialsValidationException cve)
@@ -170,7 +170,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
 			}
 			catch (ReplicationItemAlreadyExistsException ex)
 			{
-				var error = converters?.Convert(ex, (int)CloudReplicatorValidationAndErrorCodes.UPLOAD_ALREADY_EXISTS);
+				var error = converters?.Convert(ex, (int)CloudReplicatorValidationAndErrorCodes.ReplicationItemAlreadyExists);
 				return BadRequest(error);
 			}
 			catch (AggregateException ae)
@@ -185,12 +185,12 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
 					return BadRequest(error);
 				}
 
-				error = converters?.Convert(ae, (int)CloudReplicatorValidationAndErrorCodes.UNKNOWN_ERROR);
+				error = converters?.Convert(ae, (int)CloudReplicatorValidationAndErrorCodes.UploadError);
 				return BadRequest(error);
 			}
 			catch (Exception e)
 			{
-				var error = converters?.Convert(e, (int)CloudReplicatorValidationAndErrorCodes.UNKNOWN_ERROR);
+				var error = converters?.Convert(e, (int)CloudReplicatorValidationAndErrorCodes.UploadError);
 				return BadRequest(error);
 			}
 		}
@@ -225,7 +225,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
 			}
 			catch (Exception e)
 			{
-				var error = converters?.Convert(e, (int)CloudReplicatorValidationAndErrorCodes.UNKNOWNT_JOB_TYPE);
+				var error = converters?.Convert(e, (int)CloudReplicatorValidationAndErrorCodes.GettingUploadsError);
 				return BadRequest(error);
 			}
 		}
@@ -253,29 +253,29 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
 
 				// A successful delete returns a result model holding SUCCESS rather than an empty
 				// 200.
-				var result = converters?.Convert(new ProcessOperationModelResult(CloudReplicatorValidationAndErrorCodes.SUCCESS));
+				var result = converters?.Convert(new ProcessOperationModelResult(CloudReplicatorValidationAndErrorCodes.Ok));
 				return Ok(result);
 			}
 			catch (NoInternetConnectionException nice)
 			{
-				var error = converters?.Convert(nice, (int)CloudReplicatorValidationAndErrorCodes.NO_INTERNET_CONNECTION);
+				var error = converters?.Convert(nice, (int)CloudReplicatorValidationAndErrorCodes.NoInternetConnection);
 				return BadRequest(error);
 			}
 			catch (DeleteUploadJobException due)
 			{
-				var error = converters?.Convert(due, (int)CloudReplicatorValidationAndErrorCodes.DELETE_UPLOAD_JOB_ERROR);
+				var error = converters?.Convert(due, (int)CloudReplicatorValidationAndErrorCodes.DeleteUploadJobError);
 				return BadRequest(error);
 			}
 			catch (WrongJobTypeException wje)
 			{
-				var error = converters?.Convert(wje, (int)CloudReplicatorValidationAndErrorCodes.DELETE_UPLOAD_JOB_ERROR);
+				var error = converters?.Convert(wje, (int)CloudReplicatorValidationAndErrorCodes.DeleteUploadJobError);
 				// Only a wrong job type maps to 404. Every other delete failure is a 400 with the
 				// same DELETE_UPLOAD_JOB_ERROR code.
 				return NotFound(error);
 			}
 			catch (Exception e)
 			{
-				var error = converters?.Convert(e, (int)CloudReplicatorValidationAndErrorCodes.DELETE_UPLOAD_JOB_ERROR);
+				var error = converters?.Convert(e, (int)CloudReplicatorValidationAndErrorCodes.DeleteUploadJobError);
 				return BadRequest(error);
 			}
 		}

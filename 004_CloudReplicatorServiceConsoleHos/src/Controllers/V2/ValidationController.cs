@@ -91,7 +91,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
 			catch (NoInternetConnectionException nice)
 			{
 				Logger.LogError(nice.Message);
-				var serverError = converters?.Convert(nice, (int)CloudReplicatorValidationAndErrorCodes.NO_INTERNET_CONNECTION);
+				var serverError = converters?.Convert(nice, (int)CloudReplicatorValidationAndErrorCodes.NoInternetConnection);
 				return BadRequest(serverError);
 			}
 			catch (CredentialsValidationException cve)
@@ -113,7 +113,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
 					return BadRequest(error);
 				}
 
-				error = converters?.Convert(ae, (int)CloudReplicatorValidationAndErrorCodes.UNKNOWN_ERROR);
+				error = converters?.Convert(ae, (int)CloudReplicatorValidationAndErrorCodes.ValidationFailed);
 				return BadRequest(error);
 			}
 			catch (Exception e)
@@ -121,7 +121,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
 				Logger.LogError(e.Message);
 				// In this action, any failure not caught above is reported to the client as
 				// INVALID_INPUT_PARAMETER.
-				var code = (int)CloudReplicatorValidationAndErrorCodes.INVALID_INPUT_PARAMETER;
+				var code = (int)CloudReplicatorValidationAndErrorCodes.ValidationFailed;
 				var error = converters?.Convert(e, code);
 				return BadRequest(error);
 			}
@@ -174,7 +174,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
 			{
 				// Every heartbeat failure, whether the replicator is unknown or its manager cannot
 				// be read, is reported as NO_ACCESS_TO_REPLICATOR.
-				var error = converters?.Convert(e, (int)CloudReplicatorValidationAndErrorCodes.NO_ACCESS_TO_REPLICATOR);
+				var error = converters?.Convert(e, (int)CloudReplicatorValidationAndErrorCodes.HearbeatError);
 				return BadRequest(error);
 			}
 		}
@@ -253,7 +253,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
 				var error = new RequestErrorModel
 				{
 					Error = e.Message,
-					ErrorCode = (int)CloudReplicatorValidationAndErrorCodes.NO_ACCESS_TO_REPLICATOR,
+					ErrorCode = (int)CloudReplicatorValidationAndErrorCodes.HearbeatError,
 					ErrorType = e.GetType().Name,
 				};
 

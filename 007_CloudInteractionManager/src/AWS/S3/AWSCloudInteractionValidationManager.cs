@@ -2,7 +2,6 @@ using Amazon.Runtime;
 using Amazon.S3;
 using Amazon.S3.Model;
 using CloudInteractionManager.AWS.Exceptions;
-using CloudInteractionManager.Events;
 using CloudInteractionManager.Exceptions;
 using CloudInteractionManager.Interfaces;
 using CloudInteractionManager.Managers;
@@ -10,7 +9,6 @@ using CloudInteractionManager.S3Compatible.Base;
 using CloudInteractionManager.S3Compatible.Exceptions;
 using CloudInteractionManager.S3Compatible.Interfaces;
 using Common;
-using Common.CustomEventArgs;
 using Common.Helpers;
 using Common.Interfaces;
 using Common.Models;
@@ -90,7 +88,7 @@ namespace CloudInteractionManager.AWS.S3
                 if (region_input == null)
                 {
                     return
-                        new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.InvalidRegionSelected,
+                        new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.S3InvalidRegion,
                         string.Empty,
                         string.Empty);
                 }
@@ -112,7 +110,7 @@ namespace CloudInteractionManager.AWS.S3
                 var selectedBucket = s3Buckets.Buckets.SingleOrDefault(b => b.BucketName == bucket);
                 if (selectedBucket == null)
                 {
-                    return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.BucketNotFound, 
+                    return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist, 
                         string.Empty, 
                         string.Empty);
                 }
@@ -128,7 +126,7 @@ namespace CloudInteractionManager.AWS.S3
                     {
                         if (e.DetectConnectionLostException())
                         {
-                            return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ConnectionFailed,
+                            return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.NoInternetConnection,
                                 string.Empty,
                                 string.Empty);
                         }
@@ -143,7 +141,7 @@ namespace CloudInteractionManager.AWS.S3
                     // auth model.
                     if (!GetBucketLocation(s3Client, authmodel.Bucket, out bucketLocation))
                     {
-                        return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.MultipartUploadFailed,
+                        return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ValidationFailed,
                             string.Empty, 
                             string.Empty);
                     }
@@ -177,13 +175,13 @@ namespace CloudInteractionManager.AWS.S3
                     // only adds the recommended region for the user to choose.
                     if (await TryMultipartUpload(s3Client, bucket))
                     {
-                        return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.MultipartUploadFailed,
+                        return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ValidationFailed,
                             recommendRegionSystemname, 
                             recommendedRegionDisplayName);
                     }
                     else
                     {
-                        return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.MultipartUploadFailed,
+                        return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ValidationFailed,
                             string.Empty, 
                             string.Empty);
                     }
@@ -191,7 +189,7 @@ namespace CloudInteractionManager.AWS.S3
 
                 if (!GetBucketLocation(s3Client, authmodel.Bucket, out bucketLocation))
                 {
-                    return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.MultipartUploadFailed,
+                    return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ValidationFailed,
                         string.Empty, 
                         string.Empty);
                 }
@@ -210,20 +208,20 @@ namespace CloudInteractionManager.AWS.S3
                     !permissionAvailable                            // We do not have permission to modify lifecycle
                     )
                 {
-                    return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.LifecycleConfigurationCanNotBeOverwritten, string.Empty, string.Empty);
+                    return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.BucketContainsRules, string.Empty, string.Empty);
                 }
 
                 if (!permissionAvailable)
                 {
-                    return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.LifecycleConfigurationNotAvailable, string.Empty, string.Empty);
+                    return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.AWSRegionDoesNotSupportGlacierTransition, string.Empty, string.Empty);
                 }
 
                 if (lifecycleConfiguration.Configuration.Rules.Any())
                 {
-                    return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.LifecycleConfigurationAlreadyModified, string.Empty, string.Empty);
+                    return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.BucketContainsRules, string.Empty, string.Empty);
                 }
 
-                return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.NoError, string.Empty, string.Empty);
+                return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.Ok, string.Empty, string.Empty);
             }
             catch (AmazonS3Exception e) when (e.ErrorCode == "InvalidAccessKeyId" || e.ErrorCode == "SignatureDoesNotMatch")
             {
@@ -233,13 +231,13 @@ namespace CloudInteractionManager.AWS.S3
             }
             catch (AmazonS3Exception e) when (e.ErrorCode == "BadGateway")
             {
-                return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ConnectionFailed,
+                return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.NoInternetConnection,
                     string.Empty, 
                     string.Empty);
             }
             catch (HttpRequestException)
             {
-                return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ConnectionFailed,
+                return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.NoInternetConnection,
                     string.Empty, 
                     string.Empty);
             }
@@ -252,14 +250,14 @@ namespace CloudInteractionManager.AWS.S3
             {
                 if (ex.DetectConnectionLostException())
                 {
-                    return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.ConnectionFailed,
+                    return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.NoInternetConnection,
                         string.Empty, 
                         string.Empty);
                 }
 
                 // Any unclassified failure, including lifecycle read errors, is reported as
                 // invalid credentials.
-                return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.CredentialsNotValid, 
+                return new AWSCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes.InvalidCredentials, 
                     string.Empty, 
                     string.Empty);
             }

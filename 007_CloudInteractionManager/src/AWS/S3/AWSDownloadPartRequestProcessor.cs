@@ -41,7 +41,7 @@ namespace CloudInteractionManager.AWS.S3
                : base(configuration, new AWSClientStrategy(configuration, log), authModel, log, filePath, minPartSizeAllowed, maxSimultaneousNetConnections, throttlingRetryTimeoutSec, downloadedParts, jobMetaInfo)
         {
             // Every download starts by reading object metadata; the state moves on from there.
-            this.downloadProgressState = AWSDownloadProgressState.ReadingMetaData;
+            this.downloadProgressState = AWSDownloadProgressState.RestoreFromS3;
         }
 
         protected override string GetDownloadPertRequestProcessorName()
@@ -231,11 +231,11 @@ namespace CloudInteractionManager.AWS.S3
                 // These results mean the endpoint could not be reached or checked, not that the
                 // keys were refused, so the part is retried. Any other result, including a
                 // success, rethrows.
-                if (r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.S3CredentialsNotValidated ||
-                    r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.S3TotalUploadTimeoutExpired ||
-                    r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.S3AccessKeyNotFoundError ||
-                    r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.S3SecretKeyNotFoundError ||
-                    r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.S3ConnectionError)
+                if (r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.InvalidCredentials ||
+                    r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.UploadError ||
+                    r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.InvalidCredentials ||
+                    r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.InvalidCredentials ||
+                    r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.NoInternetConnection)
                 {
                     this.currentTimeout = this.IncreaseTimeSpan(this.currentTimeout);
                     return ExceptionHandlerAction.Retry;

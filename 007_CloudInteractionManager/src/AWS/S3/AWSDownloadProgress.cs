@@ -1,5 +1,4 @@
 using CloudInteractionManager.S3Compatible.Base;
-using CloudInteractionManager.S3Compatible.Models;
 using System;
 
 namespace CloudInteractionManager.AWS.S3

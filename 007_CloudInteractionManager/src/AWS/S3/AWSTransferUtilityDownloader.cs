@@ -22,7 +22,7 @@ namespace CloudInteractionManager.AWS.S3
             int maxRetryCount, int throttlingRetryTimeoutSec)
             : base(log, configuration, s3Client, bucketName, filePath, expectedFileSize, jobMetaInfo, maxRetryCount, throttlingRetryTimeoutSec)
         {
-            this.downloadProgressState = AWSDownloadProgressState.ReadingMetaData;
+            this.downloadProgressState = AWSDownloadProgressState.RestoreFromS3;
         }
 
         /// <summary>

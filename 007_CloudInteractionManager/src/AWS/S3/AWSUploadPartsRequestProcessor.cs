@@ -212,11 +212,11 @@ namespace CloudInteractionManager.AWS.S3
                 this.log.LogWarning($"{nameof(AWSUploadPartsRequestProcessor)}::TaskCanceledException. Checking credentials - {r.S3CredentialsModelValidationEnum}");
                 // These results mean the check itself could not be done, so the part is retried;
                 // any other result, including a success, rethrows.
-                if (r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.S3CredentialsNotValidated ||
-                    r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.S3TotalUploadTimeoutExpired ||
-                    r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.S3AccessKeyNotFoundError ||
-                    r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.S3SecretKeyNotFoundError ||
-                    r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.S3ConnectionError)
+                if (r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.InvalidCredentials ||
+                    r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.UploadError ||
+                    r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.InvalidCredentials ||
+                    r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.InvalidCredentials ||
+                    r.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.NoInternetConnection)
                 {
                     this.currentTimeout = this.IncreaseTimeSpan(this.currentTimeout);
                     return ExceptionHandlerAction.Retry;

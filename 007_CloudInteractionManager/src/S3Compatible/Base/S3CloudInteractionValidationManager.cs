@@ -175,7 +175,7 @@ namespace CloudInteractionManager.S3Compatible.Base
             // a missing access key is thrown without being logged.
             if (string.IsNullOrEmpty(accessKey))
             {
-                throw new CredentialsValidationException(new S3CompatibleCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.AccessKeyNotSupplied, string.Empty, string.Empty)
+                throw new CredentialsValidationException(new S3CompatibleCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.ValidationFailed, string.Empty, string.Empty)
                     , "Access key is not supplied");
             }
 
@@ -183,7 +183,7 @@ namespace CloudInteractionManager.S3Compatible.Base
             {
                 // A missing secret key reports the same AccessKeyNotSupplied code as a missing
                 // access key, so only the message tells them apart.
-                var exception = new CredentialsValidationException(new S3CompatibleCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.AccessKeyNotSupplied, string.Empty, string.Empty) 
+                var exception = new CredentialsValidationException(new S3CompatibleCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.ValidationFailed, string.Empty, string.Empty) 
                     , "Secret key is not supplied"); 
                 LogCredentialslValidationResult(logger, exception);
 
@@ -192,7 +192,7 @@ namespace CloudInteractionManager.S3Compatible.Base
 
             if (string.IsNullOrEmpty(bucket))
             {
-                var exception = new CredentialsValidationException(new S3CompatibleCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.BucketNameNotSupplied,
+                var exception = new CredentialsValidationException(new S3CompatibleCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.ValidationFailed,
                     string.Empty, string.Empty), "Bucket name is not supplied");
                 LogCredentialslValidationResult(logger, exception);
 
@@ -201,7 +201,7 @@ namespace CloudInteractionManager.S3Compatible.Base
 
             if (string.IsNullOrEmpty(loginRegion))
             {
-                var exception = new CredentialsValidationException(new S3CompatibleCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.CloudInvalidLoginRegion,
+                var exception = new CredentialsValidationException(new S3CompatibleCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.S3InvalidRegion,
                      string.Empty, string.Empty), "Login region is not supplied");
                 LogCredentialslValidationResult(logger, exception);
 

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Amazon.S3;
 using Amazon.S3.Model;
 using CloudInteractionManager.Exceptions;
-using CloudInteractionManager.Helpers;
 using CloudInteractionManager.Managers;
 using CloudInteractionManager.S3Compatible.Exceptions;
 using CloudInteractionManager.S3Compatible.Interfaces;
@@ -154,7 +153,7 @@ namespace CloudInteractionManager.S3Compatible.Base
             {
                 // The client is built with currentTimeout, which HandleResponseAsync recalculates
                 // after each finished part, so later requests use the adapted timeout.
-                s3Client = clientCreator.CreateS3ClientWithTimeout(authModel, currentTimeout);
+                s3Client = clientCreator.CreateS3ClientWithTimeout((Common.Models.S3Compatible.S3AuthModelBase)authModel, currentTimeout);
                 var requestTask = s3Client.GetObjectAsync(request, wholeDownloadCancellation);
                 // The stopwatch starts once the request task is returned, so the measured time
                 // includes the transfer, and it is read in HandleResponseAsync under the same
@@ -289,7 +288,7 @@ namespace CloudInteractionManager.S3Compatible.Base
                     log.LogInfo(string.Format("Job id: {0}. File path: {1}. Validating key and bucket name...",
                         jobMetaInfo, filePath));
 
-                    s3Client = clientCreator.CreateS3ClientWithTimeout(authModel, currentTimeout);
+                    s3Client = clientCreator.CreateS3ClientWithTimeout((Common.Models.S3Compatible.S3AuthModelBase)authModel, currentTimeout);
 
                     await ValidateKeyNameAndBucketAsync(s3Client, bucketName, keyName, cancellationToken);
 
@@ -602,7 +601,7 @@ namespace CloudInteractionManager.S3Compatible.Base
         private async Task<long> GetFileSizeAsync(CancellationToken cancellationToken)
         {
             //запрашиваем размер
-            using (var s3Client = clientCreator.CreateS3ClientWithTimeout(authModel, currentTimeout))
+            using (var s3Client = clientCreator.CreateS3ClientWithTimeout((Common.Models.S3Compatible.S3AuthModelBase)authModel, currentTimeout))
             {
                 var listObjectsRequest = new ListObjectsRequest
                 {

@@ -619,13 +619,13 @@ namespace CloudInteractionManager.S3Compatible.Base
                 log.LogInfo($".... {nameof(DownloadAsync)} :: Job id: {jobInfo}. File path: {pathToDownload}.  Download finished.");
 
                 sw.Stop();
-                log.LogInfo($"{nameof(MultipartDownloader)}:: Job id: {jobInfo}. File path: {pathToDownload}. Time elapsed: " +
+                log.LogInfo($"MultipartDownloader:: Job id: {jobInfo}. File path: {pathToDownload}. Time elapsed: " +
                     $" {sw.Elapsed.TotalSeconds:F2} sec");
-                log.LogInfo($"{nameof(MultipartDownloader)}:: Job id: {jobInfo}. File path: {pathToDownload}. Downloaded size: " +
+                log.LogInfo($"MultipartDownloader:: Job id: {jobInfo}. File path: {pathToDownload}. Downloaded size: " +
                     $" {(totalDownloadedFileSize / 1024.0 / 1024.0):F2} MB");
                 // If the elapsed milliseconds are 0, this divides by zero seconds. For a non-zero
                 // size that gives an infinite speed, and for zero bytes it gives NaN.
-                log.LogInfo($"{nameof(MultipartDownloader)}:: Job id: {jobInfo}. File path: {pathToDownload}. " +
+                log.LogInfo($"MultipartDownloader:: Job id: {jobInfo}. File path: {pathToDownload}. " +
                     $"Download speed: {(totalDownloadedFileSize / (sw.ElapsedMilliseconds / 1000.0) / 1024 / 1024):F2} MB/sec");
 
                 // Log current ServiceURL if it's configured
@@ -763,8 +763,8 @@ namespace CloudInteractionManager.S3Compatible.Base
 
                 sw.Stop();
                 log.LogInfo($"{nameof(UploadAsync)}:: Job id: {jobInfo}. File path: {filePath}. Uploading finished.");
-                log.LogInfo($"{nameof(MultipartUploader)}:: Job id: {jobInfo}. File path: {filePath}. Time elapsed: {(sw.Elapsed.TotalSeconds):F2} sec");
-                log.LogInfo($"{nameof(MultipartUploader)}:: Job id: {jobInfo}. File path: {filePath}. Files total size: {(totalFilesSizeToUpload / 1024.0 / 1024.0):F2} MB");
+                log.LogInfo($"MultipartUploader:: Job id: {jobInfo}. File path: {filePath}. Time elapsed: {(sw.Elapsed.TotalSeconds):F2} sec");
+                log.LogInfo($"MultipartUploader:: Job id: {jobInfo}. File path: {filePath}. Files total size: {(totalFilesSizeToUpload / 1024.0 / 1024.0):F2} MB");
 
                 // Log current ServiceURL if it's configured
                 if (!string.IsNullOrEmpty(credentials.ServiceUrl))
@@ -776,7 +776,7 @@ namespace CloudInteractionManager.S3Compatible.Base
                 // a complete transfer.
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    log.LogInfo($"{nameof(MultipartUploader)}:: Job id: {jobInfo}. File path: {filePath}. Upload speed:" +
+                    log.LogInfo($"MultipartUploader:: Job id: {jobInfo}. File path: {filePath}. Upload speed:" +
                         $" {(totalFilesSizeToUpload / (sw.ElapsedMilliseconds / 1000.0) / 1024 / 1024):F2} MB/sec");
                 }
             }

@@ -2,7 +2,6 @@ using Amazon.S3;
 using Amazon.S3.Model;
 using Amazon.S3.Transfer;
 using CloudInteractionManager.Exceptions;
-using CloudInteractionManager.Exceptions.Amazon;
 using CloudInteractionManager.S3Compatible.Interfaces;
 using Common.Helpers;
 using Common.Interfaces;

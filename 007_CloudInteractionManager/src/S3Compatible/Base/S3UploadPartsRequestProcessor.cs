@@ -17,7 +17,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using TaskQueueManager;
 
 namespace CloudInteractionManager.S3Compatible.Base
 {
@@ -46,6 +45,9 @@ namespace CloudInteractionManager.S3Compatible.Base
         protected PartRequestProcessorManager partRequestProcessorManager;
         protected int maxSimultaneousNetConnections;
         protected string uploaderName;
+        protected const long MaxPartsPerUploadAllowed = AWSConstants.MaxPartsPerUploadAllowed;
+        protected const long MaximumAllowedObjectSize = AWSConstants.AWSMaxObjectSizeAllowed;
+        protected long maxpartSizeAllowed = AWSConstants.AWSMaxUploadpartSize;
 
         protected override int MaxSimultaneousNetConnections => maxSimultaneousNetConnections;
 
@@ -106,7 +108,7 @@ namespace CloudInteractionManager.S3Compatible.Base
             IAmazonS3 s3Client = null;
             try
             {
-                s3Client = clientCreator.CreateS3ClientWithTimeout(authModel, currentTimeout);
+                s3Client = clientCreator.CreateS3ClientWithTimeout((S3AuthModelBase)authModel, currentTimeout);
 
                 var result = s3Client.UploadPartAsync(request, cancellationToken);
                 // Timing starts only after the upload call returns its task, and
@@ -210,7 +212,7 @@ namespace CloudInteractionManager.S3Compatible.Base
                 ServerSideEncryptionMethod = ServerSideEncryptionMethod.None
             };
 
-            var s3Client = clientCreator.CreateS3Client(authModel);
+            var s3Client = clientCreator.CreateS3Client((S3AuthModelBase)authModel);
             
             do
             {
@@ -230,7 +232,7 @@ namespace CloudInteractionManager.S3Compatible.Base
                     else
                     {
                         log.LogInfo($"Job id: {jobMetaInfo}. File path: {filePath}. Upload will be continued, using Upload id: {uploadId}");
-                        parts = await PartRequestProcessorHelper.GetAlreadyUploadedParts(clientCreator, authModel, uploadId, keyName, cancellationToken);
+                        parts = await PartRequestProcessorHelper.GetAlreadyUploadedParts(clientCreator, (S3AuthModelBase)authModel, uploadId, keyName, cancellationToken);
                     }
 
                     await CreateRequestsAsync(parts, cancellationToken);
@@ -285,7 +287,7 @@ namespace CloudInteractionManager.S3Compatible.Base
                 {
                     log.LogInfo($"S3UploadPartsRequestProcessor::{nameof(CompleteRequestsAsync)} method started. File {filePath}" +
                                     $", jobid: {jobMetaInfo}, timeout: {currentTimeout.Minutes} min");
-                    s3Client = clientCreator.CreateS3Client(authModel);
+                    s3Client = clientCreator.CreateS3Client((S3AuthModelBase)authModel);
                     await ValidateFilePathAndBucketsAsync(s3Client, filePath, bucketName, cancellationToken);
 
                     var request = new CompleteMultipartUploadRequest

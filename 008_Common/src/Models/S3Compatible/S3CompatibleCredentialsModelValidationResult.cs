@@ -11,8 +11,8 @@ namespace Common.Models.S3Compatible
         /// </summary>
         public S3CompatibleCredentialsModelValidationResult(
             CloudReplicatorValidationAndErrorCodes validationEnum,
-            string recommendedRegion,
-            string recommendedRegionDisplayName) 
+            string recommendedRegion = null,
+            string recommendedRegionDisplayName = null) 
         : base(validationEnum, recommendedRegion, recommendedRegionDisplayName)
         {
             S3CredentialsModelValidationEnum = validationEnum;

@@ -10,7 +10,7 @@ namespace Common.Models.SimpleFileTransfer
         /// <summary>
         /// diskMarkAlreadyExist defaults to false, so callers that omit it report a new mark.
         /// </summary>
-        public SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes validationEnum, String diskMarkGuid, Boolean diskMarkAlreadyExist = false)
+        public SimpleFileTransferValidationResult(CloudReplicatorValidationAndErrorCodes validationEnum, String diskMarkGuid = null, Boolean diskMarkAlreadyExist = false)
         {
             SimpleFileTransferValidationResultEnum = validationEnum;
             DiskMarkGuid = diskMarkGuid;

@@ -11,7 +11,7 @@ namespace Common.Models.Wasabi
         /// The base constructor already sets all three values; the body assigns them again with the
         /// same arguments, so the result is the same.
         /// </summary>
-        public WasabiCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes validationEnum, string recommendedRegion, string recommendedRegionDisplayName)
+        public WasabiCredentialsModelValidationResult(CloudReplicatorValidationAndErrorCodes validationEnum, string recommendedRegion = null, string recommendedRegionDisplayName = null)
             : base(validationEnum, recommendedRegion, recommendedRegionDisplayName)
         {
             S3CredentialsModelValidationEnum = validationEnum;
