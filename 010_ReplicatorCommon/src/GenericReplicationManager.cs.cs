@@ -1722,6 +1722,26 @@ namespace ReplicatorCommon
         }
 
         /// <summary>
+        /// Looks each item of the job up in the cloud by its file name; notUploadedPath gets the
+        /// path of the first item that is not there.
+        /// </summary>
+        protected bool VerifyAllItemsAreUploaded(UploadJob job, ref string notUploadedPath)
+        {
+            var credentials = this.ConvertSettings(job.UploadSnapshot.SnapshotSettings);
+            foreach (var item in job.UploadJobItems)
+            {
+                var fileName = FileHelper.GetFileName(item.ReplicationItem.Path);
+                if (!this.itemsBrowser.GetItemsInCloudByPrefix(credentials, fileName).Result.Any(i => i.KeyName == fileName))
+                {
+                    notUploadedPath = item.ReplicationItem.Path;
+                    return false;
+                }
+            }
+
+            return true;
+        }
+
+        /// <summary>
         /// Throws if any overlap between running or validating downloads has been recorded. The
         /// lists are filled by AddCurrentlyValidatingDownloadRepItems.
         /// </summary>

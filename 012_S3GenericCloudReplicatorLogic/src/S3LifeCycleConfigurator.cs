@@ -4,7 +4,6 @@ using CloudInteractionManager.S3Compatible.Interfaces;
 using S3GenericCloudReplicatorLogic.Interfaces;
 using ReplicatorCommon.Interfaces;
 using System.Threading.Tasks;
-using Common.Models.S3Compatible.Base;
 using CloudInteractionManager.S3CompatibleBase.S3;
 
 namespace S3GenericCloudReplicatorLogic

@@ -2,7 +2,6 @@ using Common.EventArgs;
 using Common.Interfaces;
 using Common.Models;
 using Common.Models.S3Compatible;
-using Common.Models.S3Compatible.Base;
 using DataAccessLayer.Entities;
 using DataAccessLayer.Entities.S3Compatible.Base;
 using CloudInteractionManager.S3Compatible.Base;
@@ -123,7 +122,8 @@ namespace S3GenericCloudReplicatorLogic
             })).Result;
             return new DownloadAdditionCheckResult()
             {
-                Code = result ? SwaggerClient.Enumerations.DownloadAdditionCheckResult.CanDownload : SwaggerClient.Enumerations.DownloadAdditionCheckResult.CanNotDownload,
+                // 0 lets the download start; any other code holds it back.
+                Code = result ? 0 : 1,
             };
         }
         public virtual Dictionary<string, List<BaseReplicationItemDownloadResponse>> GetReplicationItemsProgress()
@@ -166,6 +166,14 @@ namespace S3GenericCloudReplicatorLogic
                 LogError(e);
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Same lookup as the recovery path, with the paths taken from the snapshot's items.
+        /// </summary>
+        public virtual IList<ReplicationItem> GetReplicationItemsInfoForOrdinaryDownload(AuthModelBase credentials, Snapshot snapshot, CancellationToken cancellationToken)
+        {
+            return GetReplicationItemsInfoForRecoveryDownload(credentials, snapshot.ReplicationItems.Select(ri => ri.Path).ToList(), cancellationToken);
         }
 
         #endregion

@@ -76,8 +76,8 @@ namespace S3GenericCloudReplicatorLogic
                 // the file can be resumed rather than started again.
                 result = s3Operations.GetListOfMultipartUploadsAsync((TAuthModel) request.AuthenticationSettings, token).Result
                     .Any(u => u.UploadId == request.UploadId)
-                    ? S3UploadRequestCheckResult.OkNeedResume
-                    : S3UploadRequestCheckResult.Ok;
+                    ? S3UploadRequestCheckResult.Ok
+                    : S3UploadRequestCheckResult.UploadIdDoesNotExist;
             }
             catch (Exception e)
             {

@@ -72,6 +72,8 @@ namespace CloudInteractionManager.AzureInteraction
         {
             this.logger = logger;
             this.configuration = configuration;
+            // The helper reads the optional blob endpoint setting from this configuration.
+            AzureStorageHelper.Configuration = configuration;
             // The configured value is in megabytes and is stored in bytes. For example, 8 becomes
             // 8 * 1024 * 1024 = 8,388,608.
             this.partSize = partSize * 1024 * 1024;
@@ -378,7 +380,7 @@ namespace CloudInteractionManager.AzureInteraction
                 {
                     var blob = container.GetBlockBlobReference(item);
 
-                    _ = blob.SetStandardBlobTierAsync(tier);
+                    blob.SetStandardBlobTierAsync(tier).GetAwaiter().GetResult();
                 }
 
                 this.logger.LogInfo($"Setting acces tier to {tier} for items {StringHelper.IEnumerableToString(items, ", ")} was successfull");

@@ -5,7 +5,6 @@ using Common.Interfaces;
 using Common.Models;
 using Common.Models.S3Compatible;
 using CloudInteractionManager.Interfaces;
-using CloudInteractionManager.S3CompatibleBase.Interfaces;
 using CloudInteractionManager.S3CompatibleBase.S3;
 using DataAccessLayer;
 using DataAccessLayer.Entities;
@@ -14,7 +13,6 @@ using DataAccessLayer.Exceptions;
 using Microsoft.Extensions.Configuration;
 using ReplicatorCommon;
 using ReplicatorCommon.Interfaces;
-using ReplicatorCommon.Models;
 using ReplicatorCommon.Request;
 using S3GenericCloudReplicatorLogic.Interfaces;
 using System;
@@ -25,7 +23,6 @@ using System.Threading.Tasks;
 using Common.Helpers;
 using System.Security.Authentication;
 using System.IO;
-using Common.ExtensionMethods;
 using System.Collections;
 using ReplicatorCommon.Exceptions;
 using System.Dynamic;
@@ -79,7 +76,7 @@ namespace S3GenericCloudReplicatorLogic.Managers
                 // Each unfinished upload is re-checked against the uploader; Error and Cancelled
                 // abort the whole scan, while any other non-Ok code marks just this item as not
                 // resumable.
-                var result = uploader.CanUploadRequestBeAdded(uploadRequest, ref connectionId, job.CancellationTokenSource.Token);
+                var result = uploader.CanUploadRequestBeAdded(uploadRequest, out connectionId, job.CancellationTokenSource.Token);
                 if (result.Code == (int)S3UploadRequestCheckResult.Error)
                 {
                     throw new Exception(result.Information);
