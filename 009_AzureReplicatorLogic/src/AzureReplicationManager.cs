@@ -143,7 +143,7 @@ namespace AzureReplicatorLogic
             {
                 var uploadRequest = CreateUploadRequest(uji, job.CancellationTokenSource.Token);
                 string errorMsg = null;
-                var uploadCanBeAdded = uploader.CanUploadRequestBeAdded(uploadRequest, ref errorMsg, job.CancellationTokenSource.Token);
+                var uploadCanBeAdded = uploader.CanUploadRequestBeAdded(uploadRequest, out errorMsg, job.CancellationTokenSource.Token);
                 if (uploadCanBeAdded.Code == 3)
                 {
                     throw new Exception(uploadCanBeAdded.Information);
@@ -324,7 +324,7 @@ namespace AzureReplicatorLogic
         {
             var azureDownloadJob = (AzureDownloadJob)job;
             var azureSnapshotSettings = (AzureAuthSnapshotSettings)job.DownloadSnapshot.SnapshotSettings;
-            azureDownloadJob.AzureDownloadProgressState = AzureDownloadProgressState.Restored;
+            azureDownloadJob.AzureDownloadProgressState = Common.Models.Azure.AzureDownloadProgressState.RestoreFromAzure;
             // .Result blocks this thread until the cloud returns the container's current tier.
             var temp1 = azureValidationManager.GetStandardBlobTier(
                 logger,
@@ -345,7 +345,7 @@ namespace AzureReplicatorLogic
 
             logger.LogInfo("All downloads for job {0} completed", azureDownloadJob.Id);
             azureDownloadJob.Status = JobStatusEnum.Completed;
-            azureDownloadJob.AzureDownloadProgressState = AzureDownloadProgressState.Restored;
+            azureDownloadJob.AzureDownloadProgressState = Common.Models.Azure.AzureDownloadProgressState.RestoreFromAzure;
             downloadJobUnitOfWork.ModifyDownloadJob(azureDownloadJob);
 
             //Clear all JobItemRanges
@@ -380,9 +380,9 @@ namespace AzureReplicatorLogic
 
             azureDownloadJob.Status = JobStatusEnum.Completed;
             azureDownloadJob.Progress = 100;
-            // A snapshot recorded as in Archive is NotRestored. Any other location means a
-            // rehydration is taken to be underway.
-            azureDownloadJob.AzureDownloadProgressState = (azureSnapshotSettings.AzureAccessTierLocation == AzureAccessTierLocationEnum.Archive) ? AzureDownloadProgressState.NotRestored : AzureDownloadProgressState.InRestoringProcess;
+            // A snapshot recorded as in Archive is RequestedFromArchive. Any other location means
+            // a rehydration from Cool is taken to be underway.
+            azureDownloadJob.AzureDownloadProgressState = (azureSnapshotSettings.AzureAccessTierLocation == AzureAccessTierLocationEnum.Archive) ? Common.Models.Azure.AzureDownloadProgressState.RequestedFromArchive : Common.Models.Azure.AzureDownloadProgressState.RequestedFromCool;
             downloadJobUnitOfWork.ModifyDownloadJob(azureDownloadJob);
 
             //изменить время последнего запроса из архива, и перезаписать бд
@@ -898,7 +898,7 @@ namespace AzureReplicatorLogic
             }
             else
             {
-                return AzureAccessTierLocationEnum.Unknown;
+                return AzureAccessTierLocationEnum.None;
             }
         }
     }

@@ -40,6 +40,8 @@ namespace AzureReplicatorLogic
             // The region manager is built here rather than injected, so it always reads its
             // regions from the configuration passed to this constructor.
             RegionEndpointManager = new AzureRegionEndpointManager(configuration, logger);
+            // The Azure clients read the optional blob endpoint setting from this configuration.
+            AzureStorageHelper.Configuration = configuration;
         }
 
         /// <summary>
