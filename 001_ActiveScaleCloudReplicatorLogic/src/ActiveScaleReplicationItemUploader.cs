@@ -7,7 +7,6 @@ using CloudInteractionManager.ActiveScale.Exceptions;
 using CloudInteractionManager.ActiveScale.Interfaces;
 using ReplicatorCommon;
 using ReplicatorCommon.Interfaces;
-using ReplicatorCommon.Models;
 using S3GenericCloudReplicatorLogic;
 using System;
 using System.IO;

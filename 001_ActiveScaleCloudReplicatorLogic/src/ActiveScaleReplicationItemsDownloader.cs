@@ -48,8 +48,8 @@ namespace ActiveScaleCloudReplicatorLogic
                 {
                     DownloadProgressChangedHandler(new ActiveScaleDownloadProgress
                     {
-                        DownloadProgressState = ActiveScaleDownloadProgressState.Failed,
-                        DownloadType = DownloadType.Chunk,
+                        DownloadProgressState = Common.Models.ActiveScale.ActiveScaleDownloadProgressState.Failed,
+                        DownloadType = DownloadType.Multipart,
                         Path = r.OriginalFilePath,
                         IsCancelled = true,
                         JobMetaInfo = r.JobMetaInfo
@@ -101,8 +101,8 @@ namespace ActiveScaleCloudReplicatorLogic
             LogError(e);
             DownloadProgressChangedHandler(new ActiveScaleDownloadProgress
             {
-                DownloadProgressState = ActiveScaleDownloadProgressState.Failed,
-                DownloadType = DownloadType.Chunk,
+                DownloadProgressState = Common.Models.ActiveScale.ActiveScaleDownloadProgressState.Failed,
+                DownloadType = DownloadType.Multipart,
                 PartSize = r.PartSize,
                 Path = r.DownloadToFilePath,
                 IsError = true,

@@ -2,7 +2,6 @@ using Common.Interfaces;
 using Common.Models.ActiveScale;
 using CloudInteractionManager.ActiveScale;
 using ReplicatorCommon.Interfaces;
-using ReplicatorCommon.Models;
 using S3GenericCloudReplicatorLogic;
 
 namespace ActiveScaleCloudReplicatorLogic

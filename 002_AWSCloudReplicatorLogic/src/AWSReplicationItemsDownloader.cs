@@ -49,8 +49,8 @@ namespace AWSCloudReplicatorLogic
                 {
                     this.DownloadProgressChangedHandler(new AWSDownloadProgress
                     {
-                        DownloadProgressState = AWSDownloadProgressState.WaitingForRestore,
-                        DownloadType = CloudInteractionManager.S3CompatibleBase.S3.DownloadType.ChunkDownload,
+                        DownloadProgressState = AWSDownloadProgressState.RequestedFromGlacier,
+                        DownloadType = CloudInteractionManager.S3CompatibleBase.S3.DownloadType.Multipart,
                         Path = r.OriginalFilePath,
                         IsCancelled = true,
                         JobMetaInfo = r.JobMetaInfo
@@ -98,8 +98,8 @@ namespace AWSCloudReplicatorLogic
             this.LogError(e);
             this.DownloadProgressChangedHandler(new AWSDownloadProgress
             {
-                DownloadProgressState = AWSDownloadProgressState.WaitingForRestore,
-                DownloadType = CloudInteractionManager.S3CompatibleBase.S3.DownloadType.ChunkDownload,
+                DownloadProgressState = AWSDownloadProgressState.RequestedFromGlacier,
+                DownloadType = CloudInteractionManager.S3CompatibleBase.S3.DownloadType.Multipart,
                 PartSize = r.PartSize,
                 Path = r.DownloadToFilePath,
                 IsError = true,

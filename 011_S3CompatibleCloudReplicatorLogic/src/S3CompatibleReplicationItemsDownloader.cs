@@ -16,7 +16,6 @@ using Common.Helpers;
 using Common.Interfaces;
 using Common.Models;
 using Common.Models.S3Compatible;
-using Common.Models.S3CompatibleBase;
 using DataAccessLayer.Entities.S3Compatible;
 using ReplicatorCommon;
 using ReplicatorCommon.Exceptions;
@@ -72,8 +71,8 @@ namespace S3CompatibleCloudReplicatorLogic
         // its original path.
         requests.ForEachWithIndex((r, i) => DownloadProgressChangedHandler(new S3CompatibleDownloadProgress()
         {
-          DownloadProgressState = S3CompatibleDownloadProgressState.NotFound,
-          DownloadType = DownloadType.S3CompatibleReplicationItemDownloader,
+          DownloadProgressState = Common.Models.S3Compatible.S3CompatibleDownloadProgressState.NotFound,
+          DownloadType = DownloadType.Multipart,
           Path = r.OriginalFilePath,
           IsCancelled = true,
           JobMetaInfo = r.JobMetaInfo
@@ -121,8 +120,8 @@ namespace S3CompatibleCloudReplicatorLogic
 
       DownloadProgressChangedHandler(new S3CompatibleDownloadProgress()
       {
-        DownloadProgressState = S3CompatibleDownloadProgressState.NotFound,
-        DownloadType = DownloadType.S3CompatibleReplicationItemDownloader,
+        DownloadProgressState = Common.Models.S3Compatible.S3CompatibleDownloadProgressState.NotFound,
+        DownloadType = DownloadType.Multipart,
         PartSize = r.PartSize,
         Path = r.DownloadToFilePath,
         IsError = true,

@@ -1,6 +1,5 @@
 using CloudInteractionManager.S3Compatible.Interfaces;
 using Common.Interfaces;
-using Common.Models.S3CompatibleBase;
 using ReplicatorCommon.Interfaces;
 using S3GenericCloudReplicatorLogic;
 

@@ -4,6 +4,7 @@ using Common.Helpers;
 using Common.Interfaces;
 using Common.Models.Wasabi;
 using DataAccessLayer.Entities.Wasabi;
+using WasabiDownloadProgressState = Common.Models.Wasabi.WasabiDownloadProgressState;
 using CloudInteractionManager.S3CompatibleBase.S3;
 using CloudInteractionManager.S3Compatible.Base;
 using CloudInteractionManager.S3Compatible.Exceptions;
@@ -70,8 +71,8 @@ namespace WasabiCloudReplicatorLogic
                     // reports the local download path.
                     var progress = new WasabiDownloadProgress()
                     {
-                        DownloadProgressState = WasabiDownloadProgressState.None,
-                        DownloadType = DownloadType.RangeDownload,
+                        DownloadProgressState = WasabiDownloadProgressState.Unknown,
+                        DownloadType = DownloadType.Multipart,
                         Path = r.OriginalFilePath,
                         IsCancelled = true,
                         JobMetaInfo = r.JobMetaInfo
@@ -137,8 +138,8 @@ namespace WasabiCloudReplicatorLogic
 
             var progress = new WasabiDownloadProgress()
             {
-                DownloadProgressState = WasabiDownloadProgressState.None,
-                DownloadType = DownloadType.RangeDownload,
+                DownloadProgressState = WasabiDownloadProgressState.Unknown,
+                DownloadType = DownloadType.Multipart,
                 PartSize = r.PartSize,
                 Path = r.DownloadToFilePath,
                 IsError = true,

@@ -1,6 +1,5 @@
 using Common.Attributes;
 using Common.Interfaces;
-using Common.Models.Amazon;
 using Common.Models.Wasabi;
 using CloudInteractionManager.Wasabi.Interfaces;
 using DataAccessLayer.Entities.Wasabi;

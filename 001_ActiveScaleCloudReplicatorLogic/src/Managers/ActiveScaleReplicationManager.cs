@@ -5,7 +5,6 @@ using DataAccessLayer.Entities;
 using DataAccessLayer.Entities.ActiveScale;
 using ReplicatorCommon;
 using ReplicatorCommon.Interfaces;
-using ReplicatorCommon.Models;
 using S3GenericCloudReplicatorLogic.Managers;
 using System;
 
@@ -36,7 +35,7 @@ namespace ActiveScaleCloudReplicatorLogic.Managers
         protected override void HandleDownloadJobCanBePerfomed(DownloadJob job)
         {
             var adj = (ActiveScaleDownloadJob)job;
-            adj.ActiveScaleDownloadProgressState = ActiveScaleDownloadProgressState.Active;
+            adj.ActiveScaleDownloadProgressState = Common.Models.ActiveScale.ActiveScaleDownloadProgressState.RestoreFromS3;
         }
 
         protected override void HandleDownloadJobCompleted(DownloadJob job)
@@ -45,9 +44,9 @@ namespace ActiveScaleCloudReplicatorLogic.Managers
 
             logger.LogInfo("All downloads for job {0} completed", adj.Id);
             adj.Status = JobStatusEnum.Completed;
-            // A finished job is left in the Active progress state, not a separate completed state;
+            // A finished job is left in the RestoreFromS3 progress state, not a separate completed state;
             // Status carries Done.
-            adj.ActiveScaleDownloadProgressState = ActiveScaleDownloadProgressState.Active;
+            adj.ActiveScaleDownloadProgressState = Common.Models.ActiveScale.ActiveScaleDownloadProgressState.RestoreFromS3;
             // The job is saved before its item ranges are cleared, so ranges are released only
             // once Done is stored.
             downloadJobUnitOfWork.ModifyDownloadJob(adj);
@@ -65,7 +64,7 @@ namespace ActiveScaleCloudReplicatorLogic.Managers
             // picked up again.
             adj.Status = JobStatusEnum.Completed;
             adj.Progress = 100;
-            adj.ActiveScaleDownloadProgressState = ActiveScaleDownloadProgressState.Failed;
+            adj.ActiveScaleDownloadProgressState = Common.Models.ActiveScale.ActiveScaleDownloadProgressState.Failed;
 
             downloadJobUnitOfWork.ModifyDownloadJob(adj);
             lock (currentlyExecutingJobsLock)

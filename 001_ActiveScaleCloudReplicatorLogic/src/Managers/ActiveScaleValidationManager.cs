@@ -62,7 +62,7 @@ namespace ActiveScaleCloudReplicatorLogic.Managers
             {
                 throw new NoInternetConnectionException("No internet connection");
             }
-            else if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.InvalidCredentials)
+            else if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.ValidationFailed)
             {
                 throw new CredentialsValidationException(validationResult, "Validation failed");
             }
@@ -70,7 +70,7 @@ namespace ActiveScaleCloudReplicatorLogic.Managers
             {
                 throw new CredentialsValidationException(validationResult, "Invalid access or security key");
             }
-            else if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.S3InvalidRegion)
+            else if (validationResult.S3CredentialsModelValidationEnum == CloudReplicatorValidationAndErrorCodes.S3RegionDoesNotExist)
             {
                 throw new CredentialsValidationException(validationResult, "Region " + region + " does not exist");
             }

@@ -1,11 +1,9 @@
 using System;
 using Microsoft.AspNetCore.Mvc;
 using Common.Models;
-using Common.Enums;
 using Common.Exceptions;
 using ReplicatorCommon.Exceptions;
 using Microsoft.Extensions.Configuration;
-using DataAccessLayer.Context;
 using DataAccessLayer.Entities.AWS;
 using ReplicatorCommon;
 using ReplicatorCommon.Interfaces;
@@ -14,12 +12,10 @@ using AWSCloudReplicatorLogic.Interfaces;
 using ReplicatorCommon.Attributes;
 using Common.Models.S3Compatible;
 using Common.Models.AWS;
-using ReplicatorCommon.Validation;
 using S3GenericCloudReplicatorLogic.Interfaces;
 using Common;
 using Common.Helpers;
 using ReplicatorCommon.Helpers;
-using ReplicatorCommon.ControllerModels.Validation;
 
 namespace AWSCloudReplicatorLogic.Controllers
 {
@@ -148,7 +144,7 @@ namespace AWSCloudReplicatorLogic.Controllers
                 }
                 else
                 {
-                    var err = ModelConverter.Convert(ae, GenericCloudReplicatorValidationAndErrorCodes.GenericCloudReplicatorError.ToInt());
+                    var err = ModelConverter.Convert(ae, (int)CloudReplicatorValidationAndErrorCodes.RetentionConfigurationError);
                     return BadRequest(err);
                 }
             }
@@ -165,7 +161,7 @@ namespace AWSCloudReplicatorLogic.Controllers
             catch (Exception ex)
             {
                 Logger.LogError(ex.Message);
-                var err = ModelConverter.Convert(ex, GenericCloudReplicatorValidationAndErrorCodes.GenericCloudReplicatorError.ToInt());
+                var err = ModelConverter.Convert(ex, (int)CloudReplicatorValidationAndErrorCodes.RetentionConfigurationError);
                 return BadRequest(err);
             }
         }
@@ -193,7 +189,7 @@ namespace AWSCloudReplicatorLogic.Controllers
             {
                 var retString = $"Error getting all s3 regions. Message: {ex.Message}";
                 Logger.LogError( retString );
-                var error = ModelConverter.Convert(ex, GenericCloudReplicatorValidationAndErrorCodes.S3GetAllRegions.ToInt());
+                var error = ModelConverter.Convert(ex, (int)CloudReplicatorValidationAndErrorCodes.S3GetAllRegions);
                 return BadRequest(error);
             }
         }

@@ -1,14 +1,13 @@
 using System;
 using System.Linq;
 using System.Threading;
-using Common.Constants;
-using Common.Enums;
 using Common.Extensions;
 using Common.Helpers;
 using Common.Interfaces;
 using Common.Models.AWS;
 using DataAccessLayer.Entities;
 using DataAccessLayer.Entities.AWS;
+using AWSDownloadProgressState = Common.Models.AWS.AWSDownloadProgressState;
 using ReplicatorCommon;
 using ReplicatorCommon.Interfaces;
 using S3GenericCloudReplicatorLogic.Managers;
@@ -36,7 +35,7 @@ namespace AWSCloudReplicatorLogic.Managers
         /// </summary>
         protected override void HandleDownloadJobCanBePerfomed(DownloadJob job)
         {
-            ((AWSDownloadJob)job).AWSDownloadProgressState = AWSDownloadProgressState.WaitingRestoration;
+            ((AWSDownloadJob)job).AWSDownloadProgressState = AWSDownloadProgressState.RequestedFromGlacier;
         }
 
         /// <summary>
@@ -48,7 +47,7 @@ namespace AWSCloudReplicatorLogic.Managers
             var awsJob = (AWSDownloadJob)job;
             this.logger.LogInfo("All downloads for job {0} completed", awsJob.Id);
             awsJob.Status = JobStatusEnum.Completed;
-            awsJob.AWSDownloadProgressState = AWSDownloadProgressState.WaitingRestoration;
+            awsJob.AWSDownloadProgressState = AWSDownloadProgressState.RequestedFromGlacier;
             this.downloadJobUnitOfWork.ModifyDownloadJob(awsJob);
             foreach (var i in awsJob.DownloadJobItems)
             {

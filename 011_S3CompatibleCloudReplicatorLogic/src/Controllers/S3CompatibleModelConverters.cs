@@ -39,8 +39,8 @@ namespace S3CompatibleCloudReplicatorLogic.Controllers
           DownloadProgressState = s3CompatibleDownloadJob.S3CompatibleDownloadProgressState.ToString()
         },
         SnapshotId = s3CompatibleDownloadJob.DownloadSnapshot.Id,
-        Url = controller.Url.Action("GetDownload", "DownloadJob", new { jobId = download.Id }, controller.Request.Scheme),
-        SnapshotUrl = controller.Url.Action(nameof(ReplicatorCommon.ControllerModels.Controllers.SnapshotsController.Get), "Snapshots", new { snapshotId = s3CompatibleDownloadJob.DownloadSnapshot.Id }, controller.Request.Scheme),
+        Url = controller.Url.Action("GetDownload", "DownloadJob", new { id = download.Id }, controller.Request.Scheme),
+        SnapshotUrl = controller.Url.Action("Get", "Snapshots", new { id = s3CompatibleDownloadJob.DownloadSnapshot.Id }, controller.Request.Scheme),
       };
     }
     public override ValidationResultModelBase Convert(CredentialsModelValidationResult result)

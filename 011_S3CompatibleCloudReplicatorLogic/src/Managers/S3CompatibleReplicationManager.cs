@@ -25,7 +25,7 @@ namespace S3CompatibleCloudReplicatorLogic.Managers
 
     protected override void HandleDownloadJobCanBePerfomed(DownloadJob job)
     {
-      ((S3CompatibleDownloadJob)job).S3CompatibleDownloadProgressState = S3CompatibleDownloadProgressState.Ongoing;
+      ((S3CompatibleDownloadJob)job).S3CompatibleDownloadProgressState = Common.Models.S3Compatible.S3CompatibleDownloadProgressState.RestoreFromS3;
     }
 
     /// <summary>
@@ -37,7 +37,7 @@ namespace S3CompatibleCloudReplicatorLogic.Managers
       var downloadJob = (S3CompatibleDownloadJob)job;
       logger.LogInfo("All downloads for job {0} completed", downloadJob.Id);
       downloadJob.Status = JobStatusEnum.Completed;
-      downloadJob.S3CompatibleDownloadProgressState = S3CompatibleDownloadProgressState.Completed;
+      downloadJob.S3CompatibleDownloadProgressState = Common.Models.S3Compatible.S3CompatibleDownloadProgressState.Completed;
       downloadJobUnitOfWork.ModifyDownloadJob(downloadJob);
 
       foreach (DownloadJobItem downloadJobItem in job.DownloadJobItems)
@@ -55,7 +55,7 @@ namespace S3CompatibleCloudReplicatorLogic.Managers
       var downloadJob = (S3CompatibleDownloadJob)job;
       downloadJob.Status = JobStatusEnum.Completed;
       downloadJob.Progress = 100;
-      downloadJob.S3CompatibleDownloadProgressState = S3CompatibleDownloadProgressState.NotFound;
+      downloadJob.S3CompatibleDownloadProgressState = Common.Models.S3Compatible.S3CompatibleDownloadProgressState.NotFound;
       downloadJobUnitOfWork.ModifyDownloadJob(downloadJob);
 
       // Frees this job type's slot so another job of the same type can start; the shared lock

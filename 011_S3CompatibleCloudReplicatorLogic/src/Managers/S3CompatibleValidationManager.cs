@@ -62,7 +62,7 @@ namespace S3CompatibleCloudReplicatorLogic.Managers
           throw new CredentialsValidationException(result, $"Validation failed");
         case Common.CloudReplicatorValidationAndErrorCodes.InvalidCredentials:
           throw new CredentialsValidationException(result, $"Invalid access or security key");
-        case Common.CloudReplicatorValidationAndErrorCodes.S3InvalidRegion:
+        case Common.CloudReplicatorValidationAndErrorCodes.S3RegionDoesNotExist:
           throw new CredentialsValidationException(result, $"Region {region} does not exist");
         case Common.CloudReplicatorValidationAndErrorCodes.BucketDoesNotExist:
           throw new CredentialsValidationException(result, $"Bucket does not exist. Bucket name: '{bucket}'");

@@ -33,7 +33,7 @@ namespace S3GenericCloudReplicatorLogic.Managers
     /// Base for S3-compatible replicators: binds the generic job, auth, snapshot and settings types
     /// to their S3 forms and adds S3 validation parameters for credential checks.
     /// </summary>
-    public abstract class S3ReplicationManager<TS3UploadJob, TS3DownloadJob, TS3AuthModel, TS3AuthModelShort, TS3Snapshot, TS3AuthSnapshotSettings, TS3BrowsingParametersModel, TS3ValidationParameters> : GenericReplicationManager<TS3UploadJob, TS3DownloadJob, TS3AuthModel, TS3AuthModelShort, TS3Snapshot, TS3AuthSnapshotSettings, TS3BrowsingParametersModel>
+    public abstract partial class S3ReplicationManager<TS3UploadJob, TS3DownloadJob, TS3AuthModel, TS3AuthModelShort, TS3Snapshot, TS3AuthSnapshotSettings, TS3BrowsingParametersModel, TS3ValidationParameters> : GenericReplicationManager<TS3UploadJob, TS3DownloadJob, TS3AuthModel, TS3AuthModelShort, TS3Snapshot, TS3AuthSnapshotSettings, TS3BrowsingParametersModel>
         where TS3UploadJob : S3UploadJob, new()
         where TS3DownloadJob : S3DownloadJob, new()
         where TS3AuthModel : S3AuthModelBase, new()

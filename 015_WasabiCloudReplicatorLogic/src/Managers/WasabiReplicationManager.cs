@@ -3,8 +3,7 @@ using Common.Models.Wasabi;
 using CloudInteractionManager.Wasabi.Interfaces;
 using DataAccessLayer.Entities;
 using DataAccessLayer.Entities.Wasabi;
-using DataAccessLayer.JobMetaInfoModels;
-using DataAccessLayer.UOW.Wasabi;
+using WasabiDownloadProgressState = Common.Models.Wasabi.WasabiDownloadProgressState;
 using Microsoft.Extensions.Configuration;
 using ReplicatorCommon.Interfaces;
 using S3GenericCloudReplicatorLogic.Managers;
@@ -42,7 +41,7 @@ namespace WasabiCloudReplicatorLogic.Managers
 
             // Only the in-memory state changes here; nothing is persisted through the unit of
             // work.
-            fakeJob.WasabiDownloadProgressState = WasabiDownloadProgressState.Downloading;
+            fakeJob.WasabiDownloadProgressState = WasabiDownloadProgressState.RestoreFromS3;
         }
 
         protected override void HandleDownloadJobCompleted(DownloadJob job)
@@ -51,9 +50,9 @@ namespace WasabiCloudReplicatorLogic.Managers
 
             logger.LogInfo("All downloads for job {0} completed", fakeJob.Id);
             fakeJob.Status = JobStatusEnum.Completed;
-            // A completed job keeps the Downloading state rather than None, unlike the
+            // A completed job keeps the RestoreFromS3 state rather than Unknown, unlike the
             // cannot-be-performed path.
-            fakeJob.WasabiDownloadProgressState = WasabiDownloadProgressState.Downloading;
+            fakeJob.WasabiDownloadProgressState = WasabiDownloadProgressState.RestoreFromS3;
           
             // The job is saved before its item ranges are cleared, so the completed status is
             // stored even if clearing a range fails.
@@ -74,7 +73,7 @@ namespace WasabiCloudReplicatorLogic.Managers
 
             fakeJob.Status = JobStatusEnum.Completed; // we close the job
             fakeJob.Progress = 100; // set progress as 100%
-            fakeJob.WasabiDownloadProgressState = WasabiDownloadProgressState.None;
+            fakeJob.WasabiDownloadProgressState = WasabiDownloadProgressState.Unknown;
 
             downloadJobUnitOfWork.ModifyDownloadJob(fakeJob);
 

@@ -1,4 +1,5 @@
 using Amazon;
+using Common;
 using Common.Interfaces;
 using Common.Models;
 using Common.Models.Wasabi;
@@ -8,6 +9,7 @@ using ReplicatorCommon.Exceptions;
 using ReplicatorCommon.Interfaces;
 using S3GenericCloudReplicatorLogic.Interfaces;
 using S3GenericCloudReplicatorLogic.Managers;
+using WasabiCloudReplicatorLogic.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;

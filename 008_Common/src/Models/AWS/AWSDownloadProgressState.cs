@@ -8,5 +8,6 @@ namespace Common.Models.AWS
         Unknown = 0,
         RestoreFromS3 = 1,
         RequestedFromGlacier = 2,
+        RestorationFailed = 3,
     }
 }

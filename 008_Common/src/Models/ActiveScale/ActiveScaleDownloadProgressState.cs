@@ -7,5 +7,6 @@ namespace Common.Models.ActiveScale
     {
         Unknown = 0,
         RestoreFromS3 = 1,
+        Failed = 2,
     }
 }

@@ -7,5 +7,7 @@ namespace Common.Models.S3Compatible
     {
         Unknown = 0,
         RestoreFromS3 = 1,
+        Completed = 2,
+        NotFound = 3,
     }
 }

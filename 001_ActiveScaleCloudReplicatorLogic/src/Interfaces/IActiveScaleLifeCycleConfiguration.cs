@@ -1,0 +1,11 @@
+using S3GenericCloudReplicatorLogic.Interfaces;
+
+namespace ActiveScaleCloudReplicatorLogic.Interfaces
+{
+    /// <summary>
+    /// ActiveScale bucket lifecycle configuration.
+    /// </summary>
+    public interface IActiveScaleLifeCycleConfiguration : IS3LifeCycleConfigurator
+    {
+    }
+}
