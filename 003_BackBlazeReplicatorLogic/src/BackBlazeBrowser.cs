@@ -1,4 +1,3 @@
-using CloudBrowserCommon;
 using Common.Interfaces;
 using Common.Models.BackBlaze;
 using ReplicatorCommon;

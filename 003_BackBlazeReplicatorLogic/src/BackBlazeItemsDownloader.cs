@@ -144,7 +144,7 @@ namespace BackBlazeReplicatorLogic
                     string errorMsg = string.Empty;
                     // Deletion retries up to 10 times, 5 seconds apart, so one file can hold this
                     // handler for roughly 50 seconds; a failure is only logged.
-                    if (!FileHelper.SafeDeleteWithRetryCount(p, maxRetryCountForFileDeleting, delayBetweenRetriesSec, ref errorMsg))
+                    if (!FileHelper.SafeDeleteWithRetryCount(p, maxRetryCountForFileDeleting, delayBetweenRetriesSec, out errorMsg))
                     {
                         this.logger.LogInfo($"Failed to delete file {p}. Error: {errorMsg}");
                     }

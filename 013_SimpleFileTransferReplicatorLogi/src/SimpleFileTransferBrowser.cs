@@ -5,9 +5,7 @@ using Common.Models;
 using Common.Models.SimpleFileTransfer;
 using DataAccessLayer.Entities;
 using ReplicatorCommon;
-using ReplicatorCommon.Constants;
 using ReplicatorCommon.Generic;
-using ReplicatorCommon.HelperClasses;
 using ReplicatorCommon.Interfaces;
 
 namespace SimpleFileTransferReplicatorLogic

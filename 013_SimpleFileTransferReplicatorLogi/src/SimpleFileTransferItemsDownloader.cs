@@ -12,7 +12,6 @@ using DataAccessLayer.Entities;
 using DataAccessLayer.Entities.SimpleFileTransfer;
 using ReplicatorCommon;
 using ReplicatorCommon.Generic;
-using ReplicatorCommon.HelperClasses;
 using ReplicatorCommon.Interfaces;
 using CloudInteractionManager.SimpleFileTransfer;
 

@@ -7,14 +7,12 @@ using Common.EventArgs;
 using DataAccessLayer.Entities;
 using ReplicatorCommon;
 using ReplicatorCommon.Generic;
-using ReplicatorCommon.HelperClasses;
 using System.IO;
 using Common.Helpers;
 using Common.Interfaces;
 using Common.Models;
 using Common.Models.SimpleFileTransfer;
 using ReplicatorCommon.Interfaces;
-using ReplicatorCommon.Models;
 using ReplicatorCommon.Request;
 using CloudInteractionManager.SimpleFileTransfer;
 

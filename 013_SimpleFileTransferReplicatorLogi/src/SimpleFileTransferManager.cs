@@ -17,6 +17,7 @@ using ReplicatorCommon;
 using ReplicatorCommon.Exceptions;
 using ReplicatorCommon.Interfaces;
 using ReplicatorCommon.Request;
+using SimpleFileTransferDownloadProgressState = Common.Models.SimpleFileTransfer.SimpleFileTransferDownloadProgressState;
 
 namespace SimpleFileTransferReplicatorLogic
 {
@@ -420,8 +421,8 @@ namespace SimpleFileTransferReplicatorLogic
                 var request = CreateUploadRequest(i, job.CancellationTokenSource.Token);
                 string err = null;
                 UploadAdditionCheckResult checkResult =
-                    uploader.CanUploadRequestBeAdded(request, ref err, job.CancellationTokenSource.Token);
-                if (checkResult.Code != UploadAdditionCheckResultCode.Ok)
+                    uploader.CanUploadRequestBeAdded(request, out err, job.CancellationTokenSource.Token);
+                if (checkResult.Code != (int)SimpleFileTransferUploadRequestCheckResult.Ok)
                 {
                     logger.LogError($"FindInvalidUploads. Item: {i.ReplicationItem.Path}. Upload id: {i.UploadId}. Result: {checkResult}");
                     toReupload.Add(i);
@@ -442,7 +443,7 @@ namespace SimpleFileTransferReplicatorLogic
                 // A verification exception marks the job as failed and is rethrown. A false result
                 // marks it as failed and throws NotAllItemsUploaded with the message from the
                 // check.
-                res = VerifyAllItemsAreUploaded(job, out err);
+                res = VerifyAllItemsAreUploaded(job, ref err);
             }
             catch (Exception e)
             {
@@ -480,7 +481,7 @@ namespace SimpleFileTransferReplicatorLogic
         {
             // job is casted to SimpleFileTransferDownloadJob
             ((SimpleFileTransferDownloadJob) job).SimpleFileTransferDownloadProgressState =
-                SimpleFileTransferDownloadProgressState.InProcess;
+                SimpleFileTransferDownloadProgressState.RestoreFromDisk;
         }
 
         protected override void HandleDownloadJobCompleted(DownloadJob job)
@@ -490,7 +491,7 @@ namespace SimpleFileTransferReplicatorLogic
             var j = (SimpleFileTransferDownloadJob) job;
             j.Status = JobStatusEnum.Completed;
             j.SimpleFileTransferDownloadProgressState =
-                SimpleFileTransferDownloadProgressState.InProcess;
+                SimpleFileTransferDownloadProgressState.RestoreFromDisk;
             downloadJobUnitOfWork.ModifyDownloadJob(j);
             // Ranges are cleared only after the completed job is saved.
             foreach (var i in j.DownloadJobItems)
@@ -515,7 +516,7 @@ namespace SimpleFileTransferReplicatorLogic
             j.Status = JobStatusEnum.Completed;
             j.Progress = 100;
             j.SimpleFileTransferDownloadProgressState =
-                SimpleFileTransferDownloadProgressState.InProcess;
+                SimpleFileTransferDownloadProgressState.RestoreFromDisk;
             downloadJobUnitOfWork.ModifyDownloadJob(j);
             lock (currentlyExecutingJobsLock)
             {

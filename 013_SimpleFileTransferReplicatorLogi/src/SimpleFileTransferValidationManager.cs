@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Threading.Tasks;
 using Common.Interfaces;
@@ -68,6 +69,14 @@ namespace SimpleFileTransferReplicatorLogic
             {
                 throw new Exception("Expecting credentials of type " + typeof(SimpleFileTransferAuthModel).Name + ", but found " + credentials.GetType().Name);
             }
+        }
+
+        /// <summary>
+        /// A local or network folder has no endpoint regions: the list is empty.
+        /// </summary>
+        public List<EndpointRegionModel> GetEndpointRegions()
+        {
+            return new List<EndpointRegionModel>();
         }
     }
 }

@@ -1,6 +1,5 @@
 using BackBlazeReplicatorLogic.Interfaces;
 using Common;
-using Common.BackBlazeModelConverters;
 using Common.Helpers;
 using Common.Interfaces;
 using Common.Models;
@@ -81,9 +80,9 @@ namespace BackBlazeReplicatorLogic.Controllers
                 }
 
                 await BackBlazeBucketConfiguration.ConfigureBucket(credentials, lifeCycleRule.DaysFromHidingToDeleting, lifeCycleRule.DaysFromUploadingToHiding, lifeCycleRule.FileNamePrefix, CancellationToken.None);
-				// An empty ProcessOperationModelResult signals success; the client gets no rule
-				// details back.
-				return Ok(ModelConverter.Convert(new ProcessOperationModelResult()));
+				// A ProcessOperationModelResult with code Ok signals success; the client gets no
+				// rule details back.
+				return Ok(ModelConverter.Convert(new ProcessOperationModelResult(CloudReplicatorValidationAndErrorCodes.Ok)));
             }
 			catch (NoInternetConnectionException no)
 			{

@@ -59,7 +59,11 @@ namespace CloudInteractionManager.BackBlaze
             int.Parse(configuration["BackBlazeParallelFilesUpload"]),
             int.Parse(configuration["BackBlazeParallelFilesDownload"])
             )
-        { this.configuration = configuration; }
+        {
+            this.configuration = configuration;
+            // The clients read the optional authorize address setting from this configuration.
+            BackBlazeOperationsClient.Configuration = configuration;
+        }
 
         public BackBlazeOperations(ILog logger,
             int maxRetryCount,

@@ -8,6 +8,7 @@ using Common.Helpers;
 using Common.Interfaces;
 using Common.Models.BackBlaze;
 using Common.Streams;
+using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Concurrent;
@@ -30,6 +31,18 @@ namespace CloudInteractionManager.BackBlaze.Client
         /// Appended to each method name in the start-of-call log line.
         /// </summary>
         private const string CommandExecutionStartedMessage = "command execution started";
+
+        /// <summary>
+        /// Configuration key of the address b2_authorize_account is sent to, for example
+        /// http://127.0.0.1:8180 for the B2 stand-in. Unset or empty, the public address is used.
+        /// </summary>
+        public const string AuthorizeUrlConfigurationKey = "BackBlazeAuthorizeUrl";
+
+        /// <summary>
+        /// The configuration the authorize address is read from. The BackBlaze classes that get the
+        /// service configuration hand it over here; while it is null the public address is used.
+        /// </summary>
+        public static IConfiguration Configuration { get; set; }
 
         /// <summary>
         /// Shared by every instance in the process and keyed by account id, so clients for the same
@@ -957,9 +970,11 @@ namespace CloudInteractionManager.BackBlaze.Client
         {
             try
             {
-                // Authorization always goes to this fixed endpoint. All later calls use the ApiUrl
-                // and DownloadUrl that its response returns.
-                var path = "https://api.backblazeb2.com/b2api/" + apiVersion + "/b2_authorize_account";
+                // Authorization goes to the configured address, or to the public one when none is
+                // set. All later calls use the ApiUrl and DownloadUrl that its response returns.
+                var configuredUrl = Configuration?[AuthorizeUrlConfigurationKey];
+                var authorizeUrl = string.IsNullOrWhiteSpace(configuredUrl) ? "https://api.backblazeb2.com" : configuredUrl.TrimEnd('/');
+                var path = authorizeUrl + "/b2api/" + apiVersion + "/b2_authorize_account";
                 // HTTP Basic credentials: base64 of "accountId:applicationKey".
                 var basic = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{accountId}:{applicationKey}"));
                 var requestHeaders = Headers("Authorization", "Basic " + basic);
