@@ -1,7 +1,6 @@
 using CloudReplicatorServiceConsoleHost.DependencyInjectionExtension;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Configuration;
-using ReplicatorCommon.Replicator;
 using NLog;
 
 namespace CloudReplicatorServiceConsoleHost

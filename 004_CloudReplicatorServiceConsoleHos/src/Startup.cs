@@ -111,15 +111,13 @@ namespace CloudReplicatorServiceConsoleHost
 			// replicator assemblies by reading the ICloudReplicator registration added here.
 			RegisterServices(services);
 			RegisterControllers(services);
+			// Console and debug loggers (the debug one is very verbose and costs performance).
+			services.AddLogging(builder => builder.AddConfiguration(Configuration.GetSection("Logging")).AddConsole().AddDebug());
 		}
 
 		// This method gets called by the runtime. Use this method to configure the HTTP request pipeline
 		public void Configure(IApplicationBuilder app, IHostingEnvironment env, ILoggerFactory loggerFactory)
 		{
-			loggerFactory.AddConsole(Configuration.GetSection("Logging"));
-
-			// Usage for debugging only (debug configuration), very verbose, causes performance hit.
-			loggerFactory.AddDebug();
 
 			app.UseMvc();
 
@@ -234,7 +232,7 @@ namespace CloudReplicatorServiceConsoleHost
 			services.AddTransient<ActiveScaleSnapshotRemover>();
 			services.AddTransient<S3CompatibleSnapshotRemover>();
 
-			services.AddTransient<AWSLifeCycleConfigurator>();
+			services.AddTransient<AWSCloudReplicatorLogic.AWSLifeCycleConfigurator>();
 			services.AddTransient<BackBlazeBucketConfiguration>();
 			services.AddTransient<WasabiLifeCycleConfigurator>();
 			services.AddTransient<CloudianLifeCycleConfigurator>();
@@ -450,7 +448,7 @@ namespace CloudReplicatorServiceConsoleHost
 				.Build(AddServiceTypesEnum.AddTransient);
 
 			services.AddByName<IAWSLifeCycleConfigurator>()
-				.Add<AWSLifeCycleConfigurator>(aws)
+				.Add<AWSCloudReplicatorLogic.AWSLifeCycleConfigurator>(aws)
 				.Build(AddServiceTypesEnum.AddTransient);
 			services.AddByName<IBackBlazeBucketConfiguration>()
 				.Add<BackBlazeBucketConfiguration>(backblaze)

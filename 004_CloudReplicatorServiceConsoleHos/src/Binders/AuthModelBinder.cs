@@ -10,7 +10,6 @@ using Common.Models.Azure;
 using Common.Models.SimpleFileTransfer;
 using Common.Models.BackBlaze;
 using Common.Models.AWS;
-using Common.Models.BackBlaze.Data;
 using Common.Models.Wasabi;
 using Common.Models.Cloudian;
 using Common.Models.ActiveScale;

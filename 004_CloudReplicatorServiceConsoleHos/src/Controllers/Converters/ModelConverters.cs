@@ -3,7 +3,6 @@ using DataAccessLayer.Entities;
 using ReplicatorCommon.Exceptions;
 using Microsoft.AspNetCore.Mvc;
 using Common.Models;
-using ReplicatorCommon.Models;
 
 namespace CloudReplicatorServiceConsoleHost.Controllers.Converters
 {
@@ -26,7 +25,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.Converters
                 Size = item.Size,
                 Location = item.Location.ToString(),
                 SnapshotId = item.Snapshot.Id,
-                SnapshotUrl = controller.Url.Action(nameof(Controllers.SnapshotsController.Get), nameof(Controllers.SnapshotsController).Replace("Controller", ""), new { id = item.Snapshot.Id }, scheme: controller.Request.Scheme)
+                SnapshotUrl = controller.Url.Action(nameof(Controllers.V2.SnapshotsController.Get), nameof(Controllers.V2.SnapshotsController).Replace("Controller", ""), new { id = item.Snapshot.Id }, protocol: controller.Request.Scheme)
             };
         }
 
@@ -42,9 +41,9 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.Converters
                 Status = upload.Status.ToString(),
                 ErrorMessage = upload.ErrorMessage,
                 Progress = upload.Progress,
-                Url = controller.Url.Action("GetUpload", "AWSUploadJobs", new { uploadId = upload.Id }, scheme: controller.Request.Scheme),
+                Url = controller.Url.Action("GetUpload", "AWSUploadJobs", new { uploadId = upload.Id }, protocol: controller.Request.Scheme),
                 SnapshotId = upload.UploadSnapshot.Id,
-                SnapshotUrl = controller.Url.Action(nameof(Controllers.SnapshotsController.Get), nameof(Controllers.SnapshotsController).Replace("Controller", ""), new { id = upload.UploadSnapshot.Id }, scheme: controller.Request.Scheme),
+                SnapshotUrl = controller.Url.Action(nameof(Controllers.V2.SnapshotsController.Get), nameof(Controllers.V2.SnapshotsController).Replace("Controller", ""), new { id = upload.UploadSnapshot.Id }, protocol: controller.Request.Scheme),
             };
         }
 
@@ -57,8 +56,8 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.Converters
             return new SnapshotModel()
             {
                 Id = snapshot.Id,
-                Url = controller.Url.Action(nameof(Controllers.SnapshotsController.Get), nameof(Controllers.SnapshotsController).Replace("Controller", ""), new { id = snapshot.Id }, scheme: controller.Request.Scheme),
-                ItemsUrl = controller.Url.Action(nameof(Controllers.SnapshotsController.GetSnapshotItems), nameof(Controllers.SnapshotsController).Replace("Controller", ""), new { id = snapshot.Id }, scheme: controller.Request.Scheme),
+                Url = controller.Url.Action(nameof(Controllers.V2.SnapshotsController.Get), nameof(Controllers.V2.SnapshotsController).Replace("Controller", ""), new { id = snapshot.Id }, protocol: controller.Request.Scheme),
+                ItemsUrl = controller.Url.Action(nameof(Controllers.V2.SnapshotsController.GetSnapshotItems), nameof(Controllers.V2.SnapshotsController).Replace("Controller", ""), new { id = snapshot.Id }, protocol: controller.Request.Scheme),
                 Name = snapshot.Name,
                 Created = snapshot.CreationDate,
                 Status = snapshot.SnapshotStatus.ToString(),
@@ -109,7 +108,7 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.Converters
                 ErrorMessage = download.ErrorMessage,
                 Progress = new DownloadProgressModel() { Progress = download.Progress },
                 SnapshotId = download.DownloadSnapshot.Id,
-                SnapshotUrl = controller.Url.Action(nameof(Controllers.SnapshotsController.Get), nameof(Controllers.SnapshotsController).Replace("Controller", ""), new { id = download.DownloadSnapshot.Id }, scheme: controller.Request.Scheme),
+                SnapshotUrl = controller.Url.Action(nameof(Controllers.V2.SnapshotsController.Get), nameof(Controllers.V2.SnapshotsController).Replace("Controller", ""), new { id = download.DownloadSnapshot.Id }, protocol: controller.Request.Scheme),
             };
         }
 
