@@ -207,6 +207,7 @@ namespace CloudReplicatorServiceConsoleHost
 			services.AddSingleton<S3CompatibleReplicationManager>();
 
 			services.AddSingleton<AWSCloudReplicator>();
+			services.AddSingleton<SimpleFileTransferReplicator>();
 			services.AddSingleton<BackBlazeReplicator>();
 			services.AddSingleton<AzureReplicator>();
 			services.AddSingleton<WasabiCloudReplicator>();
@@ -249,10 +250,9 @@ namespace CloudReplicatorServiceConsoleHost
 			string activeScale = "ActiveScaleCloudReplicator";
 			string s3Compatible = "S3CompatibleCloudReplicator";
 
-			// SimpleFileTransfer has no ICloudReplicator entry, so it is never part of the
-			// assembly scan in GetReplicatorsAssemblyNames.
 			services.AddByName<ICloudReplicator>()
 				.Add<AWSCloudReplicator>(aws)
+				.Add<SimpleFileTransferReplicator>(simpleFileTransfer)
 				.Add<BackBlazeReplicator>(backblaze)
 				.Add<AzureReplicator>(azure)
 				.Add<WasabiCloudReplicator>(wasabi)

@@ -52,7 +52,11 @@ namespace CloudReplicatorServiceConsoleHost.Helpers
             {"AWSCloudReplicator", new KeyValuePair<int, string> (2, "Amazon S3 and Amazon Glacier")},
             {"BackBlazeReplicator", new KeyValuePair<int, string> (4, "Backblaze B2 Cloud Storage")},
             {"AzureReplicator", new KeyValuePair<int, string> (16, "Microsoft Azure Cloud Storage")},
+            {"SimpleFileTransferReplicator", new KeyValuePair<int, string> (1, "Simple File Transfer")},
             {"S3CompatibleCloudReplicator", new KeyValuePair<int, string> (32, "Amazon S3 Compatible")},
+            {"WasabiCloudReplicator", new KeyValuePair<int, string> (8, "Wasabi Hot Cloud Storage")},
+            {"CloudianCloudReplicator", new KeyValuePair<int, string> (64, "Cloudian HyperStore")},
+            {"ActiveScaleCloudReplicator", new KeyValuePair<int, string> (128, "Quantum ActiveScale")},
         };
 
         /// <summary>
