@@ -403,6 +403,15 @@ namespace MiveRel.ClusterService.Plugins.Swordfish
             };
             _clusterObjects.Add(chassisColl.Uid, chassisColl);
 
+            // No members: the cache is keyed by Uid, and each node's Uid is taken by its
+            // ComputerSystem under StorageSystems.
+            System1Collection systemsColl = new System1Collection()
+            {
+                Parent = ServiceRoot
+            };
+            systemsColl.Initialize(new List<Base>(), null);
+            _clusterObjects.Add(systemsColl.Uid, systemsColl);
+
             // One chassis has a fixed Uid. A second one is built by ChassisMapper without a DTO.
             Chassis newChasris = new Chassis()
             {

@@ -72,6 +72,7 @@ namespace Swordfish.Tests
         [InlineData("StorageSystems/node-1/EthernetInterfaces", "/redfish/v1/StorageSystems/node-1/EthernetInterfaces/eth0", "/redfish/v1/StorageSystems/node-1/EthernetInterfaces/eth1")]
         [InlineData("StorageSystems/node-2/EthernetInterfaces/eth0/VLANs", "/redfish/v1/StorageSystems/node-2/EthernetInterfaces/eth0/VLANs/100", "/redfish/v1/StorageSystems/node-2/EthernetInterfaces/eth0/VLANs/200")]
         [InlineData("Chassis", "/redfish/v1/Chassis/Chassis1U", "/redfish/v1/Chassis/StorageChassis1")]
+        [InlineData("Systems")] // no members: each node's Uid is its ComputerSystem's, under StorageSystems
         public void CollectionsListTheClusterObjects(string path, params string[] members)
         {
             JObject collection = Get(path);
@@ -95,6 +96,7 @@ namespace Swordfish.Tests
         [InlineData("Chassis/StorageChassis1", "Thermal['@odata.id']", "/redfish/v1/Chassis/StorageChassis1/Thermal")]
         [InlineData("Chassis/StorageChassis1/Thermal", "Fans[1]['@odata.id']", "/redfish/v1/Chassis/StorageChassis1/Thermal#/Fans/1")]
         [InlineData("Chassis/StorageChassis1/Power", "PowerSupplies[2].Status.State", "Absent")]
+        [InlineData("Systems", "['@odata.id']", "/redfish/v1/Systems")] // the service root's link
         public void ItemsCarryTheirFields(string path, string field, string expected)
         {
             Assert.Equal(expected, (string)Get(path).SelectToken(field));
@@ -180,7 +182,6 @@ namespace Swordfish.Tests
         [InlineData("Chassis/nope")]
         [InlineData("Chassis/Chassis1U/Thermal")] // a chassis without thermal data
         [InlineData("Chassis/nope/Power")]
-        [InlineData("Systems")] // the plug-in builds no System1Collection
         [InlineData("Systems/nope")]
         public void UnknownIdsGiveNotFound(string path)
         {

@@ -1,7 +1,7 @@
 namespace MiveRel.ClusterService.Plugins.Swordfish.Models.Redfish
 {
     /// <summary>
-    /// Collection of System1 resources under the Uid "System" with no parent.
+    /// Collection of System1 resources under the Uid "Systems", the link the service root gives.
     /// </summary>
     public class System1Collection : BaseCollection<System1>
     {
@@ -13,6 +13,6 @@ namespace MiveRel.ClusterService.Plugins.Swordfish.Models.Redfish
         public static readonly string DefaultName = "System Collection";
         // ReSharper disable once InconsistentNaming
 
-        public static readonly string DefaultUid = "System";
+        public static readonly string DefaultUid = "Systems";
     }
 }
