@@ -231,9 +231,9 @@ namespace ReplicatorCommon
             Snapshot snapshot = null;
             try
             {
-                if (!(credentialsBase is TCredentials))
+                if (!(credentialsBase is TCredentialsShort))
                 {
-                    throw new Exception("Invalid credentials type. Expecting " + typeof(TCredentials).Name);
+                    throw new Exception("Invalid credentials type. Expecting " + typeof(TCredentialsShort).Name);
                 }
 
                 snapshot = this.replicationUnitOfWork.GetSnapshots<TSnapshot>(new List<int> { snapshotId }).FirstOrDefault();
@@ -620,7 +620,7 @@ namespace ReplicatorCommon
                 var ids = activeJobs.Select(j => j.Id).IEnumerableToString();
                 throw new DeleteSnapshotException(string.Format("The following jobs: {0} associated with snapshot {1} are running", ids, snapshotId) , snapshotId, activeJobs.Select(j => j.Id).ToList());
             }
-            return DeleteSnapshotFromDatabase(snapshotId);
+            return DeleteSnapshotFromCloud(snapshotId);
 
         }
 

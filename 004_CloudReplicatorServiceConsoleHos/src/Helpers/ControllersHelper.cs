@@ -71,7 +71,6 @@ namespace CloudReplicatorServiceConsoleHost.Helpers
             {
                 // The checks compare exact runtime types, so a subclass of a listed replicator
                 // gets the base ModelConverters, not its parent's converters.
-                // ActiveScaleCloudReplicator has no branch here and also gets the base converters.
                 if (replicator.GetType() == typeof(AWSCloudReplicator))
                     return new AWSModelConverters();
 
@@ -92,6 +91,9 @@ namespace CloudReplicatorServiceConsoleHost.Helpers
 
                 if (replicator.GetType() == typeof(S3CompatibleCloudReplicator))
                     return new S3CompatibleModelConverters();
+
+                if (replicator.GetType() == typeof(ActiveScaleCloudReplicator))
+                    return new ActiveScaleModelConverters();
             }
             return new ModelConverters();
         }
@@ -155,8 +157,6 @@ namespace CloudReplicatorServiceConsoleHost.Helpers
         /// <returns>ValidationParams instance for recovery download <see cref="ValidationParamsBase"/></returns>
         public static ValidationParamsBase GetValidationParamsForRecoveryDownload(ICloudReplicator replicator)
         {
-            // This list has no ActiveScaleCloudReplicator branch, unlike job creation, so
-            // ActiveScale recovery downloads are checked with the base ValidationParamsBase.
             if (replicator.GetType() == typeof(AWSCloudReplicator))
                 return InitializeAWSValidationParameters();
 
@@ -178,6 +178,9 @@ namespace CloudReplicatorServiceConsoleHost.Helpers
             if (replicator.GetType() == typeof(S3CompatibleCloudReplicator))
                 return new S3CompatibleValidationParameters();
 
+            if (replicator.GetType() == typeof(ActiveScaleCloudReplicator))
+                return new ActiveScaleValidationParameters();
+
             return new ValidationParamsBase();
         }
 
@@ -192,12 +195,23 @@ namespace CloudReplicatorServiceConsoleHost.Helpers
         /// <returns>List of download models</returns>
         public static TResult GetDownloadModels<TResult>(Controller controller, Type replicatorType, List<DownloadJob> downloads, ModelConverters converters) where TResult : List<DownloadModel>
         {
-            // Only AWS and SimpleFileTransfer are handled here. Any other replicator type gets
-            // null, so callers must expect a null list.
+            // A replicator type not handled here gets null, so callers must expect a null list.
             if (replicatorType == typeof (AWSCloudReplicator))
                 return ControllerHelper.GetDownloadModelsGeneric<TResult, DataAccessLayer.Entities.AWS.AWSDownloadJob>(controller, downloads, converters);
             if (replicatorType == typeof (SimpleFileTransferReplicator))
                 return ControllerHelper.GetDownloadModelsGeneric<TResult, DataAccessLayer.Entities.DownloadJob>(controller, downloads, converters);
+            if (replicatorType == typeof (BackBlazeReplicator))
+                return ControllerHelper.GetDownloadModelsGeneric<TResult, DataAccessLayer.Entities.BackBlaze.BackBlazeDownloadJob>(controller, downloads, converters);
+            if (replicatorType == typeof (AzureReplicator))
+                return ControllerHelper.GetDownloadModelsGeneric<TResult, DataAccessLayer.Entities.Azure.AzureDownloadJob>(controller, downloads, converters);
+            if (replicatorType == typeof (WasabiCloudReplicator))
+                return ControllerHelper.GetDownloadModelsGeneric<TResult, DataAccessLayer.Entities.Wasabi.WasabiDownloadJob>(controller, downloads, converters);
+            if (replicatorType == typeof (CloudianCloudReplicator))
+                return ControllerHelper.GetDownloadModelsGeneric<TResult, DataAccessLayer.Entities.Cloudian.CloudianDownloadJob>(controller, downloads, converters);
+            if (replicatorType == typeof (ActiveScaleCloudReplicator))
+                return ControllerHelper.GetDownloadModelsGeneric<TResult, DataAccessLayer.Entities.ActiveScale.ActiveScaleDownloadJob>(controller, downloads, converters);
+            if (replicatorType == typeof (S3CompatibleCloudReplicator))
+                return ControllerHelper.GetDownloadModelsGeneric<TResult, DataAccessLayer.Entities.S3Compatible.S3CompatibleDownloadJob>(controller, downloads, converters);
             return null;
         }
 
@@ -212,8 +226,7 @@ namespace CloudReplicatorServiceConsoleHost.Helpers
         /// <returns>Download model</returns>
         public static TResult GetDownloadModel<TResult>(Controller controller, Type replicatorType, DownloadJob downloadJob, ModelConverters converters) where TResult : DownloadModel
         {
-            // Each replicator maps to its own download-job entity type. An unlisted type,
-            // including ActiveScale, gets null.
+            // Each replicator maps to its own download-job entity type. An unlisted type gets null.
             if (replicatorType == typeof (AWSCloudReplicator))
                 return ControllerHelper.GetDownloadModelGeneric<TResult, DataAccessLayer.Entities.AWS.AWSDownloadJob>(controller, downloadJob, converters);
             if (replicatorType == typeof (SimpleFileTransferReplicator))
@@ -228,6 +241,8 @@ namespace CloudReplicatorServiceConsoleHost.Helpers
                 return ControllerHelper.GetDownloadModelGeneric<TResult, DataAccessLayer.Entities.Cloudian.CloudianDownloadJob>(controller, downloadJob, converters);
             if (replicatorType == typeof (S3CompatibleCloudReplicator))
                 return ControllerHelper.GetDownloadModelGeneric<TResult, DataAccessLayer.Entities.S3Compatible.S3CompatibleDownloadJob>(controller, downloadJob, converters);
+            if (replicatorType == typeof (ActiveScaleCloudReplicator))
+                return ControllerHelper.GetDownloadModelGeneric<TResult, DataAccessLayer.Entities.ActiveScale.ActiveScaleDownloadJob>(controller, downloadJob, converters);
             return null;
         }
 

@@ -350,8 +350,8 @@ namespace DataAccessLayer.UnitOfWorks
                     var replicationItemRepository = new GenericRepository<ReplicationItem>(localReplicatorContext);
 
                     var replicationItem =
-                        replicationItemRepository.FindBy(r => predicate(r.Path))
-                            .Include(r => r.Snapshot.ReplicationItems).FirstOrDefault();
+                        replicationItemRepository.FindBy(r => true)
+                            .Include(r => r.Snapshot.ReplicationItems).AsEnumerable().FirstOrDefault(r => predicate(r.Path));
 
                     // This is false when no item matched, when the item has no snapshot, or when
                     // the snapshot is of another type. Each of these cases ends in an exception,

@@ -111,7 +111,8 @@ namespace CloudReplicatorServiceConsoleHost.Controllers.V2
                 ControllersHelper.CheckReplicatorAndThrowErrorIfNotExist(cloudReplicator, replicatorName);
                 // No null check here. A missing item is left to the converter or the manager, and
                 // ends up as GetSnapshotsError.
-                var snapshot = cloudReplicator.ReplicationManager.GetSnapshotByItemPath(filePath);
+                // The server leaves an encoded '/' (%2F) encoded in the route value, so it is decoded here.
+                var snapshot = cloudReplicator.ReplicationManager.GetSnapshotByItemPath(Uri.UnescapeDataString(filePath));
                 var snapshotModel = converters.Convert(this, snapshot);
                 return Ok(snapshotModel);
             }
