@@ -128,7 +128,7 @@ namespace TestService
             var processPath = Process.GetCurrentProcess().MainModule.FileName;
             // Otherwise the first argument names the executable already given by processPath, so
             // it is dropped.
-            if (!processPath.EndsWith("dotnet.exe", StringComparison.OrdinalIgnoreCase))
+            if (!Path.GetFileNameWithoutExtension(processPath).Equals("dotnet", StringComparison.OrdinalIgnoreCase))
             {
                 arguments = arguments.Skip(1).ToList(); // when run as dotnet.exe service.dll the process path is already "dotnet.exe" so the service dll must be removed from the arguments
             }
