@@ -551,7 +551,7 @@ namespace SimpleFileTransferReplicatorLogic
                 {
                     Login = tmp.Login,
                     Password = tmp.Password,
-                    DiskMarkTxt = tmp.DiskMarkGuid,
+                    DiskMarkGuid = tmp.DiskMarkGuid,
                     FilePath = tmp.FileStoragePath
                 };
                 return ret;
@@ -631,7 +631,7 @@ namespace SimpleFileTransferReplicatorLogic
                         Login = settings.Login,
                         Password = settings.Password,
                         FilePath = settings.FileStoragePath,
-                        DiskMarkTxt = settings.DiskMarkGuid
+                        DiskMarkGuid = settings.DiskMarkGuid
                     },
                     CancellationToken = job.CancellationTokenSource.Token,
                     OriginalFilePath = i.ReplicationItem.Path,

@@ -129,8 +129,7 @@ namespace CloudReplicatorServiceConsoleHost.Binders
         private BrowsingParametersModel GetSimpleFileTransferBrowsingParameters(HttpRequest request)
         {
             ParseHeaders(request, out int maxNumberOfKeyInResponse, out string startkey, out string prefix);
-            // This provider reuses the AWS browsing model rather than a type of its own.
-            var result = new AWSBrowsingParametersModel()
+            var result = new Common.Models.SimpleFileTransfer.SimpleFileTransferBrowsingParametersModel()
             {
                 MaxNumberOfKeysInResponse = maxNumberOfKeyInResponse,
                 StartFromKey = startkey,
