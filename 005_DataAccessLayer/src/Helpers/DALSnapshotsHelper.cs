@@ -91,14 +91,14 @@ namespace DataAccessLayer.Helpers
             // types the last matching branch wins.
             if (credentials is AWSAuthModel awsCast)
             {
-                // AWS ignores any signature version on the model and always stores "4". ServiceURL
-                // is left unset here even though the entity marks it Required.
+                // AWS ignores any signature version on the model and always stores "4".
                 settings = new AWSAuthSnapshotSettings()
                 {
                     AccessKey = awsCast.AccessKey,
                     BucketName = awsCast.Bucket,
                     LoginRegion = awsCast.LoginRegion,
                     SecretKey = awsCast.SecretKey,
+                    ServiceURL = awsCast.ServiceUrl,
                     SignatureVersion = "4"
                 };
             }

@@ -25,7 +25,7 @@ namespace CloudInteractionManager.Wasabi
 {
 	/// <summary>
 	/// Validates access details against Wasabi, accepting only service URLs built from the known
-	/// host and the configured regions.
+	/// host and the configured regions, or a loopback URL.
 	/// </summary>
 	public class WasabiCloudInteractionValidationManager : S3CloudInteractionValidationManager
 	{
@@ -137,8 +137,8 @@ namespace CloudInteractionManager.Wasabi
 				}
 
 				// Checked before any client is built, so an unknown URL never causes a network
-				// call.
-				if (!wasabiValidURLsList.Contains(serviceURL))
+				// call. A loopback URL (a local stand-in of the service) is accepted too.
+				if (!wasabiValidURLsList.Contains(serviceURL) && !(Uri.TryCreate(serviceURL, UriKind.Absolute, out var url) && url.IsLoopback))
 				{
 					return new WasabiCredentialsModelValidationResult(Common.CloudReplicatorValidationAndErrorCodes.NoInternerConnectionOrIncorrectServiceURL);
 				}

@@ -35,7 +35,8 @@ namespace AWSCloudReplicatorLogic.Controllers.AWSJobModelBinder
                         Bucket = bucketName,
                         LoginRegion = loginRegion,
                         AccessKey = accessKey,
-                        SecretKey = secretKey
+                        SecretKey = secretKey,
+                        ServiceUrl = request.Headers["x-serviceURL"]
                     };
                     bindingContext.Result = ModelBindingResult.Success(model);
                     // ModelName is set so that later model state entries for this parameter are

@@ -8,8 +8,8 @@ using Microsoft.Extensions.DependencyInjection;
 namespace AWSCloudReplicatorLogic.Controllers.AWSJobModelBinder
 {
     /// <summary>
-    /// The short form reads only the access key and secret key headers. It has no bucket or region,
-    /// so it suits calls that do not target a specific bucket.
+    /// The short form reads only the access key, secret key and service URL headers. It has no
+    /// bucket or region, so it suits calls that do not target a specific bucket.
     /// </summary>
     public class AWSAuthModelShortBinder : IModelBinder
     {
@@ -31,7 +31,8 @@ namespace AWSCloudReplicatorLogic.Controllers.AWSJobModelBinder
                     var model = new AWSAuthModelShort
                     {
                         AccessKey = accessKey,
-                        SecretKey = secretKey
+                        SecretKey = secretKey,
+                        ServiceUrl = request.Headers["x-serviceURL"]
                     };
                     bindingContext.Result = ModelBindingResult.Success(model);
                     bindingContext.ModelName = typeof(AWSAuthModelShort).Name;
