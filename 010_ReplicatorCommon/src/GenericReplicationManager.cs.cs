@@ -537,7 +537,7 @@ namespace ReplicatorCommon
 
         /// <summary>
         /// Removes a snapshot's files from the cloud, then deletes its database record. Only
-        /// snapshots of this manager's type in the Synchronized state are accepted. The cloud
+        /// snapshots of this manager's type in the Committed state are accepted. The cloud
         /// removal is awaited synchronously before the database delete, so a cloud failure leaves
         /// the record in place. Cloud objects are addressed by file name only.
         /// </summary>
