@@ -109,6 +109,14 @@ namespace DataAccessLayer
 
         #endregion 
 
+        public CloudReplicatorContext()
+        {
+            // EF Core 7 and later save a single statement without a transaction; SQLite then
+            // commits it inside the statement, where a concurrent reader makes it fail at once
+            // with "database is locked". In a transaction the commit waits for the reader.
+            Database.AutoTransactionBehavior = AutoTransactionBehavior.Always;
+        }
+
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
             // Each replication item path may occur only once; inserting a second item with the

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using DataAccessLayer;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
@@ -104,6 +106,26 @@ namespace DatabaseUpdater.Tests
             Assert.Equal(2, Program.Main(new[] { Path.Combine(root, "missing.db"), "-update" }));
             Assert.Equal(2, Program.Main(new[] { dbPath, "-unknown" }));
             Assert.Equal(2, Program.Main(new[] { dbPath, "-addmigration" }));
+        }
+
+        [Fact]
+        public void StoringAVersionWaitsForAReaderInsteadOfFailingAsLocked()
+        {
+            // The service's job threads read while others write: a write waits for the read to end.
+            var dbPath = CreateDatabase();
+            using (var connection = new SqliteConnection("Data Source=" + dbPath))
+            {
+                connection.Open();
+                var command = connection.CreateCommand();
+                command.CommandText = "SELECT * FROM Setting";
+                var reader = command.ExecuteReader();
+                reader.Read();
+                var release = Task.Delay(500).ContinueWith(_ => reader.Dispose());
+                DALHelper.SetDatabaseVersion("1.0.1");
+                release.Wait();
+            }
+
+            Assert.Equal(new Version(1, 0, 1), DALHelper.GetDatabaseVersion());
         }
     }
 }
